@@ -1,0 +1,3 @@
+using System;
+using System.Windows.Forms;
+namespace NORRELIX.PrintAgent { internal static class Program { [STAThread] static void Main(){Application.EnableVisualStyles();Application.SetCompatibleTextRenderingDefault(false);Application.Run(new MainForm());}} }
