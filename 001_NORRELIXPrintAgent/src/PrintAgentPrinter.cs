@@ -35,6 +35,7 @@ namespace NORRELIX.PrintAgent
             var clip=e.Graphics!.VisibleClipBounds;
             // The drawable band is where the margin bounds and the printer's visible area overlap,
             // inset by 4 units; for example, a margin left of 16 with a clip left of 20 gives 24.
+            // Mono's print graphics report an empty visible area, so the page stands in for it.
             var left=Math.Max((float)e.MarginBounds.Left,clip.Left)+4;
             var right=Math.Min((float)e.MarginBounds.Right,clip.Right)-4;
             if(right<=left)throw new InvalidOperationException("The selected printer reported an invalid printable area.");

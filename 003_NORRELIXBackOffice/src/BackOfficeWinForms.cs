@@ -37,7 +37,7 @@ namespace NORRELIX.BackOffice
         private readonly Button btnSearch = new Button();
         private readonly Button btnExport = new Button();
 
-        public FrmSalesReceipts(string title, DateTime from, DateTime to, long? storeId, long? cashierId, long? terminalId)
+        public FrmSalesReceipts(string title, DateTime from, DateTime to, long? storeId = null, long? cashierId = null, long? terminalId = null)
         {
             _from = from;
             _to = to;

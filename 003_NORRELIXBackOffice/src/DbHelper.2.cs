@@ -397,6 +397,39 @@ VALUES (@store_id, @sid, @qty, 'transfer_in');", conn, tx))
                 tx.Commit();
             }
         }
+
+        /// <summary>
+        /// Writes one 'adjustment' movement per line, signed as the line's delta, in the store the
+        /// stock item belongs to. All lines commit together; an unknown SKU throws before Commit.
+        /// stock_movements.reason holds only the movement kind, so the typed reason goes into the
+        /// audit entry written after the commit.
+        /// </summary>
+        public static void InsertStockAdjust(MySqlConnection conn, string reason, List<AdjustItem> items)
+        {
+            using (var tx = conn.BeginTransaction())
+            {
+                foreach (var it in items)
+                {
+                    StockItem stockItem;
+                    if (!TryGetStockBySku(conn, it.Sku, out stockItem))
+                        throw new Exception("Stock item not found for SKU: " + it.Sku);
+
+                    using (var cmd = new MySqlCommand(@"INSERT INTO stock_movements (store_id, stock_item_id, qty_delta, reason)
+SELECT store_id, id, @qty, 'adjustment' FROM stock_items WHERE id=@sid;", conn, tx))
+                    {
+                        cmd.Parameters.AddWithValue("@sid", stockItem.Id);
+                        cmd.Parameters.AddWithValue("@qty", it.Qty);
+                        cmd.ExecuteNonQuery();
+                    }
+                }
+
+                tx.Commit();
+            }
+
+            LogAudit(conn, "STOCK_ADJUST", "REASON=" + reason + "; " + string.Join("; ",
+                items.ConvertAll(it => it.Sku + "=" + it.Qty.ToString("0.###", System.Globalization.CultureInfo.InvariantCulture))));
+        }
+
         public static string GetConfigValue(MySqlConnection conn, long storeId, string key, string defaultValue = "")
         {
             EnsureConfigTable(conn);
@@ -425,6 +458,25 @@ VALUES (@store_id, @sid, @qty, 'transfer_in');", conn, tx))
             {
                 cmd.ExecuteNonQuery();
                 return cmd.LastInsertedId;
+            }
+        }
+
+        public static long GetDefaultStoreId(MySqlConnection conn)
+        {
+            return GetDefaultStoreId(conn, null);
+        }
+
+        /// <summary>
+        /// Returns the lowest store id, the same store GetDefaultStoreCode reads. Unlike
+        /// GetOrCreateDefaultStoreId it creates nothing: with no stores row it returns 1, the id of
+        /// the first store in a new table, so a caller can hold an id that has no row yet.
+        /// </summary>
+        public static long GetDefaultStoreId(MySqlConnection conn, MySqlTransaction tx)
+        {
+            using (var cmd = new MySqlCommand("SELECT id FROM stores ORDER BY id LIMIT 1", conn, tx))
+            {
+                var val = cmd.ExecuteScalar();
+                return val == null || val == DBNull.Value ? 1L : Convert.ToInt64(val);
             }
         }
 
@@ -565,6 +617,11 @@ ORDER BY p.plu_code;";
         public static void DeleteRole(MySqlConnection conn, long roleId)
         {
             using (var c = new MySqlCommand("DELETE FROM user_roles WHERE role_id=@id", conn))
+            {
+                c.Parameters.AddWithValue("@id", roleId);
+                c.ExecuteNonQuery();
+            }
+            using (var c = new MySqlCommand("DELETE FROM role_permissions WHERE role_id=@id", conn))
             {
                 c.Parameters.AddWithValue("@id", roleId);
                 c.ExecuteNonQuery();

@@ -246,6 +246,25 @@ WHERE id=@id;";
         }
 
         /// <summary>
+        /// Deletes the period's stored purchase and sales buckets inside the caller's transaction.
+        /// Report runs are kept, since they are the period's audit trail.
+        /// </summary>
+        public static void ClearVatSnapshots(MySqlConnection conn, MySqlTransaction tx, long vatPeriodId)
+        {
+            using (var cmd = new MySqlCommand("DELETE FROM vat_purchase_summary WHERE vat_period_id=@id;", conn, tx))
+            {
+                cmd.Parameters.AddWithValue("@id", vatPeriodId);
+                cmd.ExecuteNonQuery();
+            }
+
+            using (var cmd = new MySqlCommand("DELETE FROM vat_sales_summary WHERE vat_period_id=@id;", conn, tx))
+            {
+                cmd.Parameters.AddWithValue("@id", vatPeriodId);
+                cmd.ExecuteNonQuery();
+            }
+        }
+
+        /// <summary>
         /// This overload inserts the purchase rows in its own transaction. The rows are stored
         /// against the given period and store ids.
         /// </summary>
@@ -257,6 +276,37 @@ WHERE id=@id;";
         }
 
         /// <summary>
+        /// Stores each purchase bucket against the given period and store ids, whatever ids the
+        /// row objects carry; created_at is left to the table.
+        /// </summary>
+        public static void InsertVatPurchaseSummaryRows(MySqlConnection conn, MySqlTransaction tx, long vatPeriodId, long storeId, IEnumerable<VatPurchaseSummaryRow> rows)
+        {
+            const string sql = @"
+INSERT INTO vat_purchase_summary
+(vat_period_id, store_id, supplier_id, supplier_name, vat_rate, taxable_ex_vat, input_vat, total_inc_vat,
+ zero_rated_ex_vat, non_taxable_ex_vat, document_count)
+VALUES
+(@vat_period_id, @store_id, @supplier_id, @supplier_name, @vat_rate, @taxable_ex_vat, @input_vat, @total_inc_vat,
+ @zero_rated_ex_vat, @non_taxable_ex_vat, @document_count);";
+            foreach (var row in rows ?? Array.Empty<VatPurchaseSummaryRow>())
+            {
+                using var cmd = new MySqlCommand(sql, conn, tx);
+                cmd.Parameters.AddWithValue("@vat_period_id", vatPeriodId);
+                cmd.Parameters.AddWithValue("@store_id", storeId);
+                cmd.Parameters.AddWithValue("@supplier_id", row.SupplierId.HasValue ? (object)row.SupplierId.Value : DBNull.Value);
+                cmd.Parameters.AddWithValue("@supplier_name", row.SupplierName ?? "");
+                cmd.Parameters.AddWithValue("@vat_rate", row.VatRate);
+                cmd.Parameters.AddWithValue("@taxable_ex_vat", row.TaxableExVat);
+                cmd.Parameters.AddWithValue("@input_vat", row.InputVat);
+                cmd.Parameters.AddWithValue("@total_inc_vat", row.TotalIncVat);
+                cmd.Parameters.AddWithValue("@zero_rated_ex_vat", row.ZeroRatedExVat);
+                cmd.Parameters.AddWithValue("@non_taxable_ex_vat", row.NonTaxableExVat);
+                cmd.Parameters.AddWithValue("@document_count", row.DocumentCount);
+                cmd.ExecuteNonQuery();
+            }
+        }
+
+        /// <summary>
         /// This overload inserts the sales rows in its own transaction, the same way as the
         /// purchase overload above.
         /// </summary>
@@ -265,6 +315,37 @@ WHERE id=@id;";
             using var tx = conn.BeginTransaction();
             InsertVatSalesSummaryRows(conn, tx, vatPeriodId, storeId, rows);
             tx.Commit();
+        }
+
+        /// <summary>
+        /// Stores each sales bucket against the given period and store ids, in the same way as the
+        /// purchase rows.
+        /// </summary>
+        public static void InsertVatSalesSummaryRows(MySqlConnection conn, MySqlTransaction tx, long vatPeriodId, long storeId, IEnumerable<VatSalesSummaryRow> rows)
+        {
+            const string sql = @"
+INSERT INTO vat_sales_summary
+(vat_period_id, store_id, tax_rate_id, tax_rate_name, vat_rate, taxable_ex_vat, output_vat, total_inc_vat,
+ zero_rated_ex_vat, non_taxable_ex_vat, sale_count)
+VALUES
+(@vat_period_id, @store_id, @tax_rate_id, @tax_rate_name, @vat_rate, @taxable_ex_vat, @output_vat, @total_inc_vat,
+ @zero_rated_ex_vat, @non_taxable_ex_vat, @sale_count);";
+            foreach (var row in rows ?? Array.Empty<VatSalesSummaryRow>())
+            {
+                using var cmd = new MySqlCommand(sql, conn, tx);
+                cmd.Parameters.AddWithValue("@vat_period_id", vatPeriodId);
+                cmd.Parameters.AddWithValue("@store_id", storeId);
+                cmd.Parameters.AddWithValue("@tax_rate_id", row.TaxRateId.HasValue ? (object)row.TaxRateId.Value : DBNull.Value);
+                cmd.Parameters.AddWithValue("@tax_rate_name", row.TaxRateName ?? "");
+                cmd.Parameters.AddWithValue("@vat_rate", row.VatRate);
+                cmd.Parameters.AddWithValue("@taxable_ex_vat", row.TaxableExVat);
+                cmd.Parameters.AddWithValue("@output_vat", row.OutputVat);
+                cmd.Parameters.AddWithValue("@total_inc_vat", row.TotalIncVat);
+                cmd.Parameters.AddWithValue("@zero_rated_ex_vat", row.ZeroRatedExVat);
+                cmd.Parameters.AddWithValue("@non_taxable_ex_vat", row.NonTaxableExVat);
+                cmd.Parameters.AddWithValue("@sale_count", row.SaleCount);
+                cmd.ExecuteNonQuery();
+            }
         }
 
         /// <summary>
@@ -382,6 +463,49 @@ ORDER BY run_no DESC, id DESC;";
             using var tx = conn.BeginTransaction();
             AddVatReportRun(conn, tx, vatPeriodId, storeId, runType, status, message, sourceHash, payloadJson, userId);
             tx.Commit();
+        }
+
+        /// <summary>
+        /// Logs one run inside the caller's transaction. Runs are numbered per period: the new
+        /// run_no is one above the period's highest, so the first run of a period is 1. Null text
+        /// and a missing user are stored as NULL.
+        /// </summary>
+        public static void AddVatReportRun(MySqlConnection conn, MySqlTransaction tx, long vatPeriodId, long storeId, string runType, string status, string message, string sourceHash, string payloadJson, long? userId)
+        {
+            int runNo;
+            using (var cmd = new MySqlCommand("SELECT COALESCE(MAX(run_no), 0) + 1 FROM vat_report_runs WHERE vat_period_id=@id;", conn, tx))
+            {
+                cmd.Parameters.AddWithValue("@id", vatPeriodId);
+                runNo = Convert.ToInt32(cmd.ExecuteScalar(), CultureInfo.InvariantCulture);
+            }
+
+            const string sql = @"
+INSERT INTO vat_report_runs
+(vat_period_id, store_id, run_no, run_type, status, message, source_hash, payload_json, created_by)
+VALUES
+(@vat_period_id, @store_id, @run_no, @run_type, @status, @message, @source_hash, @payload_json, @created_by);";
+            using var insert = new MySqlCommand(sql, conn, tx);
+            insert.Parameters.AddWithValue("@vat_period_id", vatPeriodId);
+            insert.Parameters.AddWithValue("@store_id", storeId);
+            insert.Parameters.AddWithValue("@run_no", runNo);
+            insert.Parameters.AddWithValue("@run_type", runType);
+            insert.Parameters.AddWithValue("@status", status);
+            insert.Parameters.AddWithValue("@message", (object)message ?? DBNull.Value);
+            insert.Parameters.AddWithValue("@source_hash", (object)sourceHash ?? DBNull.Value);
+            insert.Parameters.AddWithValue("@payload_json", (object)payloadJson ?? DBNull.Value);
+            insert.Parameters.AddWithValue("@created_by", userId.HasValue ? (object)userId.Value : DBNull.Value);
+            insert.ExecuteNonQuery();
+        }
+
+        /// <summary>
+        /// The payload stored with a successful generation: the bucket counts, for example
+        /// {"purchase_buckets":2,"sales_buckets":3}.
+        /// </summary>
+        static string BuildVatRunPayloadJson(int purchaseBucketCount, int salesBucketCount)
+        {
+            return string.Format(CultureInfo.InvariantCulture,
+                "{{\"purchase_buckets\":{0},\"sales_buckets\":{1}}}",
+                purchaseBucketCount, salesBucketCount);
         }
 
         /// <summary>

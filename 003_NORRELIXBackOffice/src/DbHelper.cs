@@ -48,6 +48,13 @@ namespace NORRELIX.BackOffice
         }
 
         /// <summary>
+        /// Schema keys (see BuildSchemaInitializationKey) already brought up to date in this
+        /// process, and the lock that guards both the set and the work that adds to it.
+        /// </summary>
+        private static readonly object SchemaInitializationSync = new object();
+        private static readonly HashSet<string> InitializedSchemas = new HashSet<string>(StringComparer.Ordinal);
+
+        /// <summary>
         /// Runs on every Open, but real schema work happens only the first time a given key is seen
         /// in this process; later calls only pay for listing the migration folder and one set
         /// lookup.

@@ -310,7 +310,7 @@ namespace NORRELIX.Pos
         /// </summary>
         private int ScaleForCurrentDpi(int logicalPixels)
         {
-            int dpi = DeviceDpi > 0 ? DeviceDpi : 96;
+            int dpi = CurrentAutoScaleDimensions.Width > 0 ? (int)Math.Round(CurrentAutoScaleDimensions.Width) : 96;
             return Math.Max(1, (int)Math.Round(logicalPixels * (dpi / 96f)));
         }
 

@@ -14,7 +14,6 @@ using System.Linq;
 using System.Text;
 using System.Windows.Forms;
 using MySql.Data.MySqlClient;
-using NORRELIX.Pos.Db;
 
 namespace NORRELIX.Pos
 {
@@ -636,12 +635,12 @@ namespace NORRELIX.Pos
                 {
                     // A failed check blocks the add and shows the supplied message or a default. A
                     // warning alone shows a non-blocking alert, and the line is still added.
-                    StockAlertDialog.ShowAlert(this, stockBlockingMessage ?? "There is not enough stock for this item.", blocking: true);
+                    StockAlertDialog.ShowAlert(this, stockBlockingMessage ?? "There is not enough stock for this item.", isBlocking: true);
                     return;
                 }
                 if (!string.IsNullOrWhiteSpace(stockWarning))
                 {
-                    StockAlertDialog.ShowAlert(this, stockWarning!, blocking: false);
+                    StockAlertDialog.ShowAlert(this, stockWarning!, isBlocking: false);
                 }
             }
             // New lines start with UnitPrice equal to BaseUnitPrice. Merging changes only Qty, so

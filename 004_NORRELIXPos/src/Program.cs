@@ -531,7 +531,7 @@ LIMIT 1;", conn))
         /// into 64 lowercase hex characters, which must match the form stored in users.pin_hash,
         /// because the query compares the strings exactly. A null PIN is hashed as an empty string.
         /// </summary>
-        static string HashPin(string pin)
+        internal static string HashPin(string pin)
         {
             using (var sha = System.Security.Cryptography.SHA256.Create())
             {

@@ -59,7 +59,7 @@ namespace NORRELIX.Shared
                 }
                 bool localhostHttpAllowed = string.Equals(parsedBaseUrl.Host, "localhost", StringComparison.OrdinalIgnoreCase)
                     || string.Equals(parsedBaseUrl.Host, "127.0.0.1", StringComparison.OrdinalIgnoreCase)
-                    || string.Equals(parsedBaseUrl.Host, "::1", StringComparison.OrdinalIgnoreCase);
+                    || string.Equals(parsedBaseUrl.Host, "[::1]", StringComparison.OrdinalIgnoreCase);
                 if (!string.Equals(parsedBaseUrl.Scheme, Uri.UriSchemeHttps, StringComparison.OrdinalIgnoreCase)
                     && (!localhostHttpAllowed || !string.Equals(parsedBaseUrl.Scheme, Uri.UriSchemeHttp, StringComparison.OrdinalIgnoreCase)))
                 {

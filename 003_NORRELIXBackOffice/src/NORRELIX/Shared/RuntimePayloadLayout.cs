@@ -125,7 +125,7 @@ namespace NORRELIX.Shared
         {
             MachineInstallProfile profile = Load();
             profile.BackOfficeEnabled = true;
-            if (profile.Mode == MachineInstallMode.Uninitialized)
+            if (profile.Mode == MachineInstallMode.Unknown)
                 profile.Mode = MachineInstallMode.Server;
             else if (profile.Mode == MachineInstallMode.Till)
                 profile.Mode = MachineInstallMode.Mixed;
@@ -141,7 +141,7 @@ namespace NORRELIX.Shared
         {
             MachineInstallProfile profile = Load();
             profile.PosEnabled = true;
-            if (profile.Mode == MachineInstallMode.Uninitialized)
+            if (profile.Mode == MachineInstallMode.Unknown)
                 profile.Mode = MachineInstallMode.Till;
             else if (profile.Mode == MachineInstallMode.Server)
                 profile.Mode = MachineInstallMode.Mixed;

@@ -191,7 +191,7 @@ namespace NORRELIX.BackOffice.ServiceHost
                 foreach (string recipient in recipients)
                 {
                     string response;
-                    bool ok = SendWinSms(store.SmsWinSmsApiKey, store.SmsWinSmsUser, store.SmsWinSmsPassword, recipient, message, out response);
+                    bool ok = SendWinSms(store.SmsWinSmsUrl, store.SmsWinSmsApiKey, store.SmsWinSmsUser, store.SmsWinSmsPassword, recipient, message, out response);
                     if (!ok)
                         failures.Add(recipient + (string.IsNullOrWhiteSpace(response) ? "" : " (" + response + ")"));
                 }
@@ -232,6 +232,7 @@ namespace NORRELIX.BackOffice.ServiceHost
             public string SmsWinSmsApiKey { get; set; }
             public string SmsWinSmsUser { get; set; }
             public string SmsWinSmsPassword { get; set; }
+            public string SmsWinSmsUrl { get; set; }
             public string SmsSummaryNumbers { get; set; }
             public bool SmsDayEndEnabled { get; set; }
             public string SmsDayEndTime { get; set; }
@@ -438,6 +439,8 @@ GROUP BY move_type;", conn))
             store.SmsWinSmsApiKey = GetConfigValue(conn, store.Id, "sms_winsms_apikey", "");
             store.SmsWinSmsUser = GetConfigValue(conn, store.Id, "sms_winsms_user", "");
             store.SmsWinSmsPassword = GetConfigValue(conn, store.Id, "sms_winsms_password", "");
+            // The gateway address; a row pointing elsewhere (such as a local stand-in) overrides it.
+            store.SmsWinSmsUrl = GetConfigValue(conn, store.Id, "sms_winsms_url", "https://api.winsms.co.za/api/batchmessage.asp");
             store.SmsSummaryNumbers = GetConfigValue(conn, store.Id, "sms_summary_numbers", "");
             store.SmsDayEndEnabled = string.Equals(GetConfigValue(conn, store.Id, "sms_day_end_enabled", "0"), "1", StringComparison.OrdinalIgnoreCase);
             store.SmsDayEndTime = GetConfigValue(conn, store.Id, "sms_day_end_time", "20:00");
@@ -567,7 +570,7 @@ GROUP BY move_type;", conn))
         /// the query string. Any exception returns false, with the exception message as the
         /// response. Otherwise success is judged only from the reply text.
         /// </summary>
-        private static bool SendWinSms(string apiKey, string username, string password, string number, string message, out string providerResponse)
+        private static bool SendWinSms(string gatewayUrl, string apiKey, string username, string password, string number, string message, out string providerResponse)
         {
             providerResponse = string.Empty;
             try
@@ -582,7 +585,7 @@ GROUP BY move_type;", conn))
                     .Append("&Message=").Append(Uri.EscapeDataString(message ?? string.Empty))
                     .Append("&Numbers=").Append(Uri.EscapeDataString(number + ";"));
 
-                string url = "https://api.winsms.co.za/api/batchmessage.asp?" + payload;
+                string url = gatewayUrl + "?" + payload;
                 using (var client = new WebClient())
                 {
                     client.Encoding = Encoding.UTF8;

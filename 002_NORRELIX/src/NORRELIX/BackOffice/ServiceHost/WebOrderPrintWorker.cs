@@ -318,7 +318,7 @@ LIMIT 1;";
                         StoreCode = rdr.IsDBNull(1) ? string.Empty : rdr.GetString(1),
                         OrderNumber = stubNo > 0
                             ? stubNo.ToString("0000000", CultureInfo.InvariantCulture)
-                            : receiptNo > 0 ? receiptNo.ToString("000000000", CultureInfo.InvariantCulture) : rdr.GetString(4),
+                            : receiptNo > 0 ? receiptNo.ToString("000000000", CultureInfo.InvariantCulture) : rdr.IsDBNull(4) ? string.Empty : rdr.GetString(4),
                         Reference = rdr.IsDBNull(4) ? string.Empty : rdr.GetString(4),
                         CustomerName = rdr.IsDBNull(5) ? string.Empty : rdr.GetString(5),
                         CustomerPhone = rdr.IsDBNull(6) ? string.Empty : rdr.GetString(6),
