@@ -22,7 +22,7 @@ norrelix_packages() {
   command -v vsftpd >/dev/null || need+=(vsftpd)
   command -v openssl >/dev/null || need+=(openssl)
   command -v python3 >/dev/null || need+=(python3)
-  python3 -c 'import pymysql' 2>/dev/null || need+=(python3-pymysql)
+  /usr/bin/python3 -c 'import pymysql' 2>/dev/null || need+=(python3-pymysql)
   command -v dotnet >/dev/null || { echo "dotnet SDK is required" >&2; return 1; }
   if [ ${#need[@]} -gt 0 ]; then
     echo "Installing: ${need[*]}"
