@@ -62,6 +62,10 @@ norrelix_printer() {
     ppd=$(ls /usr/share/ppd/cups-pdf/*.ppd 2>/dev/null | head -n 1)
     lpadmin -p PDF -v cups-pdf:/ -E ${ppd:+-P "$ppd"}
   fi
+  # one PDF file per job (cups-pdf otherwise reuses the title, so each page overwrites the last)
+  if ! grep -q '^Label 1' /etc/cups/cups-pdf.conf 2>/dev/null; then
+    echo 'Label 1' >> /etc/cups/cups-pdf.conf
+  fi
   cupsenable PDF 2>/dev/null; cupsaccept PDF 2>/dev/null
   lpadmin -d PDF >/dev/null 2>&1 || true
 }

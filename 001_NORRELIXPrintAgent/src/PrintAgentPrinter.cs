@@ -32,7 +32,7 @@ namespace NORRELIX.PrintAgent
         public static void PrintTest(PrintAgentSettings settings){Print(settings,new PrintJob{formatted_order_number="TEST",store_name=settings.StoreCode,destination="test",created_at=DateTime.Now.ToString("yyyy-MM-dd HH:mm")});}
         private static void Render(PrintPageEventArgs e,PrintJob job)
         {
-            var clip=e.Graphics!.VisibleClipBounds;
+            var clip=e.Graphics!.VisibleClipBounds;if(clip.IsEmpty)clip=e.PageBounds;
             // The drawable band is where the margin bounds and the printer's visible area overlap,
             // inset by 4 units; for example, a margin left of 16 with a clip left of 20 gives 24.
             // Mono's print graphics report an empty visible area, so the page stands in for it.

@@ -24,7 +24,7 @@ namespace NORRELIX.PrintAgent
         /// Decryption is tied to the Windows user who saved the token, so under another account, or
         /// with broken Base64, the getter returns an empty string and IsConfigured turns false.
         /// </summary>
-        public string DeviceToken { get { try { return string.IsNullOrWhiteSpace(EncryptedToken)?"":Encoding.UTF8.GetString(ProtectedData.Unprotect(Convert.FromBase64String(EncryptedToken),null,DataProtectionScope.CurrentUser)); } catch { return ""; } } set { EncryptedToken = string.IsNullOrWhiteSpace(value)?"":Convert.ToBase64String(ProtectedData.Protect(Encoding.UTF8.GetBytes(value),null,DataProtectionScope.CurrentUser)); } }
+        [ScriptIgnore] public string DeviceToken { get { try { return string.IsNullOrWhiteSpace(EncryptedToken)?"":Encoding.UTF8.GetString(ProtectedData.Unprotect(Convert.FromBase64String(EncryptedToken),null,DataProtectionScope.CurrentUser)); } catch { return ""; } } set { EncryptedToken = string.IsNullOrWhiteSpace(value)?"":Convert.ToBase64String(ProtectedData.Protect(Encoding.UTF8.GetBytes(value),null,DataProtectionScope.CurrentUser)); } }
         public string PrinterName { get; set; } = "";
         public string KioskPrinterName { get; set; } = "";
         public string WebOrdersPrinterName { get; set; } = "";
