@@ -22,6 +22,8 @@ norrelix_packages() {
   command -v vsftpd >/dev/null || need+=(vsftpd)
   command -v openssl >/dev/null || need+=(openssl)
   command -v python3 >/dev/null || need+=(python3)
+  command -v gcc >/dev/null || need+=(gcc libc6-dev)
+  command -v pdftotext >/dev/null || need+=(poppler-utils)
   /usr/bin/python3 -c 'import pymysql' 2>/dev/null || need+=(python3-pymysql)
   command -v dotnet >/dev/null || { echo "dotnet SDK is required" >&2; return 1; }
   if [ ${#need[@]} -gt 0 ]; then

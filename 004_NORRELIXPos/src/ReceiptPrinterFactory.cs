@@ -4,6 +4,7 @@
  * ReceiptDocumentRenderer on the named printer, the same drawing the receipt preview prints.
  */
 using System;
+using System.Drawing;
 using System.Drawing.Printing;
 
 namespace NORRELIX.Pos
@@ -29,6 +30,7 @@ namespace NORRELIX.Pos
     /// </summary>
     internal sealed class WindowsReceiptPrinter : IReceiptPrinter, IDisposable
     {
+        private const float HundredthsToPoints = 72f / 100f;
         private readonly string _printerName;
 
         public WindowsReceiptPrinter(string printerName)
@@ -55,7 +57,21 @@ namespace NORRELIX.Pos
                 ReceiptDocumentRenderer.ConfigurePrintDocument(printDoc);
                 printDoc.PrintPage += (sender, e) =>
                 {
-                    ReceiptDocumentRenderer.DrawReceipt(e.Graphics, e.MarginBounds, receiptText);
+                    Rectangle bounds = e.MarginBounds;
+                    if (Type.GetType("Mono.Runtime") != null)
+                    {
+                        // Mono's print surface works in points: it clips and right-aligns text in
+                        // layout rectangles as if they were in points whatever the page unit, which
+                        // cuts off lines and amounts. Drawing in points keeps the page the same.
+                        e.Graphics.PageUnit = GraphicsUnit.Point;
+                        bounds = new Rectangle(
+                            (int)(bounds.X * HundredthsToPoints),
+                            (int)(bounds.Y * HundredthsToPoints),
+                            (int)(bounds.Width * HundredthsToPoints),
+                            (int)(bounds.Height * HundredthsToPoints));
+                    }
+
+                    ReceiptDocumentRenderer.DrawReceipt(e.Graphics, bounds, receiptText);
                     e.HasMorePages = false;
                 };
 
