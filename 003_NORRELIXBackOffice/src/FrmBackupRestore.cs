@@ -57,6 +57,7 @@ namespace NORRELIX.BackOffice
             var title = new Label
             {
                 Text = "Backup & Restore",
+                UseMnemonic = false,
                 AutoSize = true,
                 Font = new Font("Segoe UI", 16F, FontStyle.Bold),
                 Margin = new Padding(0, 0, 0, 6)

@@ -81,7 +81,12 @@ namespace NORRELIX.BackOffice
             txtStatus.ReadOnly = true;
             txtStatus.ScrollBars = ScrollBars.Vertical;
             txtStatus.BackColor = SystemColors.Window;
-            var grpStatus = Group("Status", txtStatus);
+            txtStatus.TabStop = false;
+            var statusLayout = new TableLayoutPanel { ColumnCount = 1, RowCount = 1, Margin = new Padding(0) };
+            statusLayout.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100F));
+            statusLayout.RowStyles.Add(new RowStyle(SizeType.Percent, 100F));
+            statusLayout.Controls.Add(txtStatus, 0, 0);
+            var grpStatus = Group("Status", statusLayout);
 
             root.Controls.Add(title, 0, 0);
             root.Controls.Add(lblMessage, 0, 1);
