@@ -307,7 +307,7 @@ namespace NORRELIX.BackOffice
         /// then b,"c", then d. The last field is always added, so an empty line gives one empty
         /// field.
         /// </summary>
-        private static List<string> ParseCsvLine(string line)
+        internal static List<string> ParseCsvLine(string line)
         {
             List<string> fields = new List<string>();
             StringBuilder current = new StringBuilder();
@@ -467,7 +467,7 @@ namespace NORRELIX.BackOffice
             throw new Exception("Invalid decimal value: " + value);
         }
 
-        private static bool ParseBoolOrDefault(string value, bool fallback)
+        internal static bool ParseBoolOrDefault(string value, bool fallback)
         {
             if (string.IsNullOrWhiteSpace(value))
                 return fallback;

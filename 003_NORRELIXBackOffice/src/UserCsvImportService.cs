@@ -135,7 +135,7 @@ namespace NORRELIX.BackOffice
                     throw new Exception("PIN is required for new users.");
 
                 string displayName = FirstNonBlank(Get(row, "display_name"), existing?.DisplayName, username);
-                bool active = ParseBoolOrDefault(Get(row, "active"), existing == null || existing.Active);
+                bool active = ProductCsvImportService.ParseBoolOrDefault(Get(row, "active"), existing == null || existing.Active);
 
                 List<string> roleNames = SplitRoles(Get(row, "roles"));
                 List<string> missing = roleNames.Where(r => !roles.ContainsKey(r)).ToList();
@@ -205,7 +205,7 @@ namespace NORRELIX.BackOffice
             if (lines.Length == 0)
                 return rows;
 
-            string[] headers = ParseCsvLine(lines[0]).Select(MapHeader).ToArray();
+            string[] headers = ProductCsvImportService.ParseCsvLine(lines[0]).Select(MapHeader).ToArray();
             if (headers.All(string.IsNullOrEmpty))
                 throw new Exception("The CSV header row has no known columns.");
 
@@ -214,7 +214,7 @@ namespace NORRELIX.BackOffice
                 if (string.IsNullOrWhiteSpace(lines[i]))
                     continue;
 
-                List<string> fields = ParseCsvLine(lines[i]);
+                List<string> fields = ProductCsvImportService.ParseCsvLine(lines[i]);
                 var values = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
                 for (int col = 0; col < headers.Length; col++)
                 {
@@ -227,45 +227,6 @@ namespace NORRELIX.BackOffice
             }
 
             return rows;
-        }
-
-        /// <summary>
-        /// Splits on commas outside double quotes; a doubled quote inside quotes is one quote.
-        /// </summary>
-        private static List<string> ParseCsvLine(string line)
-        {
-            var fields = new List<string>();
-            var current = new StringBuilder();
-            bool inQuotes = false;
-
-            for (int i = 0; i < line.Length; i++)
-            {
-                char ch = line[i];
-                if (ch == '"')
-                {
-                    if (inQuotes && i + 1 < line.Length && line[i + 1] == '"')
-                    {
-                        current.Append('"');
-                        i++;
-                        continue;
-                    }
-
-                    inQuotes = !inQuotes;
-                    continue;
-                }
-
-                if (ch == ',' && !inQuotes)
-                {
-                    fields.Add(current.ToString());
-                    current.Clear();
-                    continue;
-                }
-
-                current.Append(ch);
-            }
-
-            fields.Add(current.ToString());
-            return fields;
         }
 
         private static string MapHeader(string header)
@@ -300,30 +261,6 @@ namespace NORRELIX.BackOffice
         private static string FirstNonBlank(params string[] values)
         {
             return values.FirstOrDefault(v => !string.IsNullOrWhiteSpace(v))?.Trim() ?? string.Empty;
-        }
-
-        private static bool ParseBoolOrDefault(string value, bool fallback)
-        {
-            if (string.IsNullOrWhiteSpace(value))
-                return fallback;
-
-            switch (value.Trim().ToLowerInvariant())
-            {
-                case "1":
-                case "true":
-                case "yes":
-                case "y":
-                case "active":
-                    return true;
-                case "0":
-                case "false":
-                case "no":
-                case "n":
-                case "inactive":
-                    return false;
-                default:
-                    throw new Exception("Invalid true/false value: " + value);
-            }
         }
     }
 }
