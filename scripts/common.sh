@@ -56,7 +56,8 @@ norrelix_db() {
 
 norrelix_printer() {
   if ! lpstat -r 2>/dev/null | grep -q "is running"; then
-    (cupsd >/dev/null 2>&1 || /usr/sbin/cupsd) || true
+    /usr/sbin/cupsd -f >/dev/null 2>&1 &
+    STARTED_PIDS+=($!)
     for _ in $(seq 1 20); do lpstat -r 2>/dev/null | grep -q "is running" && break; sleep 0.5; done
   fi
   if ! lpstat -p PDF >/dev/null 2>&1; then
