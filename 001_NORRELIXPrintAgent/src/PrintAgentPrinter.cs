@@ -22,6 +22,8 @@ namespace NORRELIX.PrintAgent
             // Margins are in hundredths of an inch, so 16 is about 4 mm on each side and 8 is
             // about 2 mm at the top and bottom.
             doc.DefaultPageSettings.Margins=new Margins(16,16,8,8);
+            // The slip is as wide as the paper width setting (58 mm is 228 hundredths of an inch).
+            doc.DefaultPageSettings.PaperSize=new PaperSize("Slip",(int)Math.Round(settings.PaperWidthMm/0.254),doc.DefaultPageSettings.PaperSize.Height);
             doc.PrintPage+=(sender,e)=>Render(e,job);
             doc.Print();
         }
@@ -32,17 +34,18 @@ namespace NORRELIX.PrintAgent
         public static void PrintTest(PrintAgentSettings settings){Print(settings,new PrintJob{formatted_order_number="TEST",store_name=settings.StoreCode,destination="test",created_at=DateTime.Now.ToString("yyyy-MM-dd HH:mm")});}
         private static void Render(PrintPageEventArgs e,PrintJob job)
         {
-            var clip=e.Graphics!.VisibleClipBounds;if(clip.IsEmpty)clip=e.PageBounds;
+            var clip=e.Graphics!.VisibleClipBounds;RectangleF margin=e.MarginBounds;if(clip.IsEmpty){clip=new RectangleF(0,0,e.PageBounds.Width*0.72f,e.PageBounds.Height*0.72f);margin=new RectangleF(margin.X*0.72f,margin.Y*0.72f,margin.Width*0.72f,margin.Height*0.72f);}
             // The drawable band is where the margin bounds and the printer's visible area overlap,
             // inset by 4 units; for example, a margin left of 16 with a clip left of 20 gives 24.
-            // Mono's print graphics report an empty visible area, so the page stands in for it.
-            var left=Math.Max((float)e.MarginBounds.Left,clip.Left)+4;
-            var right=Math.Min((float)e.MarginBounds.Right,clip.Right)-4;
+            // Mono's print graphics report an empty visible area and draw in points, so there the
+            // page stands in for it and both it and the margin bounds are turned into points.
+            var left=Math.Max(margin.Left,clip.Left)+4;
+            var right=Math.Min(margin.Right,clip.Right)-4;
             if(right<=left)throw new InvalidOperationException("The selected printer reported an invalid printable area.");
-            int x=(int)Math.Ceiling(left),y=Math.Max(e.MarginBounds.Top,(int)Math.Ceiling(clip.Top))+4;
+            int x=(int)Math.Ceiling(left),y=(int)Math.Ceiling(Math.Max(margin.Top,clip.Top))+4;
             float width=right-x;
             using Font title=new Font("Arial",14,FontStyle.Bold),number=new Font("Arial",28,FontStyle.Bold),normal=new Font("Arial",10),bold=new Font("Arial",12,FontStyle.Bold);
-            using StringFormat far=new StringFormat{Alignment=StringAlignment.Far};
+            using StringFormat far=new StringFormat{Alignment=StringAlignment.Far,FormatFlags=StringFormatFlags.NoClip};
             e.Graphics.DrawString(string.Equals(job.destination,"packing",StringComparison.OrdinalIgnoreCase)?"PACKING ORDER":"ORDER",title,Brushes.Black,x,y);y+=30;
             e.Graphics.DrawString(job.formatted_order_number??"",number,Brushes.Black,x,y);y+=48;
             e.Graphics.DrawString(job.store_name??"",normal,Brushes.Black,x,y);y+=18;
