@@ -138,7 +138,7 @@ namespace NORRELIX.Pos
 
         private void PrintDoc_PrintPage(object sender, PrintPageEventArgs e)
         {
-            ReceiptDocumentRenderer.DrawReceipt(e.Graphics, e.MarginBounds, receiptText);
+            ReceiptDocumentRenderer.DrawReceipt(e.Graphics, WindowsReceiptPrinter.PageBounds(e), receiptText);
             // Always a single page: the whole receipt is drawn within the page margins, and no
             // further pages are requested whatever the text length.
             e.HasMorePages = false;

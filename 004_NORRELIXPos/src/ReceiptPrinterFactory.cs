@@ -57,21 +57,7 @@ namespace NORRELIX.Pos
                 ReceiptDocumentRenderer.ConfigurePrintDocument(printDoc);
                 printDoc.PrintPage += (sender, e) =>
                 {
-                    Rectangle bounds = e.MarginBounds;
-                    if (Type.GetType("Mono.Runtime") != null)
-                    {
-                        // Mono's print surface works in points: it clips and right-aligns text in
-                        // layout rectangles as if they were in points whatever the page unit, which
-                        // cuts off lines and amounts. Drawing in points keeps the page the same.
-                        e.Graphics.PageUnit = GraphicsUnit.Point;
-                        bounds = new Rectangle(
-                            (int)(bounds.X * HundredthsToPoints),
-                            (int)(bounds.Y * HundredthsToPoints),
-                            (int)(bounds.Width * HundredthsToPoints),
-                            (int)(bounds.Height * HundredthsToPoints));
-                    }
-
-                    ReceiptDocumentRenderer.DrawReceipt(e.Graphics, bounds, receiptText);
+                    ReceiptDocumentRenderer.DrawReceipt(e.Graphics, PageBounds(e), receiptText);
                     e.HasMorePages = false;
                 };
 
@@ -88,6 +74,28 @@ namespace NORRELIX.Pos
                     throw new ReceiptPrinterException("The receipt could not be sent to the printer. " + exception.Message, exception);
                 }
             }
+        }
+
+        /// <summary>
+        /// The margin bounds to draw a receipt page in (also used by the receipt preview's Print).
+        /// </summary>
+        internal static Rectangle PageBounds(PrintPageEventArgs e)
+        {
+            Rectangle bounds = e.MarginBounds;
+            if (Type.GetType("Mono.Runtime") != null)
+            {
+                // Mono's print surface works in points: it clips and right-aligns text in
+                // layout rectangles as if they were in points whatever the page unit, which
+                // cuts off lines and amounts. Drawing in points keeps the page the same.
+                e.Graphics.PageUnit = GraphicsUnit.Point;
+                bounds = new Rectangle(
+                    (int)(bounds.X * HundredthsToPoints),
+                    (int)(bounds.Y * HundredthsToPoints),
+                    (int)(bounds.Width * HundredthsToPoints),
+                    (int)(bounds.Height * HundredthsToPoints));
+            }
+
+            return bounds;
         }
 
         public void Dispose()
