@@ -144,6 +144,13 @@ namespace NORRELIX.BackOffice
             _pageNumber++;
             e.Graphics.SmoothingMode = System.Drawing.Drawing2D.SmoothingMode.HighQuality;
             e.Graphics.TextRenderingHint = System.Drawing.Text.TextRenderingHint.ClearTypeGridFit;
+            if (Type.GetType("Mono.Runtime") != null && !_printDocument.PrintController.IsPreview)
+            {
+                // Mono's print surface draws a unit as a point and drops text in layout rectangles
+                // unless the page unit is points: hundredths of an inch are scaled to points.
+                e.Graphics.PageUnit = GraphicsUnit.Point;
+                e.Graphics.ScaleTransform(0.72f, 0.72f);
+            }
             if (_statement != null)
             {
                 PrintStatementPage(e);
@@ -525,6 +532,10 @@ namespace NORRELIX.BackOffice
                 // counters and logo start fresh.
                 if (dialog.ShowDialog(this) == DialogResult.OK)
                 {
+                    // Mono's preview control leaves its own controller on the document, which
+                    // would only render the preview again.
+                    if (_printDocument.PrintController.IsPreview)
+                        _printDocument.PrintController = new StandardPrintController();
                     _printDocument.Print();
                 }
             }
