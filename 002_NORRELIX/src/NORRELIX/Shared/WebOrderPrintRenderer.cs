@@ -81,7 +81,17 @@ namespace NORRELIX.Shared
                 {
                     document.PrintPage += (sender, eventArgs) =>
                     {
-                        RenderPage(eventArgs.Graphics, eventArgs.MarginBounds, order);
+                        Rectangle bounds = eventArgs.MarginBounds;
+                        if (Type.GetType("Mono.Runtime") != null)
+                        {
+                            // Mono's print surface places and clips text in layout rectangles as if
+                            // they were in points, whatever the page unit, which drops the text
+                            // below the header. Drawing in points keeps the slip the same.
+                            eventArgs.Graphics.PageUnit = GraphicsUnit.Point;
+                            bounds = new Rectangle(bounds.X * 72 / 100, bounds.Y * 72 / 100, bounds.Width * 72 / 100, bounds.Height * 72 / 100);
+                        }
+
+                        RenderPage(eventArgs.Graphics, bounds, order);
                     };
                     document.Print();
                 }
