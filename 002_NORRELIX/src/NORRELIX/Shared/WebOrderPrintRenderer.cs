@@ -84,9 +84,9 @@ namespace NORRELIX.Shared
                         Rectangle bounds = eventArgs.MarginBounds;
                         if (Type.GetType("Mono.Runtime") != null)
                         {
-                            // Mono's print surface places and clips text in layout rectangles as if
-                            // they were in points, whatever the page unit, which drops the text
-                            // below the header. Drawing in points keeps the slip the same.
+                            // Mono's print surface places text as if its coordinates were points,
+                            // whatever the page unit, but clips a layout rectangle where it is, so
+                            // all but the header is lost. Drawing in points keeps the slip the same.
                             eventArgs.Graphics.PageUnit = GraphicsUnit.Point;
                             bounds = new Rectangle(bounds.X * 72 / 100, bounds.Y * 72 / 100, bounds.Width * 72 / 100, bounds.Height * 72 / 100);
                         }
