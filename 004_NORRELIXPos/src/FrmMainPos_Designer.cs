@@ -430,11 +430,12 @@ namespace NORRELIX.Pos
             this.rightActionGrid.Dock = DockStyle.Top;
             this.rightActionGrid.AutoSize = false;
             this.rightActionGrid.ColumnCount = 2;
-            this.rightActionGrid.RowCount = 5;
+            this.rightActionGrid.RowCount = 6;
             this.rightActionGrid.Margin = new Padding(0);
             this.rightActionGrid.Padding = new Padding(0);
             this.rightActionGrid.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 50F));
             this.rightActionGrid.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 50F));
+            this.rightActionGrid.RowStyles.Add(new RowStyle(SizeType.Absolute, 48F));
             this.rightActionGrid.RowStyles.Add(new RowStyle(SizeType.Absolute, 48F));
             this.rightActionGrid.RowStyles.Add(new RowStyle(SizeType.Absolute, 48F));
             this.rightActionGrid.RowStyles.Add(new RowStyle(SizeType.Absolute, 48F));
@@ -494,6 +495,7 @@ namespace NORRELIX.Pos
             this.rightActionGrid.Controls.Add(this.btnQuickDiscount, 1, 3);
             this.rightActionGrid.Controls.Add(this.btnWebOrders, 0, 4);
             this.rightActionGrid.Controls.Add(this.btnTillFunctions, 1, 4);
+            this.rightActionGrid.Controls.Add(this.btnPriceChange, 0, 5);
             this.rightActions.Controls.Add(this.rightActionGrid);
 
             this.rightLayout.Controls.Add(this.searchPanel, 0, 0);
