@@ -266,10 +266,9 @@ namespace NORRELIX.Pos
                     if (!RequireManagerApproval("Override"))
                         return;
                     // The target is the first selected receipt row, or the last basket line when
-                    // nothing is selected; the row index is treated as the _lines index. Only
-                    // UnitPrice changes and BaseUnitPrice keeps the catalogue price. A later add
-                    // of the same item merges into this line by base price and takes the
-                    // overridden price.
+                    // nothing is selected; the row index is treated as the _lines index. The new
+                    // price becomes the line's base price, and promotions leave the line alone, so
+                    // it keeps that price whatever else the basket gets.
                     int idx = lvReceipt.SelectedIndices.Count > 0 ? lvReceipt.SelectedIndices[0] : _lines.Count - 1;
                     var line = _lines[idx];
                     decimal oldPrice = line.UnitPrice;
@@ -278,7 +277,8 @@ namespace NORRELIX.Pos
                     // Any value that parses is applied as typed.
                     if (decimal.TryParse(input, out decimal newPrice))
                     {
-                        line.UnitPrice = newPrice;
+                        line.UnitPrice = line.BaseUnitPrice = newPrice;
+                        line.PriceOverridden = true;
                         OnSaleChanged();
                         AuditLogger.Log("price_override", $"item={line.Name};old={oldPrice:0.00};new={newPrice:0.00}");
                     }

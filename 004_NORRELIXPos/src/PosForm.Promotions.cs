@@ -361,7 +361,7 @@ namespace NORRELIX.Pos
 
       private static bool MatchesScope(SaleLine line, PromoRule rule)
       {
-         if (line == null || rule == null)
+         if (line == null || rule == null || line.PriceOverridden)
          {
             return false;
          }

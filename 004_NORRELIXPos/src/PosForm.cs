@@ -35,6 +35,10 @@ namespace NORRELIX.Pos
       public long? ReturnSourceSaleId { get; set; }
       public long? ReturnSourceSaleItemId { get; set; }
       public decimal ReturnSourceQty { get; set; }
+      /// <summary>
+      /// Set by a manager's price override; PromotionEngine applies no rule to the line.
+      /// </summary>
+      public bool PriceOverridden { get; set; }
 
       /// <summary>
       /// Every field is a value, a string or a nullable number, so changing the clone's fields
@@ -55,7 +59,8 @@ namespace NORRELIX.Pos
             AutoDiscount = AutoDiscount,
             ReturnSourceSaleId = ReturnSourceSaleId,
             ReturnSourceSaleItemId = ReturnSourceSaleItemId,
-            ReturnSourceQty = ReturnSourceQty
+            ReturnSourceQty = ReturnSourceQty,
+            PriceOverridden = PriceOverridden
          };
       }
    }
