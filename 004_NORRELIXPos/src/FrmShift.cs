@@ -299,7 +299,9 @@ namespace NORRELIX.Pos
         /// </summary>
         private void CloseShift()
         {
-            if (!AppSession.ShiftOpen)
+            // After a new login the session holds no shift; the till's open shift is resumed
+            // first, as the X report does, but never a new one started.
+            if (!AppSession.ShiftOpen && !EnsureShiftStarted(this, false, null, resumeOnly: true).Success)
             {
                 return;
             }
@@ -409,7 +411,7 @@ namespace NORRELIX.Pos
         }
 
         /// <summary>
-        /// Same pattern for closing; CloseShift returns at once when AppSession has no open shift.
+        /// Same pattern for closing; CloseShift returns at once when the till has no open shift.
         /// </summary>
         internal static void RunZReport(IWin32Window owner)
         {
@@ -435,7 +437,7 @@ namespace NORRELIX.Pos
         /// exception, including a failed connection, ends as a Failed outcome after an error
         /// message.
         /// </summary>
-        private static ShiftStartOutcome EnsureShiftStarted(IWin32Window owner, bool requireManagerApproval, string requestedOpeningFloatText)
+        private static ShiftStartOutcome EnsureShiftStarted(IWin32Window owner, bool requireManagerApproval, string requestedOpeningFloatText, bool resumeOnly = false)
         {
             // Both conditions are needed: ShiftOpen with no database id still goes to the database
             // so the shift is resumed or gets a row.
@@ -471,6 +473,10 @@ namespace NORRELIX.Pos
                         }
                         ApplyShiftSnapshot(resumed);
                         return ShiftStartOutcome.Resumed();
+                    }
+                    if (resumeOnly)
+                    {
+                        return ShiftStartOutcome.Failed();
                     }
 
                     if (requireManagerApproval)
