@@ -518,6 +518,10 @@ namespace NORRELIX.Pos
                     // The audit entry is written before the flag and Close, while AppSession still
                     // holds the outgoing cashier's code and name.
                     AuditLogger.Log("logout", $"cashier={AppSession.CashierCode};name={AppSession.CashierName}");
+                    // The shift stays open in the database; the next login meets it as a new start
+                    // does.
+                    AppSession.ShiftOpen = false;
+                    AppSession.ShiftId = 0;
                     AppSession.LogoutRequested = true;
                     Close();
                     return;
