@@ -330,7 +330,12 @@ namespace NORRELIX.Pos
 
             var label = trimmed.Substring(0, colonIndex).Trim();
             // The match is case-sensitive. "Total: 45.00" splits into "Total:" and "45.00", but
-            // "TOTAL: 45.00" and colon lines such as times stay whole.
+            // "TOTAL: 45.00", colon lines such as times and the store's VAT number
+            // ("VAT: 4111111111", with no decimals as the VAT amount has) stay whole.
+            if (label == "VAT" && trimmed.IndexOfAny(new[] { '.', ',' }, colonIndex) < 0)
+            {
+                return false;
+            }
             switch (label)
             {
                 case "Subtotal":

@@ -268,7 +268,12 @@ namespace NORRELIX.Pos
          }
 
          // Labels must match exactly, case included. "Total: 45.00" becomes "Total:" and "45.00",
-         // while "TOTAL: 45.00" or an unknown label stays one line.
+         // while "TOTAL: 45.00" or an unknown label stays one line, as does the store's VAT
+         // number ("VAT: 4111111111"), which has no decimals as the VAT amount has.
+         if (label == "VAT" && value.IndexOfAny(new[] { '.', ',' }) < 0)
+         {
+            return false;
+         }
          switch (label)
          {
             case "Subtotal":
