@@ -13,4 +13,4 @@ trap norrelix_stop EXIT
 norrelix_display
 cd "$ROOT"
 dotnet build 003_NORRELIXBackOffice/NORRELIXBackOffice.csproj -v q -nologo || exit 1
-mono 003_NORRELIXBackOffice/bin/Debug/NORRELIXBackOffice.exe "$@"
+mono 003_NORRELIXBackOffice/bin/Debug/NORRELIX.BackOffice.exe "$@"

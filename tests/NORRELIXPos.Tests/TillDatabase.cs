@@ -39,7 +39,7 @@ namespace NORRELIX.Pos.Tests
 
             using (var conn = Open())
             {
-                var backOffice = Assembly.Load("NORRELIXBackOffice");
+                var backOffice = Assembly.Load("NORRELIX.BackOffice");
                 backOffice.GetType("NORRELIX.BackOffice.BackOfficeSchema", true)
                     .GetMethod("EnsureAll", BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static)
                     .Invoke(null, new object[] { conn });
