@@ -41,7 +41,7 @@ namespace NORRELIX.ServiceHost.Tests
             ConnectionString = new MySqlConnectionStringBuilder(server.ConnectionString) { Database = Name }.ConnectionString;
             using (var conn = Open())
             {
-                Assembly.Load("NORRELIXBackOffice").GetType("NORRELIX.BackOffice.BackOfficeSchema", true)
+                Assembly.Load("NORRELIX.BackOffice").GetType("NORRELIX.BackOffice.BackOfficeSchema", true)
                     .GetMethod("EnsureAll", BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static)
                     .Invoke(null, new object[] { conn });
                 SchemaMigrationRunner.ApplyPending(conn, Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "sql", "migrations"), "legacy-bootstrap");
