@@ -358,6 +358,16 @@ namespace NORRELIX.Pos
                         cmd.ExecuteNonQuery();
                     }
 
+                    // Cash goes into the drawer, so it is also kept as the shift's cash in, which
+                    // the X and Z reports reload into expected cash.
+                    if (tenderCode == "CASH")
+                    {
+                        long storeId = CashDb.GetStoreId(cn, AppSession.StoreCode);
+                        CashDb.InsertCashMovement(cn, AppSession.ShiftId > 0 ? AppSession.ShiftId : (long?)null, storeId,
+                            CashDb.GetOrCreateTerminalId(cn, storeId, AppSession.PosCode), CashDb.GetCashierId(cn, AppSession.CashierCode),
+                            AppSession.CashierCode, "cash_in", amt, "Account payment " + _accountNo);
+                    }
+
                     tx.Commit();
                 }
 

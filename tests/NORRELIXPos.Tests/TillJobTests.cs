@@ -132,6 +132,9 @@ FROM account_transactions x JOIN accounts a ON a.id = x.account_id LEFT JOIN sal
             Assert.Equal(10m, Convert.ToDecimal(_db.Scalar("SELECT balance FROM accounts WHERE account_no = 'A100'")));
             Assert.Equal(48m, StockOnHand());
             Assert.Contains("ACCOUNT PAYMENT", AppSession.LastReceiptText);
+            // The cash paid in stays in the drawer's expected cash that X and Z reports reload.
+            using (var conn = _db.Open())
+                Assert.Equal(20m, CashDb.LoadShiftSnapshot(conn, AppSession.ShiftId).CashInTotal);
         }
 
         [Fact]
