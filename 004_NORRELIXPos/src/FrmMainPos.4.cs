@@ -161,8 +161,13 @@ namespace NORRELIX.Pos
                         DiscountAmount = _discountAmount,
                         DiscountPercent = _discountPercent,
                         IsReturnMode = _isReturnMode,
-                        Total = _lastTotal
+                        Total = _lastTotal,
+                        WebOrderId = AppSession.ActiveWebOrderId,
+                        WebOrderNo = AppSession.ActiveWebOrderNo
                     });
+                    // A loaded web order goes with the held sale, so the next sale does not pay it.
+                    AppSession.ActiveWebOrderId = 0;
+                    AppSession.ActiveWebOrderNo = "";
                     _lines.Clear();
                     _discountAmount = 0;
                     _discountPercent = 0;
@@ -191,6 +196,11 @@ namespace NORRELIX.Pos
                         if (recallForm.ShowDialog(this) == DialogResult.OK && recallForm.SelectedHold != null)
                         {
                             var held = recallForm.SelectedHold;
+                            // A web order in the replaced basket goes back to the queue; the held
+                            // sale's own web order, if any, is active again.
+                            ReleaseActiveWebOrder();
+                            AppSession.ActiveWebOrderId = held.WebOrderId;
+                            AppSession.ActiveWebOrderNo = held.WebOrderNo ?? "";
                             _lines.Clear();
                             // The hold is removed from AppSession.HeldSales only after its lines,
                             // discounts and mode have been restored, so each hold can be recalled

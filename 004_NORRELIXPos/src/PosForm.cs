@@ -98,6 +98,8 @@ namespace NORRELIX.Pos
       public decimal DiscountPercent { get; set; }
       public bool IsReturnMode { get; set; }
       public decimal Total { get; set; }
+      public long WebOrderId { get; set; }
+      public string WebOrderNo { get; set; }
    }
 
    internal class PluButtonData

@@ -248,8 +248,10 @@ SELECT GROUP_CONCAT(CONCAT_WS(' ', s.total, si.qty) ORDER BY s.id SEPARATOR '|')
             }
         }
 
-        [Fact]
-        public void AWebOrderIsRecalledAndPaidAtTheTill()
+        /// <summary>
+        /// A web order for two loaves, waiting for payment at the till, with its stock reserved.
+        /// </summary>
+        private void WebOrderReadyForThePos()
         {
             _db.Execute(@"
 INSERT INTO web_orders (store_id, order_no, customer_name, customer_phone, status, payment_status, total)
@@ -258,11 +260,21 @@ INSERT INTO web_order_items (web_order_id, plu_id, description, qty, unit_price,
 VALUES (LAST_INSERT_ID(), 1, 'White Bread', 2, 15.00, 30.00);
 INSERT INTO web_order_stock_reservations (web_order_id, stock_item_id, qty_reserved, status, reserved_at)
 VALUES (1, 1, 2, 'active', NOW());");
-            TillScript.Login(_db, TillDatabase.CashierPin);
-            var till = new TillScript()
+        }
+
+        private static TillScript RecallWebOrder(TillScript till)
+        {
+            return till
                 .OnMain("web orders", f => TillScript.Press(f, "Web Orders"))
                 .On<FrmWebOrders>(d => TillScript.Press(d, "Load for Payment"));
-            PayCash(till, "30").Run();
+        }
+
+        [Fact]
+        public void AWebOrderIsRecalledAndPaidAtTheTill()
+        {
+            WebOrderReadyForThePos();
+            TillScript.Login(_db, TillDatabase.CashierPin);
+            PayCash(RecallWebOrder(new TillScript()), "30").Run();
 
             Assert.Equal("paid|paid|30.0000", Row(@"
 SELECT CONCAT_WS('|', w.status, w.payment_status, s.total) FROM web_orders w JOIN sales s ON s.id = w.sale_id"));
@@ -271,6 +283,29 @@ SELECT CONCAT_WS('|', w.status, w.payment_status, s.total) FROM web_orders w JOI
             Assert.Equal(1L, Convert.ToInt64(_db.Scalar("SELECT COUNT(*) FROM packing_orders p JOIN web_orders w ON w.sale_id = p.sale_id")));
             Assert.Equal(48m, StockOnHand());
             Assert.Equal(0L, AppSession.ActiveWebOrderId);
+        }
+
+        [Fact]
+        public void AHeldWebOrderIsPaidWhenRecalledAndNotByTheNextCustomersSale()
+        {
+            WebOrderReadyForThePos();
+            TillScript.Login(_db, TillDatabase.CashierPin);
+            var till = RecallWebOrder(new TillScript())
+                .OnMain("hold", f => TillScript.Press(f, "Hold"))
+                .OnDialog("Hold Sale", d => { TillScript.Type(d, b => true, "Ann web order"); TillScript.Press(d, "OK"); })
+                .Message("Hold")
+                .OnMain("next customer", f => TillScript.Scan(f, "1001"));
+            PayCash(till, "15")
+                .OnMain("recall", f => TillScript.Press(f, "Recall"))
+                .On<FrmHoldRecall>(d =>
+                {
+                    TillScript.All<ListView>(d).Single().Items.Cast<ListViewItem>().Single(i => i.Text == "Ann web order").Selected = true;
+                    TillScript.Press(d, "Load");
+                });
+            PayCash(till, "30", firstOfShift: false).Run();
+
+            Assert.Equal("paid|30.0000", Row("SELECT CONCAT_WS('|', w.status, s.total) FROM web_orders w JOIN sales s ON s.id = w.sale_id"));
+            Assert.Equal("converted", Row("SELECT status FROM web_order_stock_reservations"));
         }
 
         [Fact]
