@@ -151,7 +151,8 @@ namespace NORRELIX.Pos
         /// </summary>
         private void SaveMovement()
         {
-            if (!AppSession.ShiftOpen)
+            // The till's open shift is resumed (or started) first, as a sale does after a login.
+            if (!FrmShift.EnsureShiftStartedForSale(this))
             {
                 MessageBox.Show("Open a shift first.", "Cash In / Out", MessageBoxButtons.OK, MessageBoxIcon.Information);
                 return;

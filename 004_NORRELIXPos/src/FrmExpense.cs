@@ -300,7 +300,8 @@ ORDER BY name;", conn))
         /// </summary>
         private void SaveExpense()
         {
-            if (!AppSession.ShiftOpen)
+            // The till's open shift is resumed (or started) first, as a sale does after a login.
+            if (!FrmShift.EnsureShiftStartedForSale(this))
             {
                 MessageBox.Show("Open a shift first.", "Expense", MessageBoxButtons.OK, MessageBoxIcon.Information);
                 return;

@@ -454,7 +454,8 @@ WHERE st.sale_id = @sale_id AND t.code = 'LAYBY';";
             {
                 return;
             }
-            if (!AppSession.ShiftOpen)
+            // The till's open shift is resumed (or started) first, as a sale does after a login.
+            if (!FrmShift.EnsureShiftStartedForSale(this))
             {
                 MessageBox.Show("Open a shift first.", "Lay-By", MessageBoxButtons.OK, MessageBoxIcon.Information);
                 return;

@@ -1,9 +1,10 @@
 /*
  * More of the till's jobs, worked through FrmMainPos as a cashier would after logging in (each
- * test starts where Program.cs has passed the licence check): a lay-by and its last payment, an
- * account sale and an account payment, a discount approved by a manager, a promotion, a held sale
- * recalled after serving another customer, the X report, a web order recalled and paid, and an
- * expense. Each checks what the job leaves in the database (sales, tenders, balances, stock).
+ * test starts where Program.cs has passed the licence check): a lay-by and its last payment after
+ * the cashier has logged in again, an account sale and an account payment, a discount approved by
+ * a manager, a promotion, a held sale recalled after serving another customer, the X report, a web
+ * order recalled and paid (also from a held sale), and an expense. Each checks what the job leaves
+ * in the database (sales, tenders, balances, stock).
  */
 using System;
 using System.Diagnostics;
@@ -80,7 +81,12 @@ namespace NORRELIX.Pos.Tests
                     boxes[1].Text = "0821234567";
                     TillScript.Press(d, "OK");
                 })
-                .Message("Sale")
+                .Message("Sale");
+            till.Run();
+            // The customer comes back later; the cashier has logged in again, and the payment
+            // goes onto the till's open shift.
+            TillScript.Login(_db, TillDatabase.CashierPin);
+            var payment = new TillScript()
                 .TillFunction("Lay-By Payment")
                 .On<FrmLayByPayment>(d =>
                 {
@@ -92,10 +98,11 @@ namespace NORRELIX.Pos.Tests
                 })
                 .Message("Lay-By")
                 .On<FrmLayByPayment>(d => TillScript.Press(d, "Close"));
-            till.Run();
+            payment.Run();
 
             Assert.Contains(till.Messages, m => m.StartsWith("Sale: Sale saved.") && m.Contains("Balance Due: 20.00"));
-            Assert.Contains("Lay-By: Payment recorded.", till.Messages);
+            Assert.Equal("Lay-By: Payment recorded.", Assert.Single(payment.Messages));
+            Assert.Equal(1L, Convert.ToInt64(_db.Scalar("SELECT COUNT(*) FROM shifts WHERE status = 'open'")));
             Assert.Equal("1|30.0000|0.0000|Lerato Dube", Row("SELECT CONCAT_WS('|', is_layby, total, layby_balance, layby_customer_name) FROM sales"));
             Assert.Equal("10.0000|20.0000", Row(@"
 SELECT GROUP_CONCAT(st.amount ORDER BY st.id SEPARATOR '|') FROM sale_tenders st JOIN tenders t ON t.id = st.tender_id WHERE t.code = 'LAYBY'"));
@@ -117,13 +124,17 @@ SELECT GROUP_CONCAT(st.amount ORDER BY st.id SEPARATOR '|') FROM sale_tenders st
                 .On<FrmTender>(d => TillScript.Press(d, "Account"))
                 .On<FrmAccountLookup>(d => TillScript.Press(d, "Select Account"))
                 .On<FrmTender>(d => TillScript.Press(d, "Complete Tender"))
-                .Message("Sale")
+                .Message("Sale");
+            till.Run();
+            // The customer pays later, after the cashier has logged in again.
+            TillScript.Login(_db, TillDatabase.CashierPin);
+            new TillScript()
                 .TillFunction("Account")
                 .On<FrmAccountLookup>(d => TillScript.Press(d, "Payment"))
                 .On<FrmAccountPayment>(d => { TillScript.Type(d, b => true, "20"); TillScript.Press(d, "Save"); })
                 .On<FrmReceiptPreview>(d => TillScript.Press(d, "Close"))
-                .On<FrmAccountLookup>(d => TillScript.Press(d, "Close"));
-            till.Run();
+                .On<FrmAccountLookup>(d => TillScript.Press(d, "Close"))
+                .Run();
 
             Assert.Equal("ACCOUNT|30.0000", Row("SELECT CONCAT_WS('|', t.code, st.amount) FROM sale_tenders st JOIN tenders t ON t.id = st.tender_id"));
             Assert.Equal("charge 30.00 sale|payment -20.00 -", Row(@"
@@ -212,8 +223,10 @@ SELECT GROUP_CONCAT(CONCAT_WS(' ', s.total, si.qty) ORDER BY s.id SEPARATOR '|')
                 _db.SetTerminalValue("receipt_output_mode", "SerialReceiptPrinter");
                 _db.SetTerminalValue("serial_receipt_port", port);
                 TillScript.Login(_db, TillDatabase.CashierPin);
-                var till = new TillScript().OnMain("scan", f => TillScript.Scan(f, "2*1001"));
-                PayCash(till, "50")
+                PayCash(new TillScript().OnMain("scan", f => TillScript.Scan(f, "2*1001")), "50").Run();
+                // Later, after the cashier has logged in again.
+                TillScript.Login(_db, TillDatabase.CashierPin);
+                var till = new TillScript()
                     .TillFunction("Cash In/Out")
                     .On<FrmCashInOut>(d =>
                     {
@@ -225,8 +238,8 @@ SELECT GROUP_CONCAT(CONCAT_WS(' ', s.total, si.qty) ORDER BY s.id SEPARATOR '|')
                     })
                     .On<FrmCashInOut>(d => TillScript.Press(d, "Close"))
                     .TillFunction("X Report")
-                    .Message("Shift")
-                    .Run();
+                    .Message("Shift");
+                till.Run();
 
                 Assert.Contains("Shift: X report printed.", till.Messages);
                 string report = WaitFor(() => Directory.Exists(output)
@@ -313,8 +326,6 @@ SELECT CONCAT_WS('|', w.status, w.payment_status, s.total) FROM web_orders w JOI
         {
             TillScript.Login(_db, TillDatabase.CashierPin);
             var till = new TillScript()
-                .OnMain("open shift", f => FrmShift.EnsureShiftStartedForSale(f))
-                .OnDialog("Opening Float", d => { TillScript.Type(d, b => true, "200"); TillScript.Press(d, "OK"); })
                 .TillFunction("Expense")
                 .On<FrmExpense>(d =>
                 {
@@ -324,6 +335,8 @@ SELECT CONCAT_WS('|', w.status, w.payment_status, s.total) FROM web_orders w JOI
                     boxes[3].Text = "Milk for the staff room";
                     TillScript.Press(d, "Save Expense");
                 })
+                // The first job of the day starts the shift.
+                .OnDialog("Opening Float", d => { TillScript.Type(d, b => true, "200"); TillScript.Press(d, "OK"); })
                 .On<FrmManagerApproval>(ManagerApproves)
                 .Message("Expense")
                 .On<FrmExpense>(d => TillScript.Press(d, "Close"));
