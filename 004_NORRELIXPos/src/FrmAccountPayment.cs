@@ -302,9 +302,9 @@ namespace NORRELIX.Pos
             if (_isSaving)
                 return;
 
-            // Payments are refused unless AppSession reports an open shift. This check comes
-            // before any parsing or writing.
-            if (!AppSession.ShiftOpen)
+            // Payments are refused unless the till's open shift is resumed (or started), as a sale
+            // does after a login. This check comes before any parsing or writing.
+            if (!FrmShift.EnsureShiftStartedForSale(this))
             {
                 MessageBox.Show("Open a shift first", "Account Payment", MessageBoxButtons.OK, MessageBoxIcon.Information);
                 return;
@@ -356,6 +356,16 @@ namespace NORRELIX.Pos
                         cmd.Parameters.AddWithValue("@id", _accountId);
                         cmd.Parameters.AddWithValue("@amt", signedAmount);
                         cmd.ExecuteNonQuery();
+                    }
+
+                    // Cash goes into the drawer, so it is also kept as the shift's cash in, which
+                    // the X and Z reports reload into expected cash.
+                    if (tenderCode == "CASH")
+                    {
+                        long storeId = CashDb.GetStoreId(cn, AppSession.StoreCode);
+                        CashDb.InsertCashMovement(cn, AppSession.ShiftId > 0 ? AppSession.ShiftId : (long?)null, storeId,
+                            CashDb.GetOrCreateTerminalId(cn, storeId, AppSession.PosCode), CashDb.GetCashierId(cn, AppSession.CashierCode),
+                            AppSession.CashierCode, "cash_in", amt, "Account payment " + _accountNo);
                     }
 
                     tx.Commit();
