@@ -302,9 +302,9 @@ namespace NORRELIX.Pos
             if (_isSaving)
                 return;
 
-            // Payments are refused unless the till's open shift is resumed (or started), as a sale
-            // does after a login. This check comes before any parsing or writing.
-            if (!FrmShift.EnsureShiftStartedForSale(this))
+            // Payments are refused unless the till's open shift is resumed after a login. This
+            // check comes before any parsing or writing.
+            if (!FrmShift.ResumeOpenShift(this))
             {
                 MessageBox.Show("Open a shift first", "Account Payment", MessageBoxButtons.OK, MessageBoxIcon.Information);
                 return;

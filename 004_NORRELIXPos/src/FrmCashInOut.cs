@@ -151,8 +151,8 @@ namespace NORRELIX.Pos
         /// </summary>
         private void SaveMovement()
         {
-            // The till's open shift is resumed (or started) first, as a sale does after a login.
-            if (!FrmShift.EnsureShiftStartedForSale(this))
+            // After a login the till's open shift is resumed first; none is opened here.
+            if (!FrmShift.ResumeOpenShift(this))
             {
                 MessageBox.Show("Open a shift first.", "Cash In / Out", MessageBoxButtons.OK, MessageBoxIcon.Information);
                 return;

@@ -300,8 +300,8 @@ ORDER BY name;", conn))
         /// </summary>
         private void SaveExpense()
         {
-            // The till's open shift is resumed (or started) first, as a sale does after a login.
-            if (!FrmShift.EnsureShiftStartedForSale(this))
+            // After a login the till's open shift is resumed first; none is opened here.
+            if (!FrmShift.ResumeOpenShift(this))
             {
                 MessageBox.Show("Open a shift first.", "Expense", MessageBoxButtons.OK, MessageBoxIcon.Information);
                 return;

@@ -454,8 +454,8 @@ WHERE st.sale_id = @sale_id AND t.code = 'LAYBY';";
             {
                 return;
             }
-            // The till's open shift is resumed (or started) first, as a sale does after a login.
-            if (!FrmShift.EnsureShiftStartedForSale(this))
+            // After a login the till's open shift is resumed first; none is opened here.
+            if (!FrmShift.ResumeOpenShift(this))
             {
                 MessageBox.Show("Open a shift first.", "Lay-By", MessageBoxButtons.OK, MessageBoxIcon.Information);
                 return;

@@ -301,7 +301,7 @@ namespace NORRELIX.Pos
         {
             // After a new login the session holds no shift; the till's open shift is resumed
             // first, as the X report does, but never a new one started.
-            if (!AppSession.ShiftOpen && !EnsureShiftStarted(this, false, null, resumeOnly: true).Success)
+            if (!ResumeOpenShift(this))
             {
                 return;
             }
@@ -419,6 +419,14 @@ namespace NORRELIX.Pos
             {
                 dlg.CloseShift();
             }
+        }
+
+        /// <summary>
+        /// After a login the session holds no shift: resumes the till's open shift, never opening one.
+        /// </summary>
+        internal static bool ResumeOpenShift(IWin32Window owner)
+        {
+            return AppSession.ShiftOpen || EnsureShiftStarted(owner, false, null, resumeOnly: true).Success;
         }
 
         /// <summary>

@@ -326,6 +326,8 @@ SELECT CONCAT_WS('|', w.status, w.payment_status, s.total) FROM web_orders w JOI
         {
             TillScript.Login(_db, TillDatabase.CashierPin);
             var till = new TillScript()
+                .OnMain("open shift", f => FrmShift.EnsureShiftStartedForSale(f))
+                .OnDialog("Opening Float", d => { TillScript.Type(d, b => true, "200"); TillScript.Press(d, "OK"); })
                 .TillFunction("Expense")
                 .On<FrmExpense>(d =>
                 {
@@ -335,8 +337,6 @@ SELECT CONCAT_WS('|', w.status, w.payment_status, s.total) FROM web_orders w JOI
                     boxes[3].Text = "Milk for the staff room";
                     TillScript.Press(d, "Save Expense");
                 })
-                // The first job of the day starts the shift.
-                .OnDialog("Opening Float", d => { TillScript.Type(d, b => true, "200"); TillScript.Press(d, "OK"); })
                 .On<FrmManagerApproval>(ManagerApproves)
                 .Message("Expense")
                 .On<FrmExpense>(d => TillScript.Press(d, "Close"));
