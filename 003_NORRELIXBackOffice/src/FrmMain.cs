@@ -179,7 +179,8 @@ namespace NORRELIX.BackOffice
             cmbSearch.Margin = new Padding(4, 3, 0, 4);
             // Only Enter calls RunSearch; picking an item from the drop-down by itself opens
             // nothing. Marking the key handled and suppressing the key press stops the Return from
-            // being processed further by the combo box.
+            // being processed further by the combo box. Under Mono the autocomplete takes the key
+            // down while it has suggestions, so there the Return's key press runs the search.
             cmbSearch.KeyDown += (_, e) =>
             {
                 if (e.KeyCode == Keys.Return)
@@ -187,6 +188,14 @@ namespace NORRELIX.BackOffice
                     RunSearch();
                     e.Handled = true;
                     e.SuppressKeyPress = true;
+                }
+            };
+            cmbSearch.KeyPress += (_, e) =>
+            {
+                if (e.KeyChar == (char)Keys.Return)
+                {
+                    RunSearch();
+                    e.Handled = true;
                 }
             };
 
@@ -246,7 +255,7 @@ namespace NORRELIX.BackOffice
             // permission key. Suppliers, Stores and Admin open a sub-menu tab directly through
             // TabHost.
             AddMenuButtonIfAllowed(menu, "Dashboard", BackOfficePermissions.HasPermission("dashboard.view"), () =>
-                BackOfficePermissions.OpenTab(this, "dashboard.view", "Dashboard", "Dashboard", () => new FrmDashboard()));
+                BackOfficePermissions.OpenTab(this, "dashboard.view", typeof(FrmDashboard).FullName, "Dashboard", () => new FrmDashboard()));
             // Shown when any product or stock key is held; OpenProductsEntry then decides which
             // screen to open.
             AddMenuButtonIfAllowed(menu, "Products", BackOfficePermissions.HasAny(
@@ -255,13 +264,13 @@ namespace NORRELIX.BackOffice
             AddMenuButtonIfAllowed(menu, "Suppliers", BackOfficePermissions.HasAny("suppliers.view", "suppliers.grv"), () =>
                 TabHost.Open("SuppliersMenu", "Suppliers", () => new FrmSuppliersMenu()));
             AddMenuButtonIfAllowed(menu, "Debtors", BackOfficePermissions.HasPermission("debtors.view"), () =>
-                BackOfficePermissions.OpenTab(this, "debtors.view", "Debtors", "Debtors", () => new FrmDebtors()));
+                BackOfficePermissions.OpenTab(this, "debtors.view", typeof(FrmDebtors).FullName, "Debtors", () => new FrmDebtors()));
             AddMenuButtonIfAllowed(menu, "Stores", BackOfficePermissions.HasAny("stores.profile", "stores.view"), () =>
                 TabHost.Open("StoresMenu", "Stores", () => new FrmStoresMenu()));
             AddMenuButtonIfAllowed(menu, "Orders", BackOfficePermissions.HasPermission("orders.view"), () =>
-                BackOfficePermissions.OpenTab(this, "orders.view", "Orders", "Orders", () => new FrmOrderManagement()));
+                BackOfficePermissions.OpenTab(this, "orders.view", typeof(FrmOrderManagement).FullName, "Orders", () => new FrmOrderManagement()));
             AddMenuButtonIfAllowed(menu, "Reports", BackOfficePermissions.HasPermission("reports.view"), () =>
-                BackOfficePermissions.OpenTab(this, "reports.view", "Reports", "Reports", () => new FrmReports()));
+                BackOfficePermissions.OpenTab(this, "reports.view", typeof(FrmReports).FullName, "Reports", () => new FrmReports()));
             AddMenuButtonIfAllowed(menu, "Admin", BackOfficePermissions.HasAny(
                 "admin.users", "admin.roles", "admin.settings", "admin.license",
                 "admin.audit_log", "admin.backup_restore", "admin.cash_management"), () =>
