@@ -411,7 +411,7 @@ VALUES (@store_id, @sid, @qty, 'transfer_in');", conn, tx))
                 foreach (var it in items)
                 {
                     StockItem stockItem;
-                    if (!TryGetStockBySku(conn, it.Sku, out stockItem))
+                    if (!TryGetStockBySkuAndStore(conn, GetDefaultStoreId(conn, tx), it.Sku, out stockItem))
                         throw new Exception("Stock item not found for SKU: " + it.Sku);
 
                     using (var cmd = new MySqlCommand(@"INSERT INTO stock_movements (store_id, stock_item_id, qty_delta, reason)

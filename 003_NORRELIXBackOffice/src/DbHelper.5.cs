@@ -393,9 +393,9 @@ VALUES
             {
                 var stockItem = it.StockItem;
                 // Uses the stock item already attached to the line if there is one; otherwise it
-                // looks up by SKU and throws if none is found. The resolved item, its id and a
+                // looks up by SKU in the GRV's store and throws if none is found. The resolved item, its id and a
                 // fallback description are written back onto the caller's GrvItem.
-                if (stockItem == null && !TryGetStockBySku(conn, it.Sku, out stockItem))
+                if (stockItem == null && !TryGetStockBySkuAndStore(conn, storeId, it.Sku, out stockItem))
                     throw new Exception("Stock item not found for SKU: " + it.Sku);
                 it.StockItem = stockItem;
                 it.StockItemId = stockItem.Id;

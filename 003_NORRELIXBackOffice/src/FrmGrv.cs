@@ -462,7 +462,7 @@ namespace NORRELIX.BackOffice
                 using (var connection = DbHelper.Open())
                 {
                     StockItem stock;
-                    if (!DbHelper.TryGetStockBySku(connection, sku, out stock))
+                    if (!DbHelper.TryGetStockBySkuAndStore(connection, DbHelper.GetDefaultStoreId(connection), sku, out stock))
                     {
                         // An unknown SKU leaves the row as typed; SaveGrv does not check the SKU
                         // again, so such a row saves with an empty description.

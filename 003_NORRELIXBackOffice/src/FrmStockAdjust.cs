@@ -132,7 +132,7 @@ namespace NORRELIX.BackOffice
                     StockItem s;
                     // An unknown SKU leaves Name and Cost unchanged, so they may still show an
                     // earlier item's values.
-                    if (DbHelper.TryGetStockBySku(conn, sku, out s))
+                    if (DbHelper.TryGetStockBySkuAndStore(conn, DbHelper.GetDefaultStoreId(conn), sku, out s))
                     {
                         row.Cells["Name"].Value = s.Name;
                         // Cost is shown with two decimals, so 12.5 appears as 12.50.
