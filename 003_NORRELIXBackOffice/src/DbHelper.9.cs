@@ -416,6 +416,7 @@ ORDER BY woi.id;";
         /// Marks one web order cancelled while it is still unpaid and has no sale, and appends a
         /// dated audit note to its notes. Throws InvalidOperationException for a blank reason, a
         /// missing order, a status that cannot be cancelled, or a change made by another session.
+        /// The order's active stock reservations are released in the same transaction.
         /// </summary>
         public static void CancelUnpaidWebOrder(MySqlConnection conn, long webOrderId, string reason)
         {
@@ -488,6 +489,15 @@ WHERE id = @id
                     // the throw rolls the transaction back.
                     if (cmd.ExecuteNonQuery() != 1)
                         throw new InvalidOperationException("The order changed before it could be cancelled. Refresh and try again.");
+                }
+                // Only active reservations are released; converted ones belong to a sale.
+                using (var release = new MySqlCommand(@"
+UPDATE web_order_stock_reservations SET status = 'released', released_at = UTC_TIMESTAMP(),
+release_reason = 'Order cancelled in the Back Office.'
+WHERE web_order_id = @id AND status = 'active';", conn, sqlTx))
+                {
+                    release.Parameters.AddWithValue("@id", webOrderId);
+                    release.ExecuteNonQuery();
                 }
 
                 sqlTx.Commit();
