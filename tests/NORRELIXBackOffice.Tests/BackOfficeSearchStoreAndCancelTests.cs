@@ -1,0 +1,267 @@
+/*
+ * Back Office jobs worked through their screens as BackOfficeJobTests does: the main window's
+ * screen search typed with the keyboard, one page per screen whichever way it is opened, the GRV
+ * and the stock adjustment where two stores hold the same SKU, and cancelling a web order that
+ * holds stock. Modal message boxes and prompts are answered by a forms timer while the action runs.
+ */
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Reflection;
+using System.Windows.Forms;
+using MySql.Data.MySqlClient;
+using Xunit;
+
+namespace NORRELIX.BackOffice.Tests
+{
+    [Collection("machine-db-config")]
+    public class BackOfficeSearchStoreAndCancelTests
+    {
+        [Fact]
+        public void ScreenSearch_NameAndEnterFromTheKeyboard_OpensTheScreen()
+        {
+            using (var db = new TestDatabase())
+            using (new BackOfficeJobTests.MachineDbConfigScope(db))
+            using (FrmMain main = LoginAndShowMain())
+            {
+                ComboBox search = Field<ComboBox>(main, "cmbSearch");
+                search.Focus();
+                Type(search, "Users\r");
+                Assert.IsType<FrmUsers>(Field<TabControl>(main, "tabs").SelectedTab.Tag);
+            }
+            BackOfficeSession.Clear();
+        }
+
+        [Fact]
+        public void MenuButtonsAndSearch_OpenOnePagePerScreen()
+        {
+            using (var db = new TestDatabase())
+            using (new BackOfficeJobTests.MachineDbConfigScope(db))
+            using (FrmMain main = LoginAndShowMain())
+            {
+                TabControl tabs = Field<TabControl>(main, "tabs");
+                ComboBox search = Field<ComboBox>(main, "cmbSearch");
+                MethodInfo runSearch = typeof(FrmMain).GetMethod("RunSearch", BindingFlags.Instance | BindingFlags.NonPublic);
+                foreach (string name in new[] { "Dashboard", "Debtors", "Orders", "Reports" })
+                {
+                    AllControls(main).OfType<Button>().Single(b => b.Text == name).PerformClick();
+                    search.Text = name;
+                    runSearch.Invoke(main, null);
+                    Application.DoEvents();
+                }
+                Assert.Equal(new[] { typeof(FrmDashboard), typeof(FrmDebtors), typeof(FrmOrderManagement), typeof(FrmReports) },
+                    tabs.TabPages.Cast<TabPage>().Select(p => p.Tag.GetType()));
+            }
+            BackOfficeSession.Clear();
+        }
+
+        [Fact]
+        public void GrvAndStockAdjustment_MoveTheItemOfTheirStore()
+        {
+            using (var db = new TestDatabase())
+            using (new BackOfficeJobTests.MachineDbConfigScope(db))
+            {
+                long s01Item;
+                using (var conn = DbHelper.Open())
+                {
+                    long s01 = DbHelper.GetOrCreateDefaultStoreId(conn);
+                    Exec(conn, "INSERT INTO stores (code, name) VALUES ('S02', 'Second Store')");
+                    // S02's C700 is the older row, so a lookup without the store finds it first.
+                    Exec(conn, "INSERT INTO stock_items (store_id, sku, name, cost_price) SELECT id, 'C700', 'Cake Flour 1kg (S02)', 20 FROM stores WHERE code='S02'");
+                    Exec(conn, "INSERT INTO stock_items (store_id, sku, name, cost_price) VALUES (" + s01 + ", 'C700', 'Cake Flour 1kg', 20)");
+                    s01Item = Convert.ToInt64(Scalar(conn, "SELECT id FROM stock_items WHERE store_id=" + s01));
+                    DbHelper.InsertSupplier(conn, "Mill Co", "", "", "", false, 0.15m, true, "", true);
+                }
+
+                using (var grv = new FrmGrv())
+                {
+                    grv.Show();
+                    Application.DoEvents();
+                    Field<ComboBox>(grv, "cboSupplier").SelectedIndex = 0;
+                    DataGridView grid = Field<DataGridView>(grv, "grid");
+                    EnterCell(grid, "SKU", "C700");
+                    Assert.Equal("Cake Flour 1kg", grid.Rows[0].Cells["Name"].Value);
+                    EnterCell(grid, "Qty", "3");
+                    EnterCell(grid, "CostInput", "20");
+                    List<string> messages = AnswerDialogs(() => Field<Button>(grv, "btnSave").PerformClick(), f => DialogResult.Cancel);
+                    Assert.StartsWith("GRV: GRV saved.", messages.First());
+                }
+
+                using (var adjust = new FrmStockAdjust())
+                {
+                    adjust.Show();
+                    Application.DoEvents();
+                    DataGridView grid = Field<DataGridView>(adjust, "grid");
+                    EnterCell(grid, "SKU", "C700");
+                    Assert.Equal("Cake Flour 1kg", grid.Rows[0].Cells["Name"].Value);
+                    EnterCell(grid, "Qty", "-1");
+                    Assert.Equal(new[] { "Stock Adjust: Adjustment saved" },
+                        AnswerDialogs(() => Field<Button>(adjust, "btnSave").PerformClick(), f => DialogResult.OK));
+                }
+
+                using (var conn = DbHelper.Open())
+                {
+                    Assert.Equal(s01Item.ToString(), Scalar(conn, "SELECT GROUP_CONCAT(DISTINCT stock_item_id) FROM grv_items"));
+                    Assert.Equal("1:" + s01Item + ":3.0000:transfer_in|1:" + s01Item + ":-1.0000:adjustment",
+                        Scalar(conn, "SELECT GROUP_CONCAT(CONCAT(store_id, ':', stock_item_id, ':', qty_delta, ':', reason) ORDER BY id SEPARATOR '|') FROM stock_movements"));
+                }
+            }
+        }
+
+        [Fact]
+        public void CancellingAWebOrder_ReleasesItsStockReservations()
+        {
+            using (var db = new TestDatabase())
+            using (new BackOfficeJobTests.MachineDbConfigScope(db))
+            using (FrmMain main = LoginAndShowMain())
+            {
+                long orderId;
+                using (var conn = DbHelper.Open())
+                {
+                    long store = DbHelper.GetDefaultStoreId(conn);
+                    Exec(conn, "INSERT INTO stock_items (store_id, sku, name) VALUES (" + store + ", 'B100', 'White Bread 700g')");
+                    Exec(conn, "INSERT INTO web_orders (store_id, order_no, simple_order_no, customer_name, status, payment_mode, payment_status, total, created_at, updated_at) " +
+                               "VALUES (" + store + ", 'WEB-1001', 1001, 'Ann Smith', 'new', 'pay_on_collection', 'payment_due', 30, NOW(), NOW())");
+                    orderId = Convert.ToInt64(Scalar(conn, "SELECT MAX(id) FROM web_orders"));
+                    Exec(conn, "INSERT INTO web_order_stock_reservations (web_order_id, stock_item_id, qty_reserved, status, reserved_at) " +
+                               "SELECT " + orderId + ", id, 2, 'active', UTC_TIMESTAMP() FROM stock_items");
+                }
+
+                AllControls(main).OfType<Button>().Single(b => b.Text == "Orders").PerformClick();
+                Application.DoEvents();
+                var orders = (FrmOrderManagement)Field<TabControl>(main, "tabs").SelectedTab.Tag;
+                ListView list = Field<ListView>(orders, "lvOrders");
+                list.Items.Cast<ListViewItem>().Single(i => ((OrderManagementRow)i.Tag).WebOrderId == orderId).Selected = true;
+                Application.DoEvents();
+                List<string> messages = AnswerDialogs(() => Field<Button>(orders, "btnCancelOrder").PerformClick(), f =>
+                {
+                    if (f.Text == "Cancel Order") return DialogResult.Yes;
+                    if (f.Text.StartsWith("Cancel Order ")) AllControls(f).OfType<TextBox>().Single().Text = "Customer phoned";
+                    return DialogResult.OK;
+                });
+                Assert.StartsWith("Orders: Order ", messages.Last());
+
+                using (var conn = DbHelper.Open())
+                {
+                    Assert.Equal("cancelled", Scalar(conn, "SELECT status FROM web_orders WHERE id=" + orderId));
+                    Assert.Equal("released", Scalar(conn, "SELECT status FROM web_order_stock_reservations WHERE web_order_id=" + orderId));
+                }
+            }
+            BackOfficeSession.Clear();
+        }
+
+        /// <summary>
+        /// Starts as Program.cs does once the licence check has passed: Admin/1234 logs in and the
+        /// main window opens.
+        /// </summary>
+        private static FrmMain LoginAndShowMain()
+        {
+            using (var conn = DbHelper.Open())
+            {
+                DbHelper.GetOrCreateDefaultStoreId(conn);
+                DbHelper.EnsureDefaultAdminUser(conn);
+            }
+            using (var login = new FrmLogin())
+            {
+                login.Show();
+                Field<TextBox>(login, "txtUser").Text = "Admin";
+                Field<TextBox>(login, "txtPin").Text = "1234";
+                Field<Button>(login, "btnLogin").PerformClick();
+                Assert.Equal(DialogResult.OK, login.DialogResult);
+            }
+            var main = new FrmMain();
+            main.Show();
+            Application.DoEvents();
+            return main;
+        }
+
+        /// <summary>
+        /// Types the value into the first row's cell and leaves it with Enter, as a user does. The
+        /// row is added first: under Mono a cell typed in the new row reaches CellEndEdit before
+        /// its value.
+        /// </summary>
+        private static void EnterCell(DataGridView grid, string column, string value)
+        {
+            if (grid.Rows[0].IsNewRow) grid.Rows.Add();
+            grid.CurrentCell = grid.Rows[0].Cells[column];
+            grid.Focus();
+            Type(grid, value + "\r");
+        }
+
+        /// <summary>
+        /// Delivers each key as the message loop does for a key press: key down, character and key
+        /// up, each offered to PreProcessControlMessage first, to the control that has the focus
+        /// (a grid's cell editor once typing has started an edit).
+        /// </summary>
+        private static void Type(Control target, string text)
+        {
+            MethodInfo wndProc = typeof(Control).GetMethod("WndProc", BindingFlags.Instance | BindingFlags.NonPublic);
+            foreach (char c in text)
+            {
+                Keys key = c == '\r' ? Keys.Return : c == '-' ? Keys.OemMinus : (Keys)char.ToUpperInvariant(c);
+                foreach (var (msg, wParam) in new[] { (0x100, (int)key), (0x102, (int)c), (0x101, (int)key) })
+                {
+                    Control focused = (target as DataGridView)?.EditingControl ?? target;
+                    Message m = Message.Create(focused.Handle, msg, (IntPtr)wParam, IntPtr.Zero);
+                    if (focused.PreProcessControlMessage(ref m) != PreProcessControlState.MessageProcessed)
+                        wndProc.Invoke(focused, new object[] { m });
+                }
+                Application.DoEvents();
+            }
+        }
+
+        /// <summary>
+        /// Runs the action while a forms timer answers each modal window it opens with the answer's
+        /// result; returns the caption and text of every message box seen.
+        /// </summary>
+        private static List<string> AnswerDialogs(Action action, Func<Form, DialogResult> answer)
+        {
+            var messages = new List<string>();
+            var answered = new HashSet<Form>();
+            using (var timer = new Timer { Interval = 100 })
+            {
+                timer.Tick += delegate
+                {
+                    foreach (Form form in Application.OpenForms.Cast<Form>().Where(f => f.Modal && f.Visible && !answered.Contains(f)).ToList())
+                    {
+                        FieldInfo text = form.GetType().GetField("msgbox_text", BindingFlags.Instance | BindingFlags.NonPublic);
+                        if (text != null)
+                            messages.Add(form.Text + ": " + text.GetValue(form));
+                        answered.Add(form);
+                        form.DialogResult = answer(form);
+                    }
+                };
+                timer.Start();
+                action();
+            }
+            return messages;
+        }
+
+        private static void Exec(MySqlConnection conn, string sql)
+        {
+            using (var cmd = new MySqlCommand(sql, conn))
+                cmd.ExecuteNonQuery();
+        }
+
+        private static string Scalar(MySqlConnection conn, string sql)
+        {
+            using (var cmd = new MySqlCommand(sql, conn))
+                return Convert.ToString(cmd.ExecuteScalar());
+        }
+
+        private static T Field<T>(object owner, string name)
+        {
+            return (T)owner.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(owner);
+        }
+
+        private static IEnumerable<Control> AllControls(Control owner)
+        {
+            foreach (Control child in owner.Controls)
+            {
+                yield return child;
+                foreach (Control inner in AllControls(child))
+                    yield return inner;
+            }
+        }
+    }
+}
