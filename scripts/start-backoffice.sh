@@ -13,7 +13,7 @@ trap norrelix_stop EXIT
 norrelix_display
 cd "$ROOT"
 dotnet build 003_NORRELIXBackOffice/NORRELIXBackOffice.csproj -v q -nologo || exit 1
-# The exports' save dialogs open in the Desktop folder, which a Windows profile has; Mono's
-# SaveFileDialog refuses a folder that does not exist.
+# Mono's save dialogs (the exports) offer the Desktop folder, which a Windows profile has, and reopen
+# there once it is used; they refuse to save into a folder that does not exist.
 mkdir -p "$HOME/Desktop"
 mono 003_NORRELIXBackOffice/bin/Debug/NORRELIXBackOffice.exe "$@"
