@@ -99,9 +99,10 @@ INSERT INTO sale_items (sale_id, description, qty, unit_price, tax_amount, line_
             {
                 DbHelper.InsertStore(conn, new StoreItem { Code = "S01", Name = "Main", Active = 1 });
                 DbHelper.InsertStore(conn, new StoreItem { Code = "S02", Name = "Branch", Active = 1 });
-                long branchId = DbHelper.GetStores(conn).Single(s => s.Code == "S02").Id;
-                Execute(conn, "INSERT INTO stock_items (store_id, sku, name, track_stock) VALUES (@s, 'A100', 'Flour', 1);", branchId);
-                long itemId = DbHelper.GetStockItemsByStore(conn, branchId).Single().Id;
+                // The adjustment looks the SKU up in the default store (S01), as the GRV does.
+                long storeId = DbHelper.GetStores(conn).Single(s => s.Code == "S01").Id;
+                Execute(conn, "INSERT INTO stock_items (store_id, sku, name, track_stock) VALUES (@s, 'A100', 'Flour', 1);", storeId);
+                long itemId = DbHelper.GetStockItemsByStore(conn, storeId).Single().Id;
 
                 DbHelper.InsertStockAdjust(conn, "damaged", new List<AdjustItem>
                 {
@@ -115,7 +116,7 @@ INSERT INTO sale_items (sale_id, description, qty, unit_price, tax_amount, line_
                 }));
 
                 Assert.Equal(3m, DbHelper.GetStockOnHand(conn, itemId));
-                Assert.Equal(2, DbHelper.GetStockMovements(conn, branchId, null, null).Count(m => m.Reason == "adjustment"));
+                Assert.Equal(2, DbHelper.GetStockMovements(conn, storeId, null, null).Count(m => m.Reason == "adjustment"));
                 using (var cmd = new MySqlCommand("SELECT details FROM audit_log WHERE action='STOCK_ADJUST';", conn))
                     Assert.Contains("REASON=damaged", Convert.ToString(cmd.ExecuteScalar()));
             }
