@@ -299,7 +299,7 @@ namespace NORRELIX.BackOffice.Tests
         /// reads the shared settings) to a scratch folder holding settings for the scratch database,
         /// so the machine's own settings are never read or written; Dispose moves it back.
         /// </summary>
-        private sealed class MachineDbConfigScope : IDisposable
+        internal sealed class MachineDbConfigScope : IDisposable
         {
             private static readonly FieldInfo Root = typeof(RuntimePaths).GetField("CommonAppDataRoot", BindingFlags.NonPublic | BindingFlags.Static);
             private readonly object _saved;

@@ -1,0 +1,94 @@
+/*
+ * Test helper for working a Back Office screen as a user does: its boxes and buttons are the
+ * form's private fields, read by name; MessageBoxes answers the message boxes the screen shows
+ * (Mono's MessageBoxForm) from a WinForms timer, which ticks inside their modal loop, and keeps
+ * their texts.
+ */
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Reflection;
+using System.Windows.Forms;
+
+namespace NORRELIX.BackOffice.Tests
+{
+    internal static class ScreenScript
+    {
+        public static T Field<T>(object owner, string name)
+        {
+            for (Type type = owner.GetType(); type != null; type = type.BaseType)
+            {
+                FieldInfo field = type.GetField(name, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public);
+                if (field != null) return (T)field.GetValue(owner);
+            }
+            throw new MissingFieldException(owner.GetType().Name, name);
+        }
+
+        public static void Set(object owner, string textBox, string text)
+        {
+            Field<Control>(owner, textBox).Text = text;
+        }
+
+        public static void Click(object owner, string button)
+        {
+            Field<Button>(owner, button).PerformClick();
+            Application.DoEvents();
+        }
+
+        /// <summary>Clicks the button that shows the given text.</summary>
+        public static void Press(Control owner, string text)
+        {
+            All(owner).OfType<Button>().Single(b => b.Text == text).PerformClick();
+            Application.DoEvents();
+        }
+
+        public static IEnumerable<Control> All(Control owner)
+        {
+            foreach (Control child in owner.Controls)
+            {
+                yield return child;
+                foreach (Control inner in All(child))
+                    yield return inner;
+            }
+        }
+
+        /// <summary>Selects the list row whose first column is the given text.</summary>
+        public static void Select(ListView list, string firstColumn)
+        {
+            list.SelectedItems.Clear();
+            list.Items.Cast<ListViewItem>().Single(i => i.Text == firstColumn).Selected = true;
+            Application.DoEvents();
+        }
+
+        internal sealed class MessageBoxes : IDisposable
+        {
+            private static readonly Type BoxType = typeof(MessageBox).GetNestedType("MessageBoxForm", BindingFlags.NonPublic);
+            private static readonly FieldInfo BoxText = BoxType.GetField("msgbox_text", BindingFlags.Instance | BindingFlags.NonPublic);
+            private readonly Timer _timer = new Timer { Interval = 20 };
+            private readonly Func<string, DialogResult> _answer;
+
+            public List<string> Texts { get; } = new List<string>();
+
+            /// <summary>Answers every box with OK, or with what answer gives for its text.</summary>
+            public MessageBoxes(Func<string, DialogResult> answer = null)
+            {
+                _answer = answer ?? (text => DialogResult.OK);
+                _timer.Tick += delegate
+                {
+                    foreach (Form box in Application.OpenForms.Cast<Form>().Where(f => f.GetType() == BoxType && f.Visible).ToList())
+                    {
+                        string text = (string)BoxText.GetValue(box);
+                        Texts.Add(text);
+                        box.DialogResult = _answer(text);
+                    }
+                };
+                _timer.Start();
+            }
+
+            public void Dispose()
+            {
+                _timer.Dispose();
+            }
+        }
+    }
+}
