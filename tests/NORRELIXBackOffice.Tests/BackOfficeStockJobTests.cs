@@ -1,7 +1,7 @@
 /*
  * One test per Back Office product and stock job, worked through its screen as a user would (the
  * form's own boxes, lists and buttons): product add and edit with an image, product CSV import,
- * receive stock and stock count, stock transfer. Each checks what the job leaves in the database
+ * receive stock and stock count, stock transfer, GRV. Each checks what the job leaves in the database
  * (rows, stock on hand, prices, image files). Message boxes the screens show are answered by
  * ScreenScript.MessageBoxes and their texts kept for the asserts. They share the
  * machine-db-config collection with BackOfficeJobTests, since they move RuntimePaths' root.
@@ -226,6 +226,64 @@ namespace NORRELIX.BackOffice.Tests
                     Assert.Equal((6m, 4m), (DbHelper.GetStockOnHand(conn, source.Id), DbHelper.GetStockOnHand(conn, target.Id)));
                 }
             }
+        }
+
+        [Fact]
+        public void Grv_BooksTheLinesStockCostAndVatTotals()
+        {
+            using (var db = new TestDatabase())
+            using (new BackOfficeJobTests.MachineDbConfigScope(db))
+            {
+                using (var conn = DbHelper.Open())
+                {
+                    DbHelper.InsertStore(conn, new StoreItem { Code = "S01", Name = "Main", Active = 1, VatRegistered = true });
+                    DbHelper.InsertSupplier(conn, "Acme Mills", "", "", "", true, 0.15m, true, "", true);
+                    DbHelper.InsertStockItem(conn, "A100", "Cake Flour 1kg", 90m, "each", true, true);
+                }
+
+                using (var form = new FrmGrv())
+                using (var boxes = new MessageBoxes())
+                {
+                    form.Show();
+                    Application.DoEvents();
+                    Assert.Equal("15", Field<TextBox>(form, "txtDefaultVatRate").Text);
+                    Set(form, "txtInvoice", "INV-77");
+                    DataGridView grid = Field<DataGridView>(form, "grid");
+                    // Under Mono the grid's new row ends its first edit before it holds the value, so
+                    // the line is begun with its quantity and the SKU typed into the added row.
+                    TypeCell(grid, 0, "Qty", "3");
+                    TypeCell(grid, 0, "SKU", "A100");
+                    Assert.Equal(("Cake Flour 1kg", "90.00"), ((string)grid.Rows[0].Cells["Name"].Value, (string)grid.Rows[0].Cells["CostInput"].Value));
+                    TypeCell(grid, 0, "CostInput", "115");
+                    Assert.Equal(("VAT: 45.00", "Total Inc VAT: 345.00"), (Field<Label>(form, "lblVatAmt").Text, Field<Label>(form, "lblTotal").Text));
+                    Click(form, "btnSave");
+                    Assert.StartsWith("GRV saved. No: GRV-", boxes.Texts[0]);
+                    Assert.StartsWith("dialog: ", boxes.Texts[1]);
+                    Assert.Equal(2, boxes.Texts.Count);
+                    Assert.Equal(0, grid.Rows.Cast<DataGridViewRow>().Count(r => !r.IsNewRow));
+                }
+
+                using (var conn = DbHelper.Open())
+                {
+                    using (var cmd = new MySqlCommand("SELECT CONCAT_WS(' ', supplier_name, invoice_no, subtotal_ex_vat, vat_amount, total_inc_vat) FROM grv_headers;", conn))
+                        Assert.Equal("Acme Mills INV-77 300.0000 45.0000 345.0000", Convert.ToString(cmd.ExecuteScalar()));
+                    StockItem item = DbHelper.GetStockItemsByStore(conn, DbHelper.GetDefaultStoreId(conn)).Single();
+                    using (var cmd = new MySqlCommand("SELECT CONCAT_WS(' ', stock_item_id, description, qty, cost_ex_vat, line_total_inc_vat) FROM grv_items;", conn))
+                        Assert.Equal(item.Id + " Cake Flour 1kg 3.0000 100.0000 345.0000", Convert.ToString(cmd.ExecuteScalar()));
+                    Assert.Equal((3m, 100m), (DbHelper.GetStockOnHand(conn, item.Id), item.CostPrice));
+                }
+            }
+        }
+
+        /// <summary>Types text into a grid cell as the user does: select, edit, leave.</summary>
+        private static void TypeCell(DataGridView grid, int row, string column, string text)
+        {
+            grid.CurrentCell = grid.Rows[row].Cells[column];
+            grid.BeginEdit(true);
+            grid.EditingControl.Text = text;
+            grid.NotifyCurrentCellDirty(true);
+            grid.EndEdit();
+            Application.DoEvents();
         }
 
         private static void ChooseImage(FrmProductEditSimple form, string file)

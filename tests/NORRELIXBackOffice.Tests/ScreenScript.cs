@@ -1,8 +1,8 @@
 /*
  * Test helper for working a Back Office screen as a user does: its boxes and buttons are the
  * form's private fields, read by name; MessageBoxes answers the message boxes the screen shows
- * (Mono's MessageBoxForm) from a WinForms timer, which ticks inside their modal loop, and keeps
- * their texts.
+ * (Mono's MessageBoxForm; file and print dialogs are cancelled) from a WinForms timer, which ticks inside their modal loop, and keeps
+ * their texts, and fills the screen's own dialogs as told (When).
  */
 using System;
 using System.Collections.Generic;
@@ -67,7 +67,17 @@ namespace NORRELIX.BackOffice.Tests
             private readonly Timer _timer = new Timer { Interval = 20 };
             private readonly Func<string, DialogResult> _answer;
 
+            private readonly Dictionary<Type, Action<Form>> _dialogs = new Dictionary<Type, Action<Form>>();
+            private readonly HashSet<Form> _filled = new HashSet<Form>();
+
             public List<string> Texts { get; } = new List<string>();
+
+            /// <summary>Works each dialog of type T the screen opens, once, with fill.</summary>
+            public MessageBoxes When<T>(Action<T> fill) where T : Form
+            {
+                _dialogs[typeof(T)] = form => fill((T)form);
+                return this;
+            }
 
             /// <summary>Answers every box with OK, or with what answer gives for its text.</summary>
             public MessageBoxes(Func<string, DialogResult> answer = null)
@@ -75,11 +85,24 @@ namespace NORRELIX.BackOffice.Tests
                 _answer = answer ?? (text => DialogResult.OK);
                 _timer.Tick += delegate
                 {
-                    foreach (Form box in Application.OpenForms.Cast<Form>().Where(f => f.GetType() == BoxType && f.Visible).ToList())
+                    foreach (Form box in Application.OpenForms.Cast<Form>().Where(f => f.Visible).ToList())
                     {
-                        string text = (string)BoxText.GetValue(box);
-                        Texts.Add(text);
-                        box.DialogResult = _answer(text);
+                        if (box.GetType() == BoxType)
+                        {
+                            string text = (string)BoxText.GetValue(box);
+                            Texts.Add(text);
+                            box.DialogResult = _answer(text);
+                        }
+                        else if (_dialogs.TryGetValue(box.GetType(), out Action<Form> fill) && _filled.Add(box))
+                        {
+                            fill(box);
+                        }
+                        else if (box.GetType().DeclaringType == typeof(CommonDialog))
+                        {
+                            // A file or print dialog: cancelled, kept as "dialog: " and its title.
+                            Texts.Add("dialog: " + box.Text);
+                            box.DialogResult = DialogResult.Cancel;
+                        }
                     }
                 };
                 _timer.Start();
