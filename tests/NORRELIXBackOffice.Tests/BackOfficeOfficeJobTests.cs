@@ -122,6 +122,63 @@ namespace NORRELIX.BackOffice.Tests
             }
         }
 
+        [Fact]
+        public void DebtorTransactionsAndStatement_KeepTheBalanceAndRunningBalances()
+        {
+            using (var db = new TestDatabase())
+            using (new BackOfficeJobTests.MachineDbConfigScope(db))
+            {
+                long accountId;
+                using (var conn = DbHelper.Open())
+                {
+                    DbHelper.InsertStore(conn, new StoreItem { Code = "S01", Name = "Main", Active = 1 });
+                    DbHelper.InsertAccount(conn, "D001", "Ann Smith", 500m, true);
+                    accountId = DbHelper.GetAccounts(conn).Single().Id;
+                    using (var cmd = new MySqlCommand(@"
+INSERT INTO account_transactions (account_id, amount, type, created_at) VALUES (@id, 200, 'charge', DATE_SUB(CURDATE(), INTERVAL 40 DAY));
+UPDATE accounts SET balance = 200 WHERE id=@id;", conn))
+                    {
+                        cmd.Parameters.AddWithValue("@id", accountId);
+                        cmd.ExecuteNonQuery();
+                    }
+                }
+
+                using (var form = new FrmAccountTransactions(accountId))
+                using (var boxes = new MessageBoxes(text => DialogResult.No))
+                {
+                    form.Show();
+                    boxes.When<FrmAccountTransactionEdit>(edit =>
+                    {
+                        Set(edit, "txtAmount", "250");
+                        Click(edit, "btnSave");
+                    });
+                    Click(form, "btnAdd");
+                    boxes.When<FrmAccountTransactionEdit>(edit =>
+                    {
+                        Assert.Equal("Balance: 450.00", Field<Label>(edit, "lblBalance").Text.Split('/')[0].Trim());
+                        Set(edit, "txtAmount", "100");
+                        Click(edit, "btnSave");
+                        Field<ComboBox>(edit, "cmbType").SelectedItem = "Payment";
+                        Set(edit, "txtAmount", "120");
+                        Click(edit, "btnSave");
+                    });
+                    Click(form, "btnAdd");
+                    Assert.Equal(new[] { "This charge will exceed the credit limit. Continue?" }, boxes.Texts);
+                    Assert.Equal("Balance: 330.00 / Limit: 500.00", Field<Label>(form, "lblBalance").Text);
+                    Assert.Equal(3, Field<ListView>(form, "lvItems").Items.Count);
+                }
+
+                using (var statement = new FrmAccountStatement(accountId))
+                {
+                    statement.Show();
+                    Assert.Equal(new[] { "250.00 450.00", "-120.00 330.00" },
+                        Field<ListView>(statement, "lvItems").Items.Cast<ListViewItem>().Select(i => i.SubItems[2].Text + " " + i.SubItems[3].Text));
+                    string balances = Field<Label>(statement, "lblBalance").Text;
+                    Assert.StartsWith("Opening: R 200.00  |  Closing: R 330.00  |  Current Account Balance: R 330.00", balances);
+                }
+            }
+        }
+
         private static decimal Price(TestDatabase db, string code)
         {
             using (var conn = DbHelper.Open())

@@ -8,6 +8,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
+using System.Runtime.ExceptionServices;
 using System.Windows.Forms;
 
 namespace NORRELIX.BackOffice.Tests
@@ -69,6 +70,7 @@ namespace NORRELIX.BackOffice.Tests
 
             private readonly Dictionary<Type, Action<Form>> _dialogs = new Dictionary<Type, Action<Form>>();
             private readonly HashSet<Form> _filled = new HashSet<Form>();
+            private readonly List<Exception> _failures = new List<Exception>();
 
             public List<string> Texts { get; } = new List<string>();
 
@@ -95,7 +97,14 @@ namespace NORRELIX.BackOffice.Tests
                         }
                         else if (_dialogs.TryGetValue(box.GetType(), out Action<Form> fill) && _filled.Add(box))
                         {
-                            fill(box);
+                            // Run from the message loop, not this tick, so that the timer
+                            // still answers the boxes the dialog shows.
+                            // A failure closes the dialog; Dispose throws it again.
+                            box.BeginInvoke(new Action(() =>
+                            {
+                                try { fill(box); }
+                                catch (Exception ex) { _failures.Add(ex); box.DialogResult = DialogResult.Cancel; }
+                            }));
                         }
                         else if (box.GetType().DeclaringType == typeof(CommonDialog))
                         {
@@ -111,6 +120,7 @@ namespace NORRELIX.BackOffice.Tests
             public void Dispose()
             {
                 _timer.Dispose();
+                if (_failures.Count > 0) ExceptionDispatchInfo.Capture(_failures[0]).Throw();
             }
         }
     }
