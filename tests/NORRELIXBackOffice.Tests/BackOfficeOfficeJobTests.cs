@@ -11,6 +11,7 @@ using System.IO;
 using System.Linq;
 using System.Windows.Forms;
 using MySql.Data.MySqlClient;
+using NORRELIX.Shared;
 using Xunit;
 using static NORRELIX.BackOffice.Tests.ScreenScript;
 
@@ -176,6 +177,141 @@ UPDATE accounts SET balance = 200 WHERE id=@id;", conn))
                     string balances = Field<Label>(statement, "lblBalance").Text;
                     Assert.StartsWith("Opening: R 200.00  |  Closing: R 330.00  |  Current Account Balance: R 330.00", balances);
                 }
+            }
+        }
+
+        [Fact]
+        public void StoreProfile_PrintAgentSetup_StoresTheTokensHashAndTargetsWaitingJobs()
+        {
+            using (var db = new TestDatabase())
+            using (new BackOfficeJobTests.MachineDbConfigScope(db))
+            {
+                long storeId;
+                using (var conn = DbHelper.Open())
+                {
+                    DbHelper.InsertStore(conn, new StoreItem { Code = "S01", Name = "Main", Active = 1 });
+                    storeId = DbHelper.GetDefaultStoreId(conn);
+                    Execute(conn, @"
+INSERT INTO web_orders (store_id, order_no, simple_order_no, customer_name, status, total, created_at, updated_at) VALUES (@s, 'WEB-1001', 1001, 'Ann', 'new', 42.50, NOW(), NOW());
+INSERT INTO web_order_print_jobs (store_id, web_order_id, target_device, status) VALUES (@s, LAST_INSERT_ID(), 'KIOSK-01', 'pending');", storeId);
+                }
+
+                using (var profile = new FrmStoreProfile())
+                using (var boxes = new MessageBoxes())
+                {
+                    profile.Show();
+                    Application.DoEvents();
+                    boxes.When<FrmStoreProfile>(page =>
+                    {
+                        Press(page, "Create / Replace Print Agent Setup");
+                        Click(page, "btnClose");
+                    });
+                    Press(profile, "Web Order Printing...");
+                    Assert.Equal(2, boxes.Texts.Count);
+                    Assert.StartsWith("Create a new Print Agent token?", boxes.Texts[0]);
+                    string[] setup = boxes.Texts[1].Split(new[] { "\r\n" }, StringSplitOptions.None);
+                    Assert.Equal(new[] { "Store Code: S01", "Device ID: PRINT-01", "Device Name: S01 Print Agent" }, setup.Skip(1).Take(3));
+                    string token = setup[4].Substring("Device Token: ".Length);
+                    Assert.Equal(43, token.Length);
+
+                    using (var conn = DbHelper.Open())
+                    {
+                        Assert.Equal(storeId + " S01 Print Agent 1 " + Sha256Hex(token),
+                            Scalar(conn, "SELECT CONCAT_WS(' ', store_id, device_name, active, device_token_hash) FROM print_agent_devices WHERE device_id='PRINT-01'"));
+                        Assert.Equal("PRINT-01 PRINT-01", Scalar(conn, "SELECT GROUP_CONCAT(value_text ORDER BY key_name SEPARATOR ' ') FROM config WHERE key_name IN ('kiosk_print_agent_device_id','packing_print_agent_device_id')"));
+                        Assert.Equal("PRINT-01", Scalar(conn, "SELECT target_device FROM web_order_print_jobs"));
+                    }
+                }
+            }
+        }
+
+        [Fact]
+        public void OnlineOrdering_TestConnectionAndSyncNow_QueueCommandsAndShowTheServicesAnswer()
+        {
+            using (var db = new TestDatabase())
+            using (new BackOfficeJobTests.MachineDbConfigScope(db))
+            {
+                using (var conn = DbHelper.Open())
+                    DbHelper.InsertStore(conn, new StoreItem { Code = "S01", Name = "Main", Active = 1 });
+                string externalId = Guid.NewGuid().ToString();
+                string secret = new string('k', 40);
+
+                // The service's part: it takes each pending command row and writes its outcome.
+                var stop = new System.Threading.CancellationTokenSource();
+                System.Threading.Tasks.Task service = System.Threading.Tasks.Task.Run(() =>
+                {
+                    using (var conn = db.OpenEmpty())
+                        while (!stop.IsCancellationRequested)
+                        {
+                            Execute(conn, @"
+UPDATE online_ordering_connector_commands SET status='succeeded', result_message='Connected to the online shop.', completed_at=NOW() WHERE status='pending' AND command_type='test_connection';
+UPDATE online_ordering_connector_commands SET status='failed', error_message='Online shop unreachable.', completed_at=NOW() WHERE status='pending' AND command_type='sync_now';", 0);
+                            System.Threading.Thread.Sleep(200);
+                        }
+                });
+                try
+                {
+                    using (var profile = new FrmStoreProfile())
+                    using (var boxes = new MessageBoxes())
+                    {
+                        profile.Show();
+                        Application.DoEvents();
+                        boxes.When<FrmStoreProfile>(page =>
+                        {
+                            Field<CheckBox>(page, "chkOnlineOrderingEnabled").Checked = true;
+                            Field<ComboBox>(page, "cmbOnlineOrderingTransport").SelectedItem = "https";
+                            Set(page, "txtOnlineOrderingBaseUrl", "http://127.0.0.1:8091");
+                            Set(page, "txtOnlineOrderingStoreExternalId", externalId);
+                            Set(page, "txtOnlineOrderingKeyId", "key-1");
+                            Click(page, "btnReplaceOnlineOrderingSecret");
+                            Set(page, "txtOnlineOrderingSecret", secret);
+                            Click(page, "btnTestOnlineOrdering");
+                            Assert.True(PumpUntil(() => boxes.Texts.Count == 1, 30));
+                            Click(page, "btnSyncOnlineOrdering");
+                            Assert.True(PumpUntil(() => boxes.Texts.Count == 2, 30));
+                            Click(page, "btnClose");
+                        });
+                        Press(profile, "Online Ordering...");
+                        Assert.Equal(new[] { "Connected to the online shop.", "Online shop unreachable." }, boxes.Texts);
+                    }
+                }
+                finally
+                {
+                    stop.Cancel();
+                    service.Wait();
+                }
+
+                using (var conn = DbHelper.Open())
+                {
+                    Assert.Equal("test_connection succeeded,sync_now failed", Scalar(conn, "SELECT GROUP_CONCAT(CONCAT(command_type, ' ', status) ORDER BY id) FROM online_ordering_connector_commands"));
+                    Assert.Equal("1 http://127.0.0.1:8091 " + externalId + " key-1", Scalar(conn, "SELECT CONCAT_WS(' ', " +
+                        "MAX(CASE key_name WHEN 'online_ordering_enabled' THEN value_text END), MAX(CASE key_name WHEN 'online_ordering_base_url' THEN value_text END), " +
+                        "MAX(CASE key_name WHEN 'online_ordering_store_external_id' THEN value_text END), MAX(CASE key_name WHEN 'online_ordering_key_id' THEN value_text END)) FROM config"));
+                    Assert.True(OnlineOrderingSecretProtector.TryUnprotect(Scalar(conn, "SELECT value_text FROM config WHERE key_name='online_ordering_secret_protected'"), out string stored));
+                    Assert.Equal(secret, stored);
+                    Assert.Equal("online_ordering_test_requested,online_ordering_sync_requested", Scalar(conn, "SELECT GROUP_CONCAT(action ORDER BY id) FROM audit_log WHERE action LIKE 'online_ordering%'"));
+                }
+            }
+        }
+
+        private static string Sha256Hex(string text)
+        {
+            using (var sha = System.Security.Cryptography.SHA256.Create())
+                return string.Concat(sha.ComputeHash(System.Text.Encoding.UTF8.GetBytes(text)).Select(b => b.ToString("x2")));
+        }
+
+        private static string Scalar(MySqlConnection conn, string sql)
+        {
+            using (var cmd = new MySqlCommand(sql, conn))
+                return Convert.ToString(cmd.ExecuteScalar());
+        }
+
+        private static void Execute(MySqlConnection conn, string sql, long storeId)
+        {
+            using (var cmd = new MySqlCommand(sql, conn))
+            {
+                cmd.Parameters.AddWithValue("@s", storeId);
+                cmd.ExecuteNonQuery();
             }
         }
 

@@ -53,6 +53,19 @@ namespace NORRELIX.BackOffice.Tests
             }
         }
 
+        /// <summary>Runs the message loop until done gives true; false after the timeout.</summary>
+        public static bool PumpUntil(Func<bool> done, int seconds)
+        {
+            DateTime end = DateTime.UtcNow.AddSeconds(seconds);
+            while (!done())
+            {
+                if (DateTime.UtcNow > end) return false;
+                Application.DoEvents();
+                System.Threading.Thread.Sleep(20);
+            }
+            return true;
+        }
+
         /// <summary>Selects the list row whose first column is the given text.</summary>
         public static void Select(ListView list, string firstColumn)
         {
@@ -74,9 +87,10 @@ namespace NORRELIX.BackOffice.Tests
 
             public List<string> Texts { get; } = new List<string>();
 
-            /// <summary>Works each dialog of type T the screen opens, once, with fill.</summary>
+            /// <summary>Works each dialog of type T the screen opens from now on, once, with fill.</summary>
             public MessageBoxes When<T>(Action<T> fill) where T : Form
             {
+                _filled.UnionWith(Application.OpenForms.OfType<T>());
                 _dialogs[typeof(T)] = form => fill((T)form);
                 return this;
             }
