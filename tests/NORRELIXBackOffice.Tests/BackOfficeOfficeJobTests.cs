@@ -294,6 +294,139 @@ UPDATE online_ordering_connector_commands SET status='failed', error_message='On
             }
         }
 
+        [Fact]
+        public void SalesSummaryAndSalesByCashier_TotalTheStoresSalesRefundsAndTenders()
+        {
+            using (var db = new TestDatabase())
+            using (new BackOfficeJobTests.MachineDbConfigScope(db))
+            {
+                SeedTillDay(db);
+
+                using (var reports = new FrmReports())
+                using (var boxes = new MessageBoxes())
+                {
+                    reports.Show();
+                    Application.DoEvents();
+                    SelectStore(Field<ComboBox>(reports, "cboSalesStore"), "S01");
+                    SelectStore(Field<ComboBox>(reports, "cboCashierStore"), "S01");
+                    foreach (string tab in new[] { "Sales Summary", "Sales by Cashier" })
+                    {
+                        TabControl tabs = Field<TabControl>(reports, "tabs");
+                        tabs.SelectedTab = tabs.TabPages.Cast<TabPage>().Single(p => p.Text == tab);
+                        Press(tabs.SelectedTab, "Load");
+                    }
+                    Assert.Empty(boxes.Texts);
+
+                    Assert.Equal(new[]
+                    {
+                        DateTime.Today.ToString("yyyy-MM-dd") + " 285.00 20.00 265.00 130.00 90.00 45.00",
+                        DateTime.Today.AddDays(-1).ToString("yyyy-MM-dd") + " 40.00 0.00 40.00 40.00 0.00 0.00"
+                    }, Rows(Field<ListView>(reports, "lvSales")));
+                    Assert.Equal(new[]
+                    {
+                        "Jane Smith 4 265.00 0.00 265.00 190.00 30.00 45.00",
+                        "Mike Jones 1 60.00 20.00 40.00 -20.00 60.00 0.00"
+                    }, Rows(Field<ListView>(reports, "lvCashier")));
+                }
+            }
+        }
+
+        [Fact]
+        public void CashManagement_ZReport_ShowsAClosedShiftsTendersAndCash_AndRefusesAnOpenShift()
+        {
+            using (var db = new TestDatabase())
+            using (new BackOfficeJobTests.MachineDbConfigScope(db))
+            {
+                SeedTillDay(db);
+
+                string report = null;
+                using (var cash = new FrmCashManagement())
+                using (var boxes = new MessageBoxes().When<FrmTextPreview>(preview =>
+                       {
+                           report = preview.Text + "\n" + Field<RichTextBox>(preview, "rtb").Text;
+                           Click(preview, "btnClose");
+                       }))
+                {
+                    cash.Show();
+                    Click(cash, "btnLoad");
+                    ListView shifts = Field<ListView>(cash, "lvShifts");
+                    Assert.Equal(new[] { "open", "closed" }, shifts.Items.Cast<ListViewItem>().Select(i => i.Text).OrderByDescending(t => t));
+
+                    Select(shifts, "open");
+                    Click(cash, "btnPrintZ");
+                    Assert.Equal(new[] { "Select a closed shift to print its Z report." }, boxes.Texts);
+                    Assert.Null(report);
+
+                    Select(shifts, "closed");
+                    Click(cash, "btnPrintZ");
+                }
+
+                string day = DateTime.Today.ToString("yyyy-MM-dd");
+                Assert.Equal(string.Join("\n", "Z Report - S01 / POS1", "Z Report", "Store: S01", "POS: POS1", "Cashier: Jane Smith",
+                    "Opened: " + day + " 09:00", "Closed: " + day + " 17:00", "Opening Float: 200.00", "Cash Sales: 150.00", "Card Sales: 30.00",
+                    "Lay-By Payments: 45.00", "Cash In: 50.00", "Cash Out: 120.00", "Expected Cash: 280.00", "Counted Cash: 275.00", "Variance: -5.00"),
+                    report.Replace("\r\n", "\n"));
+            }
+        }
+
+        /// <summary>
+        /// A till day as the till writes it: store S01 with tills POS1 (Jane) and POS2 (Mike), store
+        /// S02 with one sale, tenders, a closed shift with cash movements on POS1 and an open one on POS2.
+        /// </summary>
+        private static void SeedTillDay(TestDatabase db)
+        {
+            using (var conn = DbHelper.Open())
+            {
+                DbHelper.InsertStore(conn, new StoreItem { Code = "S01", Name = "Main", Active = 1 });
+                DbHelper.InsertStore(conn, new StoreItem { Code = "S02", Name = "Branch", Active = 1 });
+                DbHelper.InsertUser(conn, "jane", "Jane Smith", "4321", true);
+                DbHelper.InsertUser(conn, "mike", "Mike Jones", "5678", true);
+            }
+            using (var conn = new MySqlConnection(db.ConnectionString + ";Allow User Variables=true"))
+            {
+                conn.Open();
+                Execute(conn, @"
+SET @s1 := (SELECT id FROM stores WHERE code='S01'); SET @s2 := (SELECT id FROM stores WHERE code='S02');
+INSERT INTO terminals (store_id, terminal_code) VALUES (@s1, 'POS1'); SET @p1 := LAST_INSERT_ID();
+INSERT INTO terminals (store_id, terminal_code) VALUES (@s1, 'POS2'); SET @p2 := LAST_INSERT_ID();
+INSERT INTO terminals (store_id, terminal_code) VALUES (@s2, 'POS1'); SET @b1 := LAST_INSERT_ID();
+INSERT IGNORE INTO tenders (code, name) VALUES ('CASH', 'Cash'), ('CARD', 'Card'), ('LAYBY', 'Lay-By');
+SET @cash := (SELECT id FROM tenders WHERE code='CASH'); SET @card := (SELECT id FROM tenders WHERE code='CARD'); SET @layby := (SELECT id FROM tenders WHERE code='LAYBY');
+SET @today := CURDATE(); SET @jane := (SELECT id FROM users WHERE username='jane'); SET @mike := (SELECT id FROM users WHERE username='mike');
+INSERT INTO sales (store_id, terminal_id, cashier_id, sale_no, status, total, created_at) VALUES (@s1, @p1, @jane, '0001', 'completed', 100, @today + INTERVAL 10 HOUR);
+INSERT INTO sale_tenders (sale_id, tender_id, amount) VALUES (LAST_INSERT_ID(), @cash, 100);
+INSERT INTO sales (store_id, terminal_id, cashier_id, sale_no, status, total, created_at) VALUES (@s1, @p1, @jane, '0002', 'completed', 80, @today + INTERVAL 10.5 HOUR);
+SET @sale := LAST_INSERT_ID(); INSERT INTO sale_tenders (sale_id, tender_id, amount) VALUES (@sale, @cash, 50), (@sale, @card, 30);
+INSERT INTO sales (store_id, terminal_id, cashier_id, sale_no, status, total, is_layby, created_at) VALUES (@s1, @p1, @jane, '0003', 'completed', 45, 1, @today + INTERVAL 11 HOUR);
+INSERT INTO sale_tenders (sale_id, tender_id, amount) VALUES (LAST_INSERT_ID(), @layby, 45);
+INSERT INTO sales (store_id, terminal_id, cashier_id, sale_no, status, total, created_at) VALUES (@s1, @p1, @jane, '0004', 'void', 999, @today + INTERVAL 12 HOUR);
+INSERT INTO sales (store_id, terminal_id, cashier_id, sale_no, status, total, created_at) VALUES (@s1, @p1, @jane, '0000', 'completed', 40, @today - INTERVAL 12 HOUR);
+INSERT INTO sale_tenders (sale_id, tender_id, amount) VALUES (LAST_INSERT_ID(), @cash, 40);
+INSERT INTO sales (store_id, terminal_id, cashier_id, sale_no, status, total, created_at) VALUES (@s1, @p2, @mike, '0001', 'completed', 60, @today + INTERVAL 13 HOUR);
+INSERT INTO sale_tenders (sale_id, tender_id, amount) VALUES (LAST_INSERT_ID(), @card, 60);
+INSERT INTO sales (store_id, terminal_id, cashier_id, sale_no, status, total, created_at) VALUES (@s1, @p2, @mike, '0002', 'return', -20, @today + INTERVAL 14 HOUR);
+INSERT INTO sale_tenders (sale_id, tender_id, amount) VALUES (LAST_INSERT_ID(), @cash, -20);
+INSERT INTO sales (store_id, terminal_id, cashier_id, sale_no, status, total, created_at) VALUES (@s2, @b1, @mike, '0001', 'completed', 500, @today + INTERVAL 10 HOUR);
+INSERT INTO sale_tenders (sale_id, tender_id, amount) VALUES (LAST_INSERT_ID(), @cash, 500);
+INSERT INTO shifts (store_id, terminal_id, cashier_id, opened_at, closed_at, opening_float, expected_cash, closing_cash, variance, status)
+VALUES (@s1, @p1, @jane, @today + INTERVAL 9 HOUR, @today + INTERVAL 17 HOUR, 200, 280, 275, -5, 'closed');
+SET @shift := LAST_INSERT_ID();
+INSERT INTO cash_movements (shift_id, store_id, terminal_id, cashier_id, move_type, amount) VALUES
+  (@shift, @s1, @p1, @jane, 'cash_in', 50), (@shift, @s1, @p1, @jane, 'cash_out', 20), (@shift, @s1, @p1, @jane, 'safe_drop', 100);
+INSERT INTO shifts (store_id, terminal_id, cashier_id, opened_at, opening_float, status) VALUES (@s1, @p2, @mike, @today + INTERVAL 12 HOUR, 100, 'open');", 0);
+            }
+        }
+
+        private static void SelectStore(ComboBox combo, string code)
+        {
+            combo.SelectedItem = combo.Items.Cast<StoreItem>().Single(s => s.Code == code);
+        }
+
+        private static IEnumerable<string> Rows(ListView list)
+        {
+            return list.Items.Cast<ListViewItem>().Select(i => string.Join(" ", i.SubItems.Cast<ListViewItem.ListViewSubItem>().Select(c => c.Text)));
+        }
+
         private static string Sha256Hex(string text)
         {
             using (var sha = System.Security.Cryptography.SHA256.Create())
