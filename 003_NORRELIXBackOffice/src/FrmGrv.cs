@@ -419,6 +419,14 @@ namespace NORRELIX.BackOffice
             }
 
             DataGridViewRow row = grid.Rows[e.RowIndex];
+            if (row.IsNewRow)
+            {
+                // Mono ends the new row's edit before the typed value is in the cell; handle the
+                // edit again once the row holds it.
+                BeginInvoke(new Action(() => { if (!row.IsNewRow) Grid_CellEndEdit(sender, e); }));
+                return;
+            }
+
             string columnName = grid.Columns[e.ColumnIndex].Name;
             if (columnName == "SKU")
             {

@@ -249,11 +249,10 @@ namespace NORRELIX.BackOffice.Tests
                     Assert.Equal("15", Field<TextBox>(form, "txtDefaultVatRate").Text);
                     Set(form, "txtInvoice", "INV-77");
                     DataGridView grid = Field<DataGridView>(form, "grid");
-                    // Under Mono the grid's new row ends its first edit before it holds the value, so
-                    // the line is begun with its quantity and the SKU typed into the added row.
-                    TypeCell(grid, 0, "Qty", "3");
                     TypeCell(grid, 0, "SKU", "A100");
-                    Assert.Equal(("Cake Flour 1kg", "90.00"), ((string)grid.Rows[0].Cells["Name"].Value, (string)grid.Rows[0].Cells["CostInput"].Value));
+                    Assert.Equal(new object[] { "Cake Flour 1kg", "90.00", true, "15" },
+                        new[] { "Name", "CostInput", "Taxable", "VATRate" }.Select(c => grid.Rows[0].Cells[c].Value));
+                    TypeCell(grid, 0, "Qty", "3");
                     TypeCell(grid, 0, "CostInput", "115");
                     Assert.Equal(("VAT: 45.00", "Total Inc VAT: 345.00"), (Field<Label>(form, "lblVatAmt").Text, Field<Label>(form, "lblTotal").Text));
                     Click(form, "btnSave");
