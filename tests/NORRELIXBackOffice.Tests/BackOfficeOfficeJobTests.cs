@@ -34,7 +34,7 @@ namespace NORRELIX.BackOffice.Tests
                 }
 
                 using (var list = new FrmPromotions())
-                using (var boxes = new MessageBoxes().When<FrmPromotionEdit>(edit =>
+                using (var dialogs = new Dialogs().When<FrmPromotionEdit>(edit =>
                        {
                            Set(edit, "txtName", "Bread 3 for 40");
                            Field<ComboBox>(edit, "cboType").SelectedIndex = 2;
@@ -53,7 +53,7 @@ namespace NORRELIX.BackOffice.Tests
                     ListView rows = Field<ListView>(list, "lvItems");
                     Assert.Equal(new[] { "Bread 3 for 40", "Yes" }, new[] { rows.Items[0].Text, rows.Items[0].SubItems[8].Text });
 
-                    boxes.When<FrmPromotionEdit>(edit =>
+                    dialogs.When<FrmPromotionEdit>(edit =>
                     {
                         Assert.Equal(40m, decimal.Parse(Field<TextBox>(edit, "txtValue").Text));
                         Set(edit, "txtValue", "35");
@@ -64,7 +64,7 @@ namespace NORRELIX.BackOffice.Tests
                     Select(rows, "Bread 3 for 40");
                     Click(list, "btnToggle");
                     Assert.Equal("No", rows.Items[0].SubItems[8].Text);
-                    Assert.Empty(boxes.Texts);
+                    Assert.Empty(dialogs.Texts);
                 }
 
                 using (var conn = DbHelper.Open())
@@ -96,7 +96,7 @@ namespace NORRELIX.BackOffice.Tests
 
                 bool confirm = false;
                 using (var form = new FrmPricingBatch())
-                using (var boxes = new MessageBoxes(text => confirm ? DialogResult.Yes : DialogResult.No))
+                using (var dialogs = new Dialogs(text => confirm ? DialogResult.Yes : DialogResult.No))
                 {
                     form.Show();
                     ComboBox group = Field<ComboBox>(form, "cboGroup");
@@ -113,7 +113,7 @@ namespace NORRELIX.BackOffice.Tests
                     Assert.Equal(12.99m, Price(db, "D100"));
                     confirm = true;
                     Click(form, "btnApply");
-                    Assert.Equal(new[] { "Apply pricing update now?", "Apply pricing update now?", "Updated 1 items." }, boxes.Texts);
+                    Assert.Equal(new[] { "Apply pricing update now?", "Apply pricing update now?", "Updated 1 items." }, dialogs.Texts);
                 }
 
                 Assert.Equal((14.30m, 0m, 15m), (Price(db, "D100"), Price(db, "D200"), Price(db, "B100")));
@@ -145,16 +145,16 @@ UPDATE accounts SET balance = 200 WHERE id=@id;", conn))
                 }
 
                 using (var form = new FrmAccountTransactions(accountId))
-                using (var boxes = new MessageBoxes(text => DialogResult.No))
+                using (var dialogs = new Dialogs(text => DialogResult.No))
                 {
                     form.Show();
-                    boxes.When<FrmAccountTransactionEdit>(edit =>
+                    dialogs.When<FrmAccountTransactionEdit>(edit =>
                     {
                         Set(edit, "txtAmount", "250");
                         Click(edit, "btnSave");
                     });
                     Click(form, "btnAdd");
-                    boxes.When<FrmAccountTransactionEdit>(edit =>
+                    dialogs.When<FrmAccountTransactionEdit>(edit =>
                     {
                         Assert.Equal("Balance: 450.00", Field<Label>(edit, "lblBalance").Text.Split('/')[0].Trim());
                         Set(edit, "txtAmount", "100");
@@ -164,7 +164,7 @@ UPDATE accounts SET balance = 200 WHERE id=@id;", conn))
                         Click(edit, "btnSave");
                     });
                     Click(form, "btnAdd");
-                    Assert.Equal(new[] { "This charge will exceed the credit limit. Continue?" }, boxes.Texts);
+                    Assert.Equal(new[] { "This charge will exceed the credit limit. Continue?" }, dialogs.Texts);
                     Assert.Equal("Balance: 330.00 / Limit: 500.00", Field<Label>(form, "lblBalance").Text);
                     Assert.Equal(3, Field<ListView>(form, "lvItems").Items.Count);
                 }
@@ -197,19 +197,19 @@ INSERT INTO web_order_print_jobs (store_id, web_order_id, target_device, status)
                 }
 
                 using (var profile = new FrmStoreProfile())
-                using (var boxes = new MessageBoxes())
+                using (var dialogs = new Dialogs())
                 {
                     profile.Show();
                     Application.DoEvents();
-                    boxes.When<FrmStoreProfile>(page =>
+                    dialogs.When<FrmStoreProfile>(page =>
                     {
                         Press(page, "Create / Replace Print Agent Setup");
                         Click(page, "btnClose");
                     });
                     Press(profile, "Web Order Printing...");
-                    Assert.Equal(2, boxes.Texts.Count);
-                    Assert.StartsWith("Create a new Print Agent token?", boxes.Texts[0]);
-                    string[] setup = boxes.Texts[1].Split(new[] { "\r\n" }, StringSplitOptions.None);
+                    Assert.Equal(2, dialogs.Texts.Count);
+                    Assert.StartsWith("Create a new Print Agent token?", dialogs.Texts[0]);
+                    string[] setup = dialogs.Texts[1].Split(new[] { "\r\n" }, StringSplitOptions.None);
                     Assert.Equal(new[] { "Store Code: S01", "Device ID: PRINT-01", "Device Name: S01 Print Agent" }, setup.Skip(1).Take(3));
                     string token = setup[4].Substring("Device Token: ".Length);
                     Assert.Equal(43, token.Length);
@@ -252,11 +252,11 @@ UPDATE online_ordering_connector_commands SET status='failed', error_message='On
                 try
                 {
                     using (var profile = new FrmStoreProfile())
-                    using (var boxes = new MessageBoxes())
+                    using (var dialogs = new Dialogs())
                     {
                         profile.Show();
                         Application.DoEvents();
-                        boxes.When<FrmStoreProfile>(page =>
+                        dialogs.When<FrmStoreProfile>(page =>
                         {
                             Field<CheckBox>(page, "chkOnlineOrderingEnabled").Checked = true;
                             Field<ComboBox>(page, "cmbOnlineOrderingTransport").SelectedItem = "https";
@@ -266,13 +266,13 @@ UPDATE online_ordering_connector_commands SET status='failed', error_message='On
                             Click(page, "btnReplaceOnlineOrderingSecret");
                             Set(page, "txtOnlineOrderingSecret", secret);
                             Click(page, "btnTestOnlineOrdering");
-                            Assert.True(PumpUntil(() => boxes.Texts.Count == 1, 30));
+                            Assert.True(PumpUntil(() => dialogs.Texts.Count == 1, 30));
                             Click(page, "btnSyncOnlineOrdering");
-                            Assert.True(PumpUntil(() => boxes.Texts.Count == 2, 30));
+                            Assert.True(PumpUntil(() => dialogs.Texts.Count == 2, 30));
                             Click(page, "btnClose");
                         });
                         Press(profile, "Online Ordering...");
-                        Assert.Equal(new[] { "Connected to the online shop.", "Online shop unreachable." }, boxes.Texts);
+                        Assert.Equal(new[] { "Connected to the online shop.", "Online shop unreachable." }, dialogs.Texts);
                     }
                 }
                 finally
@@ -303,7 +303,7 @@ UPDATE online_ordering_connector_commands SET status='failed', error_message='On
                 SeedTillDay(db);
 
                 using (var reports = new FrmReports())
-                using (var boxes = new MessageBoxes())
+                using (var dialogs = new Dialogs())
                 {
                     reports.Show();
                     Application.DoEvents();
@@ -315,7 +315,7 @@ UPDATE online_ordering_connector_commands SET status='failed', error_message='On
                         tabs.SelectedTab = tabs.TabPages.Cast<TabPage>().Single(p => p.Text == tab);
                         Press(tabs.SelectedTab, "Load");
                     }
-                    Assert.Empty(boxes.Texts);
+                    Assert.Empty(dialogs.Texts);
 
                     Assert.Equal(new[]
                     {
@@ -341,7 +341,7 @@ UPDATE online_ordering_connector_commands SET status='failed', error_message='On
 
                 string report = null;
                 using (var cash = new FrmCashManagement())
-                using (var boxes = new MessageBoxes().When<FrmTextPreview>(preview =>
+                using (var dialogs = new Dialogs().When<FrmTextPreview>(preview =>
                        {
                            report = preview.Text + "\n" + Field<RichTextBox>(preview, "rtb").Text;
                            Click(preview, "btnClose");
@@ -354,7 +354,7 @@ UPDATE online_ordering_connector_commands SET status='failed', error_message='On
 
                     Select(shifts, "open");
                     Click(cash, "btnPrintZ");
-                    Assert.Equal(new[] { "Select a closed shift to print its Z report." }, boxes.Texts);
+                    Assert.Equal(new[] { "Select a closed shift to print its Z report." }, dialogs.Texts);
                     Assert.Null(report);
 
                     Select(shifts, "closed");

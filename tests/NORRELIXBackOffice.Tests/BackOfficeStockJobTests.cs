@@ -1,10 +1,10 @@
 /*
  * One test per Back Office product and stock job, worked through its screen as a user would (the
  * form's own boxes, lists and buttons): product add and edit with an image, product CSV import,
- * receive stock and stock count, stock transfer, GRV. Each checks what the job leaves in the database
- * (rows, stock on hand, prices, image files). Message boxes the screens show are answered by
- * ScreenScript.MessageBoxes and their texts kept for the asserts. They share the
- * machine-db-config collection with BackOfficeJobTests, since they move RuntimePaths' root.
+ * receive stock and stock count, stock transfer, GRV. Each checks what the job leaves in the
+ * database (rows, stock on hand, prices, image files). ScreenScript.Dialogs answers the message
+ * boxes the screens show and keeps their texts for the asserts. They share the machine-db-config
+ * collection with BackOfficeJobTests, since they move RuntimePaths' root.
  */
 using System;
 using System.Collections.Generic;
@@ -39,7 +39,7 @@ namespace NORRELIX.BackOffice.Tests
                 string png2 = SmallPng(db, "second.png", Color.Blue);
 
                 using (var add = new FrmProductEditSimple())
-                using (var boxes = new MessageBoxes())
+                using (var dialogs = new Dialogs())
                 {
                     add.Show();
                     Set(add, "txtCode", "B100");
@@ -51,7 +51,7 @@ namespace NORRELIX.BackOffice.Tests
                     Assert.Equal("Bakery", ((LookupItem)Field<ComboBox>(add, "cmbCategory").SelectedItem).Name);
                     ChooseImage(add, png);
                     Click(add, "btnSave");
-                    Assert.Empty(boxes.Texts);
+                    Assert.Empty(dialogs.Texts);
                     Assert.Equal(DialogResult.OK, add.DialogResult);
                 }
 
@@ -104,7 +104,7 @@ namespace NORRELIX.BackOffice.Tests
                 try
                 {
                     using (var form = new FrmProductImportCsv())
-                    using (var boxes = new MessageBoxes())
+                    using (var dialogs = new Dialogs())
                     {
                         form.Show();
                         Set(form, "txtFile", csv);
@@ -115,7 +115,7 @@ namespace NORRELIX.BackOffice.Tests
                         Assert.StartsWith("Preview loaded. Ready: 2. Errors: 1.", Field<Label>(form, "lblSummary").Text);
 
                         Click(form, "btnImport");
-                        Assert.Equal("Import complete.\r\n\r\nCreated: 1\r\nUpdated: 1", boxes.Texts.Single());
+                        Assert.Equal("Import complete.\r\n\r\nCreated: 1\r\nUpdated: 1", dialogs.Texts.Single());
                     }
 
                     ProductRecord cola = Product(db, "P1001");
@@ -148,7 +148,7 @@ namespace NORRELIX.BackOffice.Tests
                 }
 
                 using (var form = new FrmReceiveStockSimple())
-                using (var boxes = new MessageBoxes())
+                using (var dialogs = new Dialogs())
                 {
                     form.Show();
                     Set(form, "txtSearch", "M100");
@@ -158,13 +158,13 @@ namespace NORRELIX.BackOffice.Tests
                     Set(form, "txtQty", "6");
                     Set(form, "txtCost", "11.50");
                     Click(form, "btnReceive");
-                    Assert.Equal(new[] { "Stock received." }, boxes.Texts);
+                    Assert.Equal(new[] { "Stock received." }, dialogs.Texts);
                 }
                 ProductRecord received = Product(db, "M100");
                 Assert.Equal((10m, 11.50m), (received.StockOnHand, received.CostPrice));
 
                 using (var form = new FrmStockCountSimple())
-                using (var boxes = new MessageBoxes())
+                using (var dialogs = new Dialogs())
                 {
                     form.Show();
                     Select(Field<ListView>(form, "lvItems"), "M100");
@@ -173,7 +173,7 @@ namespace NORRELIX.BackOffice.Tests
                     Press(form, "Apply Count");
                     Select(Field<ListView>(form, "lvItems"), "M100");
                     Press(form, "Apply Count");
-                    Assert.Equal(new[] { "Stock count applied.", "No stock change was needed." }, boxes.Texts);
+                    Assert.Equal(new[] { "Stock count applied.", "No stock change was needed." }, dialogs.Texts);
                 }
                 Assert.Equal(7m, Product(db, "M100").StockOnHand);
                 Assert.Equal(0m, Product(db, "M200").StockOnHand);
@@ -201,7 +201,7 @@ namespace NORRELIX.BackOffice.Tests
                 }
 
                 using (var form = new FrmStockTransfer())
-                using (var boxes = new MessageBoxes())
+                using (var dialogs = new Dialogs())
                 {
                     form.Show();
                     Field<ComboBox>(form, "cmbTo").SelectedItem = Field<ComboBox>(form, "cmbTo").Items.Cast<StoreItem>().Single(s => s.Code == "S02");
@@ -215,7 +215,7 @@ namespace NORRELIX.BackOffice.Tests
                     Set(form, "txtQty", "7");
                     Click(form, "btnAdd");
                     Click(form, "btnSave");
-                    Assert.Equal(new[] { "Transfer completed", "Transfer failed. Insufficient stock for SKU: F100" }, boxes.Texts);
+                    Assert.Equal(new[] { "Transfer completed", "Transfer failed. Insufficient stock for SKU: F100" }, dialogs.Texts);
                 }
 
                 using (var conn = DbHelper.Open())
@@ -242,7 +242,7 @@ namespace NORRELIX.BackOffice.Tests
                 }
 
                 using (var form = new FrmGrv())
-                using (var boxes = new MessageBoxes())
+                using (var dialogs = new Dialogs())
                 {
                     form.Show();
                     Application.DoEvents();
@@ -256,9 +256,9 @@ namespace NORRELIX.BackOffice.Tests
                     TypeCell(grid, 0, "CostInput", "115");
                     Assert.Equal(("VAT: 45.00", "Total Inc VAT: 345.00"), (Field<Label>(form, "lblVatAmt").Text, Field<Label>(form, "lblTotal").Text));
                     Click(form, "btnSave");
-                    Assert.StartsWith("GRV saved. No: GRV-", boxes.Texts[0]);
-                    Assert.StartsWith("dialog: ", boxes.Texts[1]);
-                    Assert.Equal(2, boxes.Texts.Count);
+                    Assert.StartsWith("GRV saved. No: GRV-", dialogs.Texts[0]);
+                    Assert.StartsWith("dialog: ", dialogs.Texts[1]);
+                    Assert.Equal(2, dialogs.Texts.Count);
                     Assert.Equal(0, grid.Rows.Cast<DataGridViewRow>().Count(r => !r.IsNewRow));
                 }
 

@@ -1,8 +1,8 @@
 /*
- * Test helper for working a Back Office screen as a user does: its boxes and buttons are the
- * form's private fields, read by name; MessageBoxes answers the message boxes the screen shows
- * (Mono's MessageBoxForm; file and print dialogs are cancelled) from a WinForms timer, which ticks inside their modal loop, and keeps
- * their texts, and fills the screen's own dialogs as told (When).
+ * Test helper for working a Back Office screen as a user does: its boxes, lists and buttons are the
+ * form's private fields, read by name. Dialogs, from a WinForms timer (which ticks inside a modal
+ * loop), answers the message boxes the screen shows (Mono's MessageBoxForm) and keeps their texts,
+ * cancels file and print dialogs, and works the screen's own dialogs as the test tells it (When).
  */
 using System;
 using System.Collections.Generic;
@@ -74,13 +74,12 @@ namespace NORRELIX.BackOffice.Tests
             Application.DoEvents();
         }
 
-        internal sealed class MessageBoxes : IDisposable
+        internal sealed class Dialogs : IDisposable
         {
             private static readonly Type BoxType = typeof(MessageBox).GetNestedType("MessageBoxForm", BindingFlags.NonPublic);
             private static readonly FieldInfo BoxText = BoxType.GetField("msgbox_text", BindingFlags.Instance | BindingFlags.NonPublic);
             private readonly Timer _timer = new Timer { Interval = 20 };
             private readonly Func<string, DialogResult> _answer;
-
             private readonly Dictionary<Type, Action<Form>> _dialogs = new Dictionary<Type, Action<Form>>();
             private readonly HashSet<Form> _filled = new HashSet<Form>();
             private readonly List<Exception> _failures = new List<Exception>();
@@ -88,7 +87,7 @@ namespace NORRELIX.BackOffice.Tests
             public List<string> Texts { get; } = new List<string>();
 
             /// <summary>Works each dialog of type T the screen opens from now on, once, with fill.</summary>
-            public MessageBoxes When<T>(Action<T> fill) where T : Form
+            public Dialogs When<T>(Action<T> fill) where T : Form
             {
                 _filled.UnionWith(Application.OpenForms.OfType<T>());
                 _dialogs[typeof(T)] = form => fill((T)form);
@@ -96,7 +95,7 @@ namespace NORRELIX.BackOffice.Tests
             }
 
             /// <summary>Answers every box with OK, or with what answer gives for its text.</summary>
-            public MessageBoxes(Func<string, DialogResult> answer = null)
+            public Dialogs(Func<string, DialogResult> answer = null)
             {
                 _answer = answer ?? (text => DialogResult.OK);
                 _timer.Tick += delegate
@@ -111,9 +110,9 @@ namespace NORRELIX.BackOffice.Tests
                         }
                         else if (_dialogs.TryGetValue(box.GetType(), out Action<Form> fill) && _filled.Add(box))
                         {
-                            // Run from the message loop, not this tick, so that the timer
-                            // still answers the boxes the dialog shows.
-                            // A failure closes the dialog; Dispose throws it again.
+                            // Run from the message loop, not this tick, so that the timer still
+                            // answers the message boxes the dialog shows. A failure closes the
+                            // dialog; Dispose throws it again.
                             box.BeginInvoke(new Action(() =>
                             {
                                 try { fill(box); }
