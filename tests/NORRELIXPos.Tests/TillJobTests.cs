@@ -10,7 +10,6 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using System.Threading;
 using System.Windows.Forms;
 using Xunit;
 
@@ -39,25 +38,6 @@ namespace NORRELIX.Pos.Tests
         private decimal StockOnHand()
         {
             return Convert.ToDecimal(_db.Scalar("SELECT qty_on_hand FROM stock_balances WHERE stock_item_id = 1"));
-        }
-
-        /// <summary>
-        /// Pay, the shift's opening float (asked at the first sale of a shift), cash tendered.
-        /// </summary>
-        private static TillScript PayCash(TillScript till, string tendered, bool firstOfShift = true)
-        {
-            till.OnMain("pay", f => TillScript.Press(f, "Tender"));
-            if (firstOfShift)
-                till.OnDialog("Opening Float", d => { TillScript.Type(d, b => true, "500"); TillScript.Press(d, "OK"); });
-            return till
-                .On<FrmTender>(d => { TillScript.Type(d, b => b.Name == "txtTendered", tendered); TillScript.Press(d, "Complete Tender"); })
-                .Message("Sale");
-        }
-
-        private static void ManagerApproves(FrmManagerApproval dialog)
-        {
-            TillScript.Type(dialog, b => true, TillDatabase.ManagerPin);
-            TillScript.Press(dialog, "Approve");
         }
 
         [Fact]
@@ -155,9 +135,9 @@ FROM account_transactions x JOIN accounts a ON a.id = x.account_id LEFT JOIN sal
             var till = new TillScript()
                 .OnMain("scan", f => TillScript.Scan(f, "2*1001"))
                 .OnMain("discount", f => TillScript.Press(f, "Discount"))
-                .On<FrmManagerApproval>(ManagerApproves)
+                .On<FrmManagerApproval>(TillScript.ManagerApproves)
                 .OnDialog("Discount", d => { TillScript.Type(d, b => true, "10%"); TillScript.Press(d, "OK"); });
-            PayCash(till, "30").Run();
+            till.PayCash("30").Run();
 
             Assert.Equal("30.0000|3.0000|27.0000|3.5200", Row("SELECT CONCAT_WS('|', subtotal, discount_total, total, tax_total) FROM sales"));
             Assert.Equal("3.0000", Row("SELECT FORMAT(discount, 4) FROM sale_items"));
@@ -172,7 +152,7 @@ FROM account_transactions x JOIN accounts a ON a.id = x.account_id LEFT JOIN sal
 VALUES (1, 'Bread 2 for 25', 'multi_buy_price', 'plu', 25.00, 1, 2);");
             TillScript.Login(_db, TillDatabase.CashierPin);
             var till = new TillScript().OnMain("scan", f => TillScript.Scan(f, "2*1001"));
-            PayCash(till, "25").Run();
+            till.PayCash("25").Run();
 
             Assert.Equal("25.0000", Row("SELECT total FROM sales"));
             Assert.Equal("2.0000|12.5000|25.0000", Row("SELECT CONCAT_WS('|', qty, unit_price, line_total) FROM sale_items"));
@@ -189,7 +169,7 @@ VALUES (1, 'Bread 2 for 25', 'multi_buy_price', 'plu', 25.00, 1, 2);");
                 .OnDialog("Hold Sale", d => { TillScript.Type(d, b => true, "Table 4"); TillScript.Press(d, "OK"); })
                 .Message("Hold")
                 .OnMain("next customer", f => TillScript.Scan(f, "1001"));
-            PayCash(till, "15")
+            till.PayCash("15")
                 .OnMain("recall", f => TillScript.Press(f, "Recall"))
                 .On<FrmHoldRecall>(d =>
                 {
@@ -197,7 +177,7 @@ VALUES (1, 'Bread 2 for 25', 'multi_buy_price', 'plu', 25.00, 1, 2);");
                     list.Items.Cast<ListViewItem>().Single(i => i.Text == "Table 4").Selected = true;
                     TillScript.Press(d, "Load");
                 });
-            PayCash(till, "30", firstOfShift: false).Run();
+            till.PayCash("30", firstOfShift: false).Run();
 
             Assert.Contains("Hold: Sale held: Table 4", till.Messages);
             Assert.Equal("15.0000 1.0000|30.0000 2.0000", Row(@"
@@ -211,19 +191,14 @@ SELECT GROUP_CONCAT(CONCAT_WS(' ', s.total, si.qty) ORDER BY s.id SEPARATOR '|')
         {
             string port = "/dev/ttyUSBnx004x" + Process.GetCurrentProcess().Id;
             string output = Path.Combine(Path.GetTempPath(), "nx004-xreport-" + Guid.NewGuid().ToString("N"));
-            var printer = Process.Start(new ProcessStartInfo("python3",
-                "\"" + Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "stubs", "serial_receipt_printer.py") + "\" --link " + port + " --out \"" + output + "\"")
-            {
-                UseShellExecute = false,
-                RedirectStandardOutput = true
-            });
+            var printer = TillScript.StartSerialPrinter(port, output);
             try
             {
                 Assert.StartsWith("ready", printer.StandardOutput.ReadLine());
                 _db.SetTerminalValue("receipt_output_mode", "SerialReceiptPrinter");
                 _db.SetTerminalValue("serial_receipt_port", port);
                 TillScript.Login(_db, TillDatabase.CashierPin);
-                PayCash(new TillScript().OnMain("scan", f => TillScript.Scan(f, "2*1001")), "50").Run();
+                new TillScript().OnMain("scan", f => TillScript.Scan(f, "2*1001")).PayCash("50").Run();
                 // Later, after the cashier has logged in again.
                 TillScript.Login(_db, TillDatabase.CashierPin);
                 var till = new TillScript()
@@ -242,7 +217,7 @@ SELECT GROUP_CONCAT(CONCAT_WS(' ', s.total, si.qty) ORDER BY s.id SEPARATOR '|')
                 till.Run();
 
                 Assert.Contains("Shift: X report printed.", till.Messages);
-                string report = WaitFor(() => Directory.Exists(output)
+                string report = TillScript.WaitFor(() => Directory.Exists(output)
                     ? Directory.GetFiles(output, "receipt-*.txt").Select(File.ReadAllText).FirstOrDefault(t => t.Contains("X Report"))
                     : null);
                 Assert.True(report != null, "No X report reached the printer");
@@ -254,10 +229,7 @@ SELECT GROUP_CONCAT(CONCAT_WS(' ', s.total, si.qty) ORDER BY s.id SEPARATOR '|')
             }
             finally
             {
-                printer.Kill();
-                printer.WaitForExit();
-                File.Delete(port);
-                if (Directory.Exists(output)) Directory.Delete(output, true);
+                TillScript.StopSerialPrinter(printer, port, output);
             }
         }
 
@@ -287,7 +259,7 @@ VALUES (1, 1, 2, 'active', NOW());");
         {
             WebOrderReadyForThePos();
             TillScript.Login(_db, TillDatabase.CashierPin);
-            PayCash(RecallWebOrder(new TillScript()), "30").Run();
+            RecallWebOrder(new TillScript()).PayCash("30").Run();
 
             Assert.Equal("paid|paid|30.0000", Row(@"
 SELECT CONCAT_WS('|', w.status, w.payment_status, s.total) FROM web_orders w JOIN sales s ON s.id = w.sale_id"));
@@ -308,14 +280,14 @@ SELECT CONCAT_WS('|', w.status, w.payment_status, s.total) FROM web_orders w JOI
                 .OnDialog("Hold Sale", d => { TillScript.Type(d, b => true, "Ann web order"); TillScript.Press(d, "OK"); })
                 .Message("Hold")
                 .OnMain("next customer", f => TillScript.Scan(f, "1001"));
-            PayCash(till, "15")
+            till.PayCash("15")
                 .OnMain("recall", f => TillScript.Press(f, "Recall"))
                 .On<FrmHoldRecall>(d =>
                 {
                     TillScript.All<ListView>(d).Single().Items.Cast<ListViewItem>().Single(i => i.Text == "Ann web order").Selected = true;
                     TillScript.Press(d, "Load");
                 });
-            PayCash(till, "30", firstOfShift: false).Run();
+            till.PayCash("30", firstOfShift: false).Run();
 
             Assert.Equal("paid|30.0000", Row("SELECT CONCAT_WS('|', w.status, s.total) FROM web_orders w JOIN sales s ON s.id = w.sale_id"));
             Assert.Equal("converted", Row("SELECT status FROM web_order_stock_reservations"));
@@ -337,7 +309,7 @@ SELECT CONCAT_WS('|', w.status, w.payment_status, s.total) FROM web_orders w JOI
                     boxes[3].Text = "Milk for the staff room";
                     TillScript.Press(d, "Save Expense");
                 })
-                .On<FrmManagerApproval>(ManagerApproves)
+                .On<FrmManagerApproval>(TillScript.ManagerApproves)
                 .Message("Expense")
                 .On<FrmExpense>(d => TillScript.Press(d, "Close"));
             till.Run();
@@ -349,17 +321,6 @@ FROM expenses e JOIN expense_types t ON t.id = e.expense_type_id JOIN users u ON
             Assert.Equal("cash_out|45.0000|General Expense - Milk for the staff room", Row(@"
 SELECT CONCAT_WS('|', m.move_type, m.amount, m.reason) FROM cash_movements m JOIN shifts s ON s.id = m.shift_id WHERE s.status = 'open'"));
             Assert.Equal(155m, AppSession.ExpectedCash());
-        }
-
-        private static T WaitFor<T>(Func<T> probe) where T : class
-        {
-            for (int i = 0; i < 100; i++)
-            {
-                T value = probe();
-                if (value != null) return value;
-                Thread.Sleep(200);
-            }
-            return null;
         }
     }
 }

@@ -5,11 +5,9 @@
  * the store's VAT number on the receipt.
  */
 using System;
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Reflection;
-using System.Threading;
 using System.Windows.Forms;
 using Xunit;
 
@@ -23,12 +21,6 @@ namespace NORRELIX.Pos.Tests
         public void Dispose()
         {
             _db.Dispose();
-        }
-
-        private static void Approve(FrmManagerApproval dialog)
-        {
-            TillScript.Type(dialog, b => true, TillDatabase.ManagerPin);
-            TillScript.Press(dialog, "Approve");
         }
 
         [Fact]
@@ -54,13 +46,10 @@ namespace NORRELIX.Pos.Tests
             var till = new TillScript()
                 .OnMain("scan", f => TillScript.Scan(f, "1001"))
                 .OnMain("price change", f => TillScript.Press(f, "Price Change"))
-                .On<FrmManagerApproval>(Approve)
+                .On<FrmManagerApproval>(TillScript.ManagerApproves)
                 .OnDialog("Override Price", d => { TillScript.Type(d, b => true, "12.00"); TillScript.Press(d, "OK"); })
                 .OnMain("scan again", f => TillScript.Scan(f, "1001"))
-                .OnMain("pay", f => TillScript.Press(f, "Tender"))
-                .OnDialog("Opening Float", d => { TillScript.Type(d, b => true, "500"); TillScript.Press(d, "OK"); })
-                .On<FrmTender>(d => { TillScript.Type(d, b => b.Name == "txtTendered", "30"); TillScript.Press(d, "Complete Tender"); })
-                .Message("Sale");
+                .PayCash("30");
             till.Run();
 
             // The overridden loaf at 12.00, the one added after it at the promotion's 13.50.
@@ -83,7 +72,7 @@ namespace NORRELIX.Pos.Tests
             TillScript.Login(_db, TillDatabase.CashierPin);
             var till = new TillScript()
                 .TillFunction("Z Report")
-                .On<FrmManagerApproval>(Approve)
+                .On<FrmManagerApproval>(TillScript.ManagerApproves)
                 .OnDialog("Cash Up", d => { TillScript.Type(d, b => true, "200"); TillScript.Press(d, "OK"); })
                 .Message("Shift");
             till.Run();
@@ -123,7 +112,7 @@ namespace NORRELIX.Pos.Tests
             bool launchEnabled = false;
             var till = new TillScript()
                 .TillFunction("Back Office")
-                .On<FrmManagerApproval>(Approve)
+                .On<FrmManagerApproval>(TillScript.ManagerApproves)
                 .On<FrmBackOffice>(d =>
                 {
                     path = TillScript.All<TextBox>(d).Single().Text;
@@ -149,34 +138,14 @@ namespace NORRELIX.Pos.Tests
             TillScript.Login(_db, TillDatabase.CashierPin);
             new TillScript()
                 .OnMain("scan", f => TillScript.Scan(f, "2*1001"))
-                .OnMain("pay", f => TillScript.Press(f, "Tender"))
-                .OnDialog("Opening Float", d => { TillScript.Type(d, b => true, "500"); TillScript.Press(d, "OK"); })
-                .On<FrmTender>(d => { TillScript.Type(d, b => b.Name == "txtTendered", "30"); TillScript.Press(d, "Complete Tender"); })
-                .Message("Sale")
+                .PayCash("30")
                 .Run();
 
             string receiptNo = AppSession.LastReceiptNo;
-            string text = null;
-            for (int i = 0; i < 100 && text == null; i++, Thread.Sleep(200))
-            {
-                text = new[] { Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Personal), "PDF"), "/var/spool/cups-pdf/ANONYMOUS" }
-                    .Where(Directory.Exists)
-                    .SelectMany(dir => Directory.GetFiles(dir, "*.pdf"))
-                    .Where(file => File.GetLastWriteTime(file) >= started)
-                    .Select(PdfText)
-                    .FirstOrDefault(t => t.Contains("Receipt Ref: " + receiptNo));
-            }
+            string text = TillScript.PrintedPdfText(started, "Receipt Ref: " + receiptNo);
             Assert.True(text != null, "No PDF holds receipt " + receiptNo);
             Assert.Contains("VAT: 4111111111\n", text);
             Assert.Matches(@"VAT:\s+R 3\.91", text);
-        }
-
-        private static string PdfText(string file)
-        {
-            var pdftotext = Process.Start(new ProcessStartInfo("pdftotext", "\"" + file + "\" -") { UseShellExecute = false, RedirectStandardOutput = true });
-            string text = pdftotext.StandardOutput.ReadToEnd();
-            pdftotext.WaitForExit();
-            return text;
         }
 
         [Fact]

@@ -7,7 +7,6 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using System.Threading;
 using System.Windows.Forms;
 using Xunit;
 
@@ -35,10 +34,7 @@ namespace NORRELIX.Pos.Tests
         {
             return till
                 .OnMain("scan", f => TillScript.Scan(f, "2*1001"))
-                .OnMain("pay", f => TillScript.Press(f, "Tender"))
-                .OnDialog("Opening Float", d => { TillScript.Type(d, b => true, "500"); TillScript.Press(d, "OK"); })
-                .On<FrmTender>(d => { TillScript.Type(d, b => b.Name == "txtTendered", tendered); TillScript.Press(d, "Complete Tender"); })
-                .Message("Sale");
+                .PayCash(tendered);
         }
 
         [Fact]
@@ -144,7 +140,7 @@ FROM cash_movements m JOIN shifts s ON s.id = m.shift_id WHERE s.status = 'open'
                 })
                 .Message("Manager Approval")
                 .OnMain("discount again", f => TillScript.Press(f, "Discount"))
-                .On<FrmManagerApproval>(d => { TillScript.Type(d, b => true, TillDatabase.ManagerPin); TillScript.Press(d, "Approve"); })
+                .On<FrmManagerApproval>(TillScript.ManagerApproves)
                 .OnDialog("Discount", d => { TillScript.Type(d, b => true, "10%"); TillScript.Press(d, "OK"); });
             till.Run();
 
@@ -184,23 +180,10 @@ FROM approval_requests r LEFT JOIN users u ON u.id = r.resolved_by WHERE r.actio
             Assert.Contains(till.Messages, m => m.Contains("Receipt printed."));
             // The PDF printer names its files from the job title; the receipt is known by its text.
             string receiptNo = AppSession.LastReceiptNo;
-            string text = WaitFor(() => new[] { Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Personal), "PDF"), "/var/spool/cups-pdf/ANONYMOUS" }
-                .Where(Directory.Exists)
-                .SelectMany(dir => Directory.GetFiles(dir, "*.pdf"))
-                .Where(file => File.GetLastWriteTime(file) >= started)
-                .Select(PdfText)
-                .FirstOrDefault(t => t.Contains("Receipt Ref: " + receiptNo)));
+            string text = TillScript.PrintedPdfText(started, "Receipt Ref: " + receiptNo);
             Assert.True(text != null, "No PDF holds receipt " + receiptNo);
             Assert.Contains("Cashier: Cara Cashier", text);
             Assert.Matches(@"Total:\s+R 30\.00", text);
-        }
-
-        private static string PdfText(string file)
-        {
-            var pdftotext = Process.Start(new ProcessStartInfo("pdftotext", "\"" + file + "\" -") { UseShellExecute = false, RedirectStandardOutput = true });
-            string text = pdftotext.StandardOutput.ReadToEnd();
-            pdftotext.WaitForExit();
-            return text;
         }
 
         [Fact]
@@ -208,12 +191,7 @@ FROM approval_requests r LEFT JOIN users u ON u.id = r.resolved_by WHERE r.actio
         {
             string port = "/dev/ttyUSBnx004t" + Process.GetCurrentProcess().Id;
             string output = Path.Combine(Path.GetTempPath(), "nx004-serial-" + Guid.NewGuid().ToString("N"));
-            var printer = Process.Start(new ProcessStartInfo("python3",
-                "\"" + Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "stubs", "serial_receipt_printer.py") + "\" --link " + port + " --out \"" + output + "\"")
-            {
-                UseShellExecute = false,
-                RedirectStandardOutput = true
-            });
+            var printer = TillScript.StartSerialPrinter(port, output);
             try
             {
                 Assert.StartsWith("ready", printer.StandardOutput.ReadLine());
@@ -225,30 +203,16 @@ FROM approval_requests r LEFT JOIN users u ON u.id = r.resolved_by WHERE r.actio
                 till.Run();
 
                 Assert.Contains(till.Messages, m => m.Contains("Receipt printed."));
-                string receipt = WaitFor(() => Directory.GetFiles(output, "receipt-*.txt").Select(File.ReadAllText).FirstOrDefault());
+                string receipt = TillScript.WaitFor(() => Directory.GetFiles(output, "receipt-*.txt").Select(File.ReadAllText).FirstOrDefault());
                 Assert.Contains("Receipt Ref: " + AppSession.LastReceiptNo, receipt);
                 Assert.Contains("NORRELIX Test Store", receipt);
                 Assert.Contains("(cut)", receipt);
-                Assert.Contains("drawer pulse", WaitFor(() => File.Exists(Path.Combine(output, "drawer.log")) ? File.ReadAllText(Path.Combine(output, "drawer.log")) : null));
+                Assert.Contains("drawer pulse", TillScript.WaitFor(() => File.Exists(Path.Combine(output, "drawer.log")) ? File.ReadAllText(Path.Combine(output, "drawer.log")) : null));
             }
             finally
             {
-                printer.Kill();
-                printer.WaitForExit();
-                File.Delete(port);
-                if (Directory.Exists(output)) Directory.Delete(output, true);
+                TillScript.StopSerialPrinter(printer, port, output);
             }
-        }
-
-        private static T WaitFor<T>(Func<T> probe) where T : class
-        {
-            for (int i = 0; i < 100; i++)
-            {
-                T value = probe();
-                if (value != null) return value;
-                Thread.Sleep(200);
-            }
-            return null;
         }
     }
 }
