@@ -3,13 +3,13 @@
  * its lines and closing balance, as its preview shows them.
  */
 using System;
-using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Threading;
 using System.Windows.Forms;
 using Xunit;
+using static NORRELIX.BackOffice.Tests.ScreenScript;
 
 namespace NORRELIX.BackOffice.Tests
 {
@@ -70,21 +70,6 @@ namespace NORRELIX.BackOffice.Tests
             Assert.Matches(@"Account charge\s+R 150\.00\s+R 150\.00", text);
             Assert.Matches(@"Payment received\s+-R 40\.00\s+R 110\.00", text);
             Assert.Matches(@"Closing Balance\s+R 110\.00", text);
-        }
-
-        private static void Press(Control root, string label)
-        {
-            Button button = AllButtons(root).First(b => b.Visible && b.Text == label);
-            button.PerformClick();
-        }
-
-        private static IEnumerable<Button> AllButtons(Control root)
-        {
-            foreach (Control child in root.Controls)
-            {
-                if (child is Button b) yield return b;
-                foreach (Button inner in AllButtons(child)) yield return inner;
-            }
         }
 
         private static string PdfText(string file)

@@ -15,6 +15,7 @@ using System.Windows.Forms;
 using MySql.Data.MySqlClient;
 using NORRELIX.Shared;
 using Xunit;
+using static NORRELIX.BackOffice.Tests.ScreenScript;
 
 namespace NORRELIX.BackOffice.Tests
 {
@@ -27,26 +28,9 @@ namespace NORRELIX.BackOffice.Tests
             using (var db = new TestDatabase())
             using (new MachineDbConfigScope(db))
             {
-                using (var conn = DbHelper.Open())
+                using (FrmMain main = LoginAndShowMain())
                 {
-                    DbHelper.GetOrCreateDefaultStoreId(conn);
-                    Assert.True(DbHelper.EnsureDefaultAdminUser(conn));
-                }
-
-                using (var login = new FrmLogin())
-                {
-                    login.Show();
-                    Field<TextBox>(login, "txtUser").Text = "Admin";
-                    Field<TextBox>(login, "txtPin").Text = "1234";
-                    Field<Button>(login, "btnLogin").PerformClick();
-                    Assert.Equal(DialogResult.OK, login.DialogResult);
-                }
-                Assert.Equal("Admin", BackOfficeSession.Username);
-
-                using (var main = new FrmMain())
-                {
-                    main.Show();
-                    Application.DoEvents();
+                    Assert.Equal("Admin", BackOfficeSession.Username);
                     TabControl tabs = Field<TabControl>(main, "tabs");
                     Assert.IsType<FrmDashboard>(tabs.SelectedTab.Tag);
 
@@ -268,30 +252,25 @@ namespace NORRELIX.BackOffice.Tests
             return new DbConfig { Host = b.Server, Port = (int)b.Port, Database = db.Name, Username = b.UserID, Password = b.Password };
         }
 
-        private static string Scalar(MySqlConnection conn, string sql)
+        internal static string Scalar(MySqlConnection conn, string sql)
         {
             using (var cmd = new MySqlCommand(sql, conn))
                 return Convert.ToString(cmd.ExecuteScalar());
         }
 
-        private static T Field<T>(object owner, string name)
+        /// <summary>Runs the SQL with @s as the store id.</summary>
+        internal static void Execute(MySqlConnection conn, string sql, long storeId)
         {
-            return (T)owner.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(owner);
+            using (var cmd = new MySqlCommand(sql, conn))
+            {
+                cmd.Parameters.AddWithValue("@s", storeId);
+                cmd.ExecuteNonQuery();
+            }
         }
 
         private static T Find<T>(Control owner, string name) where T : Control
         {
             return (T)owner.Controls.Find(name, true).Single();
-        }
-
-        private static IEnumerable<Control> AllControls(Control owner)
-        {
-            foreach (Control child in owner.Controls)
-            {
-                yield return child;
-                foreach (Control inner in AllControls(child))
-                    yield return inner;
-            }
         }
 
         /// <summary>

@@ -13,6 +13,7 @@ using System.Windows.Forms;
 using MySql.Data.MySqlClient;
 using NORRELIX.Shared;
 using Xunit;
+using static NORRELIX.BackOffice.Tests.BackOfficeJobTests;
 using static NORRELIX.BackOffice.Tests.ScreenScript;
 
 namespace NORRELIX.BackOffice.Tests
@@ -431,21 +432,6 @@ INSERT INTO shifts (store_id, terminal_id, cashier_id, opened_at, opening_float,
         {
             using (var sha = System.Security.Cryptography.SHA256.Create())
                 return string.Concat(sha.ComputeHash(System.Text.Encoding.UTF8.GetBytes(text)).Select(b => b.ToString("x2")));
-        }
-
-        private static string Scalar(MySqlConnection conn, string sql)
-        {
-            using (var cmd = new MySqlCommand(sql, conn))
-                return Convert.ToString(cmd.ExecuteScalar());
-        }
-
-        private static void Execute(MySqlConnection conn, string sql, long storeId)
-        {
-            using (var cmd = new MySqlCommand(sql, conn))
-            {
-                cmd.Parameters.AddWithValue("@s", storeId);
-                cmd.ExecuteNonQuery();
-            }
         }
 
         private static decimal Price(TestDatabase db, string code)

@@ -2,15 +2,15 @@
  * Back Office jobs worked through their screens as BackOfficeJobTests does: the main window's
  * screen search typed with the keyboard, one page per screen whichever way it is opened, the GRV
  * and the stock adjustment where two stores hold the same SKU, and cancelling a web order that
- * holds stock. Modal message boxes and prompts are answered by a forms timer while the action runs.
+ * holds stock. ScreenScript.Dialogs answers the modal message boxes and prompts.
  */
 using System;
-using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
 using System.Windows.Forms;
-using MySql.Data.MySqlClient;
 using Xunit;
+using static NORRELIX.BackOffice.Tests.BackOfficeJobTests;
+using static NORRELIX.BackOffice.Tests.ScreenScript;
 
 namespace NORRELIX.BackOffice.Tests
 {
@@ -65,15 +65,16 @@ namespace NORRELIX.BackOffice.Tests
                 using (var conn = DbHelper.Open())
                 {
                     long s01 = DbHelper.GetOrCreateDefaultStoreId(conn);
-                    Exec(conn, "INSERT INTO stores (code, name) VALUES ('S02', 'Second Store')");
+                    Execute(conn, "INSERT INTO stores (code, name) VALUES ('S02', 'Second Store')", 0);
                     // S02's C700 is the older row, so a lookup without the store finds it first.
-                    Exec(conn, "INSERT INTO stock_items (store_id, sku, name, cost_price) SELECT id, 'C700', 'Cake Flour 1kg (S02)', 20 FROM stores WHERE code='S02'");
-                    Exec(conn, "INSERT INTO stock_items (store_id, sku, name, cost_price) VALUES (" + s01 + ", 'C700', 'Cake Flour 1kg', 20)");
+                    Execute(conn, "INSERT INTO stock_items (store_id, sku, name, cost_price) SELECT id, 'C700', 'Cake Flour 1kg (S02)', 20 FROM stores WHERE code='S02'", 0);
+                    Execute(conn, "INSERT INTO stock_items (store_id, sku, name, cost_price) VALUES (" + s01 + ", 'C700', 'Cake Flour 1kg', 20)", 0);
                     s01Item = Convert.ToInt64(Scalar(conn, "SELECT id FROM stock_items WHERE store_id=" + s01));
                     DbHelper.InsertSupplier(conn, "Mill Co", "", "", "", false, 0.15m, true, "", true);
                 }
 
                 using (var grv = new FrmGrv())
+                using (var dialogs = new Dialogs())
                 {
                     grv.Show();
                     Application.DoEvents();
@@ -83,11 +84,12 @@ namespace NORRELIX.BackOffice.Tests
                     Assert.Equal("Cake Flour 1kg", grid.Rows[0].Cells["Name"].Value);
                     EnterCell(grid, "Qty", "3");
                     EnterCell(grid, "CostInput", "20");
-                    List<string> messages = AnswerDialogs(() => Field<Button>(grv, "btnSave").PerformClick(), f => DialogResult.Cancel);
-                    Assert.StartsWith("GRV: GRV saved.", messages.First());
+                    Click(grv, "btnSave");
+                    Assert.StartsWith("GRV: GRV saved.", dialogs.Messages.First());
                 }
 
                 using (var adjust = new FrmStockAdjust())
+                using (var dialogs = new Dialogs())
                 {
                     adjust.Show();
                     Application.DoEvents();
@@ -95,8 +97,8 @@ namespace NORRELIX.BackOffice.Tests
                     EnterCell(grid, "SKU", "C700");
                     Assert.Equal("Cake Flour 1kg", grid.Rows[0].Cells["Name"].Value);
                     EnterCell(grid, "Qty", "-1");
-                    Assert.Equal(new[] { "Stock Adjust: Adjustment saved" },
-                        AnswerDialogs(() => Field<Button>(adjust, "btnSave").PerformClick(), f => DialogResult.OK));
+                    Click(adjust, "btnSave");
+                    Assert.Equal(new[] { "Stock Adjust: Adjustment saved" }, dialogs.Messages);
                 }
 
                 using (var conn = DbHelper.Open())
@@ -119,12 +121,12 @@ namespace NORRELIX.BackOffice.Tests
                 using (var conn = DbHelper.Open())
                 {
                     long store = DbHelper.GetDefaultStoreId(conn);
-                    Exec(conn, "INSERT INTO stock_items (store_id, sku, name) VALUES (" + store + ", 'B100', 'White Bread 700g')");
-                    Exec(conn, "INSERT INTO web_orders (store_id, order_no, simple_order_no, customer_name, status, payment_mode, payment_status, total, created_at, updated_at) " +
-                               "VALUES (" + store + ", 'WEB-1001', 1001, 'Ann Smith', 'new', 'pay_on_collection', 'payment_due', 30, NOW(), NOW())");
+                    Execute(conn, "INSERT INTO stock_items (store_id, sku, name) VALUES (" + store + ", 'B100', 'White Bread 700g')", 0);
+                    Execute(conn, "INSERT INTO web_orders (store_id, order_no, simple_order_no, customer_name, status, payment_mode, payment_status, total, created_at, updated_at) " +
+                               "VALUES (" + store + ", 'WEB-1001', 1001, 'Ann Smith', 'new', 'pay_on_collection', 'payment_due', 30, NOW(), NOW())", 0);
                     orderId = Convert.ToInt64(Scalar(conn, "SELECT MAX(id) FROM web_orders"));
-                    Exec(conn, "INSERT INTO web_order_stock_reservations (web_order_id, stock_item_id, qty_reserved, status, reserved_at) " +
-                               "SELECT " + orderId + ", id, 2, 'active', UTC_TIMESTAMP() FROM stock_items");
+                    Execute(conn, "INSERT INTO web_order_stock_reservations (web_order_id, stock_item_id, qty_reserved, status, reserved_at) " +
+                               "SELECT " + orderId + ", id, 2, 'active', UTC_TIMESTAMP() FROM stock_items", 0);
                 }
 
                 AllControls(main).OfType<Button>().Single(b => b.Text == "Orders").PerformClick();
@@ -133,13 +135,16 @@ namespace NORRELIX.BackOffice.Tests
                 ListView list = Field<ListView>(orders, "lvOrders");
                 list.Items.Cast<ListViewItem>().Single(i => ((OrderManagementRow)i.Tag).WebOrderId == orderId).Selected = true;
                 Application.DoEvents();
-                List<string> messages = AnswerDialogs(() => Field<Button>(orders, "btnCancelOrder").PerformClick(), f =>
+                // The reason prompt is a plain Form; the confirmation is answered Yes.
+                using (var dialogs = new Dialogs(text => DialogResult.Yes).When<Form>(prompt =>
+                       {
+                           AllControls(prompt).OfType<TextBox>().Single().Text = "Customer phoned";
+                           Press(prompt, "Continue");
+                       }))
                 {
-                    if (f.Text == "Cancel Order") return DialogResult.Yes;
-                    if (f.Text.StartsWith("Cancel Order ")) AllControls(f).OfType<TextBox>().Single().Text = "Customer phoned";
-                    return DialogResult.OK;
-                });
-                Assert.StartsWith("Orders: Order ", messages.Last());
+                    Click(orders, "btnCancelOrder");
+                    Assert.StartsWith("Orders: Order ", dialogs.Messages.Last());
+                }
 
                 using (var conn = DbHelper.Open())
                 {
@@ -148,31 +153,6 @@ namespace NORRELIX.BackOffice.Tests
                 }
             }
             BackOfficeSession.Clear();
-        }
-
-        /// <summary>
-        /// Starts as Program.cs does once the licence check has passed: Admin/1234 logs in and the
-        /// main window opens.
-        /// </summary>
-        private static FrmMain LoginAndShowMain()
-        {
-            using (var conn = DbHelper.Open())
-            {
-                DbHelper.GetOrCreateDefaultStoreId(conn);
-                DbHelper.EnsureDefaultAdminUser(conn);
-            }
-            using (var login = new FrmLogin())
-            {
-                login.Show();
-                Field<TextBox>(login, "txtUser").Text = "Admin";
-                Field<TextBox>(login, "txtPin").Text = "1234";
-                Field<Button>(login, "btnLogin").PerformClick();
-                Assert.Equal(DialogResult.OK, login.DialogResult);
-            }
-            var main = new FrmMain();
-            main.Show();
-            Application.DoEvents();
-            return main;
         }
 
         /// <summary>
@@ -207,60 +187,6 @@ namespace NORRELIX.BackOffice.Tests
                         wndProc.Invoke(focused, new object[] { m });
                 }
                 Application.DoEvents();
-            }
-        }
-
-        /// <summary>
-        /// Runs the action while a forms timer answers each modal window it opens with the answer's
-        /// result; returns the caption and text of every message box seen.
-        /// </summary>
-        private static List<string> AnswerDialogs(Action action, Func<Form, DialogResult> answer)
-        {
-            var messages = new List<string>();
-            var answered = new HashSet<Form>();
-            using (var timer = new Timer { Interval = 100 })
-            {
-                timer.Tick += delegate
-                {
-                    foreach (Form form in Application.OpenForms.Cast<Form>().Where(f => f.Modal && f.Visible && !answered.Contains(f)).ToList())
-                    {
-                        FieldInfo text = form.GetType().GetField("msgbox_text", BindingFlags.Instance | BindingFlags.NonPublic);
-                        if (text != null)
-                            messages.Add(form.Text + ": " + text.GetValue(form));
-                        answered.Add(form);
-                        form.DialogResult = answer(form);
-                    }
-                };
-                timer.Start();
-                action();
-            }
-            return messages;
-        }
-
-        private static void Exec(MySqlConnection conn, string sql)
-        {
-            using (var cmd = new MySqlCommand(sql, conn))
-                cmd.ExecuteNonQuery();
-        }
-
-        private static string Scalar(MySqlConnection conn, string sql)
-        {
-            using (var cmd = new MySqlCommand(sql, conn))
-                return Convert.ToString(cmd.ExecuteScalar());
-        }
-
-        private static T Field<T>(object owner, string name)
-        {
-            return (T)owner.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(owner);
-        }
-
-        private static IEnumerable<Control> AllControls(Control owner)
-        {
-            foreach (Control child in owner.Controls)
-            {
-                yield return child;
-                foreach (Control inner in AllControls(child))
-                    yield return inner;
             }
         }
     }

@@ -3,6 +3,7 @@
  * form's private fields, read by name. Dialogs, from a WinForms timer (which ticks inside a modal
  * loop), answers the message boxes the screen shows (Mono's MessageBoxForm) and keeps their texts,
  * cancels file and print dialogs, and works the screen's own dialogs as the test tells it (When).
+ * LoginAndShowMain starts behind the licence check as Program.cs does.
  */
 using System;
 using System.Collections.Generic;
@@ -10,6 +11,7 @@ using System.Linq;
 using System.Reflection;
 using System.Runtime.ExceptionServices;
 using System.Windows.Forms;
+using Xunit;
 
 namespace NORRELIX.BackOffice.Tests
 {
@@ -39,18 +41,43 @@ namespace NORRELIX.BackOffice.Tests
         /// <summary>Clicks the button that shows the given text.</summary>
         public static void Press(Control owner, string text)
         {
-            All(owner).OfType<Button>().Single(b => b.Text == text).PerformClick();
+            AllControls(owner).OfType<Button>().Single(b => b.Text == text).PerformClick();
             Application.DoEvents();
         }
 
-        public static IEnumerable<Control> All(Control owner)
+        public static IEnumerable<Control> AllControls(Control owner)
         {
             foreach (Control child in owner.Controls)
             {
                 yield return child;
-                foreach (Control inner in All(child))
+                foreach (Control inner in AllControls(child))
                     yield return inner;
             }
+        }
+
+        /// <summary>
+        /// Starts as Program.cs does once the licence check has passed: Admin/1234 logs in and the
+        /// main window opens.
+        /// </summary>
+        public static FrmMain LoginAndShowMain()
+        {
+            using (var conn = DbHelper.Open())
+            {
+                DbHelper.GetOrCreateDefaultStoreId(conn);
+                Assert.True(DbHelper.EnsureDefaultAdminUser(conn));
+            }
+            using (var login = new FrmLogin())
+            {
+                login.Show();
+                Set(login, "txtUser", "Admin");
+                Set(login, "txtPin", "1234");
+                Field<Button>(login, "btnLogin").PerformClick();
+                Assert.Equal(DialogResult.OK, login.DialogResult);
+            }
+            var main = new FrmMain();
+            main.Show();
+            Application.DoEvents();
+            return main;
         }
 
         /// <summary>Runs the message loop until done gives true; false after the timeout.</summary>
@@ -86,6 +113,9 @@ namespace NORRELIX.BackOffice.Tests
 
             public List<string> Texts { get; } = new List<string>();
 
+            /// <summary>Each message box as its caption, ": " and its text.</summary>
+            public List<string> Messages { get; } = new List<string>();
+
             /// <summary>Works each dialog of type T the screen opens from now on, once, with fill.</summary>
             public Dialogs When<T>(Action<T> fill) where T : Form
             {
@@ -106,6 +136,7 @@ namespace NORRELIX.BackOffice.Tests
                         {
                             string text = (string)BoxText.GetValue(box);
                             Texts.Add(text);
+                            Messages.Add(box.Text + ": " + text);
                             box.DialogResult = _answer(text);
                         }
                         else if (_dialogs.TryGetValue(box.GetType(), out Action<Form> fill) && _filled.Add(box))
