@@ -34,11 +34,11 @@ namespace NORRELIX.PrintAgent
         public static void PrintTest(PrintAgentSettings settings){Print(settings,new PrintJob{formatted_order_number="TEST",store_name=settings.StoreCode,destination="test",created_at=DateTime.Now.ToString("yyyy-MM-dd HH:mm")});}
         private static void Render(PrintPageEventArgs e,PrintJob job)
         {
-            var clip=e.Graphics!.VisibleClipBounds;RectangleF margin=e.MarginBounds;if(clip.IsEmpty){clip=new RectangleF(0,0,e.PageBounds.Width*0.72f,e.PageBounds.Height*0.72f);margin=new RectangleF(margin.X*0.72f,margin.Y*0.72f,margin.Width*0.72f,margin.Height*0.72f);}
+            var clip=e.Graphics!.VisibleClipBounds;RectangleF margin=e.MarginBounds;if(clip.IsEmpty){e.Graphics.PageUnit=GraphicsUnit.Point;e.Graphics.ScaleTransform(0.72f,0.72f);clip=new RectangleF(0,0,e.PageBounds.Width,e.PageBounds.Height);}
             // The drawable band is where the margin bounds and the printer's visible area overlap,
             // inset by 4 units; for example, a margin left of 16 with a clip left of 20 gives 24.
-            // Mono's print graphics report an empty visible area and draw in points, so there the
-            // page stands in for it and both it and the margin bounds are turned into points.
+            // Mono's print graphics report an empty visible area and draw a unit as a point, so there
+            // the page stands in for it and hundredths of an inch are scaled to points.
             var left=Math.Max(margin.Left,clip.Left)+4;
             var right=Math.Min(margin.Right,clip.Right)-4;
             if(right<=left)throw new InvalidOperationException("The selected printer reported an invalid printable area.");

@@ -639,7 +639,7 @@ namespace NORRELIX.Pos
             // holding -1 gives -3.
             decimal signedQty = _isReturnMode ? -requestedQty : requestedQty;
             decimal basePrice = price;
-            var existing = _lines.FirstOrDefault(l => l.Name == name && l.BaseUnitPrice == basePrice && l.PluId == pluId);
+            var existing = _lines.FirstOrDefault(l => l.Name == name && l.BaseUnitPrice == basePrice && l.PluId == pluId && !l.PriceOverridden);
             decimal resultingQty = existing == null ? signedQty : (existing.Qty + signedQty);
             // Stock is checked against the quantity the line will hold after merging: adding 1 to
             // a line of 2 checks for 3. Return quantities are negative and skip the check.

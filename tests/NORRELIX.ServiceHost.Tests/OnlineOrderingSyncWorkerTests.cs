@@ -152,7 +152,9 @@ INSERT INTO plu_items (store_id, plu_code, name, stock_item_id, selling_price, a
                     while (true)
                     {
                         TcpClient client;
-                        try { client = _listener.AcceptTcpClient(); } catch (SocketException) { return; } catch (ObjectDisposedException) { return; }
+                        // Once stopped, the listener throws an ObjectDisposedException, or under Mono an
+                        // InvalidOperationException ("Not listening"): either ends the loop.
+                        try { client = _listener.AcceptTcpClient(); } catch (SocketException) { return; } catch (InvalidOperationException) { return; }
                         Task.Run(() => { using (client) try { Serve(client.GetStream()); } catch (IOException) { } catch (AuthenticationException) { } });
                     }
                 });
@@ -272,9 +274,15 @@ INSERT INTO plu_items (store_id, plu_code, name, stock_item_id, selling_price, a
 
             public void Dispose()
             {
-                _listener.Stop();
-                _server.Wait(5000);
-                File.Delete(_trusted);
+                try
+                {
+                    _listener.Stop();
+                    _server.Wait(5000);
+                }
+                finally
+                {
+                    File.Delete(_trusted);
+                }
             }
         }
     }

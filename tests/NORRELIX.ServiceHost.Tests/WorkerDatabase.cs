@@ -13,6 +13,10 @@ using MySql.Data.MySqlClient;
 using NORRELIX.Shared;
 using Xunit;
 
+// Mono's type loader can fail when classes first load on two threads at once (MySql.Data's
+// "Method has zero rva"), so the test classes run one after another.
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+
 namespace NORRELIX.ServiceHost.Tests
 {
     internal sealed class WorkerDatabase : IDisposable

@@ -9,6 +9,10 @@ using System.IO;
 using MySql.Data.MySqlClient;
 using NORRELIX.Shared;
 
+// Mono's type loader can fail when classes first load on two threads at once (MySql.Data's
+// "Method has zero rva"), so the test classes run one after another.
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+
 namespace NORRELIX.BackOffice.Tests
 {
     internal sealed class TestDatabase : IDisposable

@@ -37,8 +37,13 @@ namespace NORRELIX.Pos.Tests
             Assert.Contains("Manager Approval: Override requires manager approval.", till.Messages);
         }
 
-        [Fact]
-        public void AnOverriddenPriceIsChargedAndStaysWhenAnotherItemIsAdded()
+        /// <summary>
+        /// An override to the catalogue price still keeps the loaf added after it on a line of its own.
+        /// </summary>
+        [Theory]
+        [InlineData("12.00", "12.0000|13.5000", "25.50")]
+        [InlineData("15.00", "15.0000|13.5000", "28.50")]
+        public void AnOverriddenPriceIsChargedAndStaysWhenAnotherItemIsAdded(string overridePrice, string unitPrices, string total)
         {
             _db.SetTerminalValue("receipt_print_enabled", "0");
             _db.Execute("INSERT INTO promotions (store_id, name, promo_type, scope, value, plu_id) VALUES (1, 'Bread 10% off', 'percent', 'plu', 10, 1);");
@@ -47,14 +52,14 @@ namespace NORRELIX.Pos.Tests
                 .OnMain("scan", f => TillScript.Scan(f, "1001"))
                 .OnMain("price change", f => TillScript.Press(f, "Price Change"))
                 .On<FrmManagerApproval>(TillScript.ManagerApproves)
-                .OnDialog("Override Price", d => { TillScript.Type(d, b => true, "12.00"); TillScript.Press(d, "OK"); })
+                .OnDialog("Override Price", d => { TillScript.Type(d, b => true, overridePrice); TillScript.Press(d, "OK"); })
                 .OnMain("scan again", f => TillScript.Scan(f, "1001"))
                 .PayCash("30");
             till.Run();
 
-            // The overridden loaf at 12.00, the one added after it at the promotion's 13.50.
-            Assert.Equal("12.0000|13.5000", _db.Scalar("SELECT GROUP_CONCAT(unit_price ORDER BY id SEPARATOR '|') FROM sale_items"));
-            Assert.Equal(25.50m, Convert.ToDecimal(_db.Scalar("SELECT total FROM sales")));
+            // The overridden loaf at its override, the one added after it at the promotion's 13.50.
+            Assert.Equal(unitPrices, _db.Scalar("SELECT GROUP_CONCAT(unit_price ORDER BY id SEPARATOR '|') FROM sale_items"));
+            Assert.Equal(decimal.Parse(total, System.Globalization.CultureInfo.InvariantCulture), Convert.ToDecimal(_db.Scalar("SELECT total FROM sales")));
         }
 
         /// <summary>

@@ -11,6 +11,10 @@ using System.Threading.Tasks;
 using System.Web.Script.Serialization;
 using Xunit;
 
+// Mono's type loader can fail when classes first load on two threads at once (MySql.Data's
+// "Method has zero rva"), so the test classes run one after another.
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+
 namespace NORRELIX.PrintAgent.Tests
 {
     public class PrintAgentTests
