@@ -618,9 +618,9 @@ namespace NORRELIX.Pos
 
         /// <summary>
         /// Adds a quantity of one product, merging into an existing line with the same name, base
-        /// price and PLU id. A zero or negative request is ignored. In return mode the quantity is
-        /// stored negative. When the return is tied to an original sale, manual adds are refused
-        /// entirely.
+        /// price and PLU id whose price was not overridden. A zero or negative request is ignored.
+        /// In return mode the quantity is stored negative. When the return is tied to an original
+        /// sale, manual adds are refused entirely.
         /// </summary>
         private void AddSaleLine(string name, decimal price, long pluId, long? stockItemId, long? groupId, decimal taxRate, decimal requestedQty = 1, MySqlConnection? stockConnection = null)
         {
@@ -640,9 +640,10 @@ namespace NORRELIX.Pos
             decimal signedQty = _isReturnMode ? -requestedQty : requestedQty;
             decimal basePrice = price;
             var existing = _lines.FirstOrDefault(l => l.Name == name && l.BaseUnitPrice == basePrice && l.PluId == pluId && !l.PriceOverridden);
-            decimal resultingQty = existing == null ? signedQty : (existing.Qty + signedQty);
-            // Stock is checked against the quantity the line will hold after merging: adding 1 to
-            // a line of 2 checks for 3. Return quantities are negative and skip the check.
+            decimal resultingQty = _lines.Where(l => l.PluId == pluId).Sum(l => l.Qty) + signedQty;
+            // Stock is checked against the quantity of the PLU the whole basket will hold, its
+            // overridden lines included: adding 1 where lines hold 2 checks for 3. Return
+            // quantities are negative and skip the check.
             if (signedQty > 0)
             {
                 if (!CheckStockAvailability(pluId, stockItemId, resultingQty, out string stockWarning, out string stockBlockingMessage, stockConnection))

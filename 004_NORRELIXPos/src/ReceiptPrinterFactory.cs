@@ -30,7 +30,6 @@ namespace NORRELIX.Pos
     /// </summary>
     internal sealed class WindowsReceiptPrinter : IReceiptPrinter, IDisposable
     {
-        private const float HundredthsToPoints = 72f / 100f;
         private readonly string _printerName;
 
         public WindowsReceiptPrinter(string printerName)
@@ -84,15 +83,11 @@ namespace NORRELIX.Pos
             Rectangle bounds = e.MarginBounds;
             if (Type.GetType("Mono.Runtime") != null)
             {
-                // Mono's print surface works in points: it clips and right-aligns text in
-                // layout rectangles as if they were in points whatever the page unit, which
-                // cuts off lines and amounts. Drawing in points keeps the page the same.
+                // Mono's print surface takes a unit as a point whatever the page unit and draws
+                // fonts at 96/72 of their size. Scaling the layout in hundredths of an inch to
+                // points draws the page as on Windows.
                 e.Graphics.PageUnit = GraphicsUnit.Point;
-                bounds = new Rectangle(
-                    (int)(bounds.X * HundredthsToPoints),
-                    (int)(bounds.Y * HundredthsToPoints),
-                    (int)(bounds.Width * HundredthsToPoints),
-                    (int)(bounds.Height * HundredthsToPoints));
+                e.Graphics.ScaleTransform(0.72f, 0.72f);
             }
 
             return bounds;

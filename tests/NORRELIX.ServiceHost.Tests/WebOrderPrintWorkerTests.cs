@@ -25,12 +25,13 @@ namespace NORRELIX.ServiceHost.Tests
             {
                 db.SetConfig("web_order_print_enabled", "1");
                 db.SetConfig("web_order_printer_name", "PDF");
+                db.SetConfig("web_order_print_paper_width", "58");
                 long orderId = Convert.ToInt64(db.Sql(@"
-INSERT INTO web_orders (store_id, order_no, simple_order_no, customer_name, status, total) VALUES (1, @p0, @p1, 'Ann Smith', 'new', 42.50);
+INSERT INTO web_orders (store_id, order_no, simple_order_no, customer_name, status, total, created_at) VALUES (1, @p0, @p1, 'Ann Smith', 'new', 166.47, '2026-12-18 06:33:00');
 SELECT LAST_INSERT_ID();", "WEB-" + orderNo, orderNo));
                 db.Sql(@"
 INSERT INTO web_order_items (web_order_id, description, qty, unit_price, line_total)
-VALUES (@p0, 'White Bread 700g', 2, 15.00, 30.00), (@p0, 'Milk 1L', 1, 12.50, 12.50);
+VALUES (@p0, 'White Bread 700g', 2, 15.00, 30.00), (@p0, 'Biltong sliced', 0.35, 389.90, 136.47);
 INSERT INTO web_order_print_jobs (store_id, web_order_id, status) VALUES (1, @p0, 'pending');", orderId);
                 DateTime started = DateTime.UtcNow.AddSeconds(-2);
 
@@ -45,9 +46,12 @@ INSERT INTO web_order_print_jobs (store_id, web_order_id, status) VALUES (1, @p0
                 Assert.Contains("White Bread 700g", text);
                 Assert.Contains("2 x R15.00", text);
                 Assert.Contains("R30.00", text);
-                Assert.Contains("Milk 1L", text);
-                Assert.Contains("R12.50", text);
-                Assert.Matches(@"TOTAL\s+R42\.50", text);
+                Assert.Contains("Biltong sliced", text);
+                // At 58 mm the unit price of a decimal quantity and the whole created time fit.
+                Assert.Contains("0.35 x R389.90", text);
+                Assert.Contains("R136.47", text);
+                Assert.Matches(@"Created\s+2026-12-18 06:33", text);
+                Assert.Matches(@"TOTAL\s+R166\.47", text);
             }
         }
 

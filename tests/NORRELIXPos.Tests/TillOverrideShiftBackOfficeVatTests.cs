@@ -1,8 +1,8 @@
 /*
  * Till jobs worked through FrmMainPos as a cashier would, each from where Program.cs has passed
  * the licence check: the Price Change button, a price override through later changes to the
- * basket, the Z report after a new login, the shift after a logout, the Back Office launch, and
- * the store's VAT number on the receipt.
+ * basket and the stock check, the Z report after a new login, the shift after a logout, the Back
+ * Office launch, and the store's VAT number on the receipt.
  */
 using System;
 using System.IO;
@@ -48,11 +48,7 @@ namespace NORRELIX.Pos.Tests
             _db.SetTerminalValue("receipt_print_enabled", "0");
             _db.Execute("INSERT INTO promotions (store_id, name, promo_type, scope, value, plu_id) VALUES (1, 'Bread 10% off', 'percent', 'plu', 10, 1);");
             TillScript.Login(_db, TillDatabase.CashierPin);
-            var till = new TillScript()
-                .OnMain("scan", f => TillScript.Scan(f, "1001"))
-                .OnMain("price change", f => TillScript.Press(f, "Price Change"))
-                .On<FrmManagerApproval>(TillScript.ManagerApproves)
-                .OnDialog("Override Price", d => { TillScript.Type(d, b => true, overridePrice); TillScript.Press(d, "OK"); })
+            var till = OverriddenLoaf(overridePrice)
                 .OnMain("scan again", f => TillScript.Scan(f, "1001"))
                 .PayCash("30");
             till.Run();
@@ -60,6 +56,36 @@ namespace NORRELIX.Pos.Tests
             // The overridden loaf at its override, the one added after it at the promotion's 13.50.
             Assert.Equal(unitPrices, _db.Scalar("SELECT GROUP_CONCAT(unit_price ORDER BY id SEPARATOR '|') FROM sale_items"));
             Assert.Equal(decimal.Parse(total, System.Globalization.CultureInfo.InvariantCulture), Convert.ToDecimal(_db.Scalar("SELECT total FROM sales")));
+        }
+
+        /// <summary>
+        /// With 3 on hand, 3 more loaves after an overridden one make 4 for the basket: refused.
+        /// </summary>
+        [Fact]
+        public void TheStockCheckOfAnAddCountsTheOverriddenLine()
+        {
+            _db.SetTerminalValue("receipt_print_enabled", "0");
+            _db.Execute("INSERT INTO stock_movements (store_id, stock_item_id, qty_delta, reason) VALUES (1, 1, -47, 'adjustment');");
+            TillScript.Login(_db, TillDatabase.CashierPin);
+            var till = OverriddenLoaf("12.00")
+                .OnMain("scan three", f => TillScript.Scan(f, "3*1001"))
+                .OnDialog("Stock Unavailable", d => TillScript.Press(d, "OK"))
+                .PayCash("20");
+            till.Run();
+
+            Assert.Equal("1.0000|12.0000", _db.Scalar("SELECT GROUP_CONCAT(CONCAT_WS('|', qty, unit_price)) FROM sale_items"));
+        }
+
+        /// <summary>
+        /// A loaf scanned, then its price changed to the given one with a manager's approval.
+        /// </summary>
+        private static TillScript OverriddenLoaf(string price)
+        {
+            return new TillScript()
+                .OnMain("scan", f => TillScript.Scan(f, "1001"))
+                .OnMain("price change", f => TillScript.Press(f, "Price Change"))
+                .On<FrmManagerApproval>(TillScript.ManagerApproves)
+                .OnDialog("Override Price", d => { TillScript.Type(d, b => true, price); TillScript.Press(d, "OK"); });
         }
 
         /// <summary>

@@ -184,6 +184,7 @@ FROM approval_requests r LEFT JOIN users u ON u.id = r.resolved_by WHERE r.actio
             Assert.True(text != null, "No PDF holds receipt " + receiptNo);
             Assert.Contains("Cashier: Cara Cashier", text);
             Assert.Matches(@"Total:\s+R 30\.00", text);
+            Assert.Matches(@"Tender:\s+CASH R 30\.00", text);
         }
 
         [Fact]

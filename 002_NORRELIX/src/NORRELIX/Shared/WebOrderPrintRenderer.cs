@@ -84,11 +84,11 @@ namespace NORRELIX.Shared
                         Rectangle bounds = eventArgs.MarginBounds;
                         if (Type.GetType("Mono.Runtime") != null)
                         {
-                            // Mono's print surface places text as if its coordinates were points,
-                            // whatever the page unit, but clips a layout rectangle where it is, so
-                            // all but the header is lost. Drawing in points keeps the slip the same.
+                            // Mono's print surface takes a unit as a point whatever the page unit and
+                            // draws fonts at 96/72 of their size. Scaling the layout in hundredths of
+                            // an inch to points draws the slip as on Windows.
                             eventArgs.Graphics.PageUnit = GraphicsUnit.Point;
-                            bounds = new Rectangle(bounds.X * 72 / 100, bounds.Y * 72 / 100, bounds.Width * 72 / 100, bounds.Height * 72 / 100);
+                            eventArgs.Graphics.ScaleTransform(0.72f, 0.72f);
                         }
 
                         RenderPage(eventArgs.Graphics, bounds, order);
