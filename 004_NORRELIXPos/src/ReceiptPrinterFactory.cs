@@ -76,11 +76,11 @@ namespace NORRELIX.Pos
         }
 
         /// <summary>
-        /// The margin bounds to draw a receipt page in (also used by the receipt preview's Print).
+        /// The margin bounds to draw a receipt page in, with the page's graphics set up for Mono's
+        /// print surface (also used by the receipt preview's Print).
         /// </summary>
         internal static Rectangle PageBounds(PrintPageEventArgs e)
         {
-            Rectangle bounds = e.MarginBounds;
             if (Type.GetType("Mono.Runtime") != null)
             {
                 // Mono's print surface takes a unit as a point whatever the page unit and draws
@@ -90,7 +90,7 @@ namespace NORRELIX.Pos
                 e.Graphics.ScaleTransform(0.72f, 0.72f);
             }
 
-            return bounds;
+            return e.MarginBounds;
         }
 
         public void Dispose()

@@ -81,7 +81,6 @@ namespace NORRELIX.Shared
                 {
                     document.PrintPage += (sender, eventArgs) =>
                     {
-                        Rectangle bounds = eventArgs.MarginBounds;
                         if (Type.GetType("Mono.Runtime") != null)
                         {
                             // Mono's print surface takes a unit as a point whatever the page unit and
@@ -91,7 +90,7 @@ namespace NORRELIX.Shared
                             eventArgs.Graphics.ScaleTransform(0.72f, 0.72f);
                         }
 
-                        RenderPage(eventArgs.Graphics, bounds, order);
+                        RenderPage(eventArgs.Graphics, eventArgs.MarginBounds, order);
                     };
                     document.Print();
                 }
