@@ -172,10 +172,9 @@ namespace NORRELIX.Pos.Tests
                 .PayCash("30")
                 .Run();
 
-            string receiptNo = AppSession.LastReceiptNo;
-            string text = TillScript.PrintedPdfText(started, "Receipt Ref: " + receiptNo);
-            Assert.True(text != null, "No PDF holds receipt " + receiptNo);
-            Assert.Contains("VAT: 4111111111\n", text);
+            // Known by the store's VAT number: the receipt number repeats in every test's database.
+            string text = TillScript.PrintedPdfText(started, "VAT: 4111111111\n");
+            Assert.True(text != null, "No PDF holds receipt " + AppSession.LastReceiptNo);
             Assert.Matches(@"VAT:\s+R 3\.91", text);
         }
 
