@@ -527,9 +527,10 @@ GROUP BY move_type;", conn))
         {
             time = TimeSpan.Zero;
             if (string.IsNullOrWhiteSpace(value)) return false;
-            // Tries the strict hours:minutes form first, such as "20:30". If that fails it falls
-            // back to general TimeSpan parsing, which also accepts forms such as "20:30:15".
-            return TimeSpan.TryParseExact(value.Trim(), "hh\\:mm", CultureInfo.InvariantCulture, out time) ||
+            // Tries the strict hours:minutes form first, such as "20:30", or bare hours, such as
+            // "20". If that fails it falls back to general TimeSpan parsing, which also accepts
+            // forms such as "20:30:15".
+            return TimeSpan.TryParseExact(value.Trim(), new[] { "hh\\:mm", "%h" }, CultureInfo.InvariantCulture, out time) ||
                    TimeSpan.TryParse(value.Trim(), CultureInfo.InvariantCulture, out time);
         }
 
