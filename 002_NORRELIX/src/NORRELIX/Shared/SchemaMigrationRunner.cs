@@ -140,7 +140,7 @@ LIMIT 1;";
             {
                 cmd.Parameters.AddWithValue("@migration_id", migrationId);
                 object value = cmd.ExecuteScalar();
-                if (value == null || value == DBNull.Value)
+                if (value == null)
                 {
                     return false;
                 }
