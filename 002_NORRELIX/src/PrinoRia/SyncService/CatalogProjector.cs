@@ -278,7 +278,8 @@ VALUES (@event_id, @store_id, @feed, @entity_type, @entity_id, @version, @hash, 
 
         /// <summary>
         /// Marks unsent image events for the product as delivered, with a note and no next attempt
-        /// time, so they drop out of the retry queue.
+        /// time, so they drop out of the retry queue. When any were retired, the stored image hash
+        /// is blanked so the same image is queued again once it can be read.
         /// </summary>
         private static void ClearPendingImage(MySqlConnection connection, MySqlTransaction transaction, long storeId, string entityId)
         {
@@ -287,6 +288,14 @@ UPDATE sync_outbox SET status = 'delivered', delivered_at = UTC_TIMESTAMP(),
 last_error = 'Product image was removed.', next_attempt_at = NULL
 WHERE store_id = @store_id AND feed = 'catalog_image' AND external_entity_id = @entity_id
   AND status IN ('pending','failed','dead_letter');", connection, transaction))
+            {
+                command.Parameters.AddWithValue("@store_id", storeId);
+                command.Parameters.AddWithValue("@entity_id", entityId);
+                if (command.ExecuteNonQuery() == 0) return;
+            }
+            using (var command = new MySqlCommand(@"
+UPDATE sync_catalog_projection SET source_sha256 = ''
+WHERE store_id = @store_id AND entity_type = 'product_image' AND external_entity_id = @entity_id;", connection, transaction))
             {
                 command.Parameters.AddWithValue("@store_id", storeId);
                 command.Parameters.AddWithValue("@entity_id", entityId);
