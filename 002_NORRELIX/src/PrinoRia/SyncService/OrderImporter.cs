@@ -400,6 +400,7 @@ FROM integration_order_map WHERE external_order_id = @external_id LIMIT 1 FOR UP
 
             var validated = new List<ValidatedItem>();
             long totalMinor = 0;
+            var claimedByStockItem = new Dictionary<long, decimal>();
             foreach (object raw in rawItems)
             {
                 Dictionary<string, object> row = ApiClient.AsDictionary(raw);
@@ -451,9 +452,12 @@ WHERE p.id = @plu_id AND p.store_id = @store_id LIMIT 1 FOR UPDATE;",
                             return ValidationResult.Reject("Product " + pluId + " price changed before import.");
                         bool tracked = reader.GetBoolean(3);
                         decimal available = reader.GetDecimal(4);
+                        decimal alreadyClaimed = 0;
+                        if (!reader.IsDBNull(5))
+                            claimedByStockItem.TryGetValue(reader.GetInt64(5), out alreadyClaimed);
                         // Untracked products skip the stock check even when their computed
                         // availability is zero.
-                        if (tracked && quantity > available)
+                        if (tracked && quantity + alreadyClaimed > available)
                             return ValidationResult.Reject("Product " + pluId + " has insufficient local stock.");
                         // The expected line total is the unit price times the quantity, rounded
                         // half away from zero: 1299 × 1.5 = 1948.5, which gives 1949.
@@ -475,6 +479,8 @@ WHERE p.id = @plu_id AND p.store_id = @store_id LIMIT 1 FOR UPDATE;",
                         // checked makes an overflowing total throw, so the transaction is
                         // abandoned rather than ending up with a wrapped total.
                         totalMinor = checked(totalMinor + lineMinor);
+                        if (!reader.IsDBNull(5))
+                            claimedByStockItem[reader.GetInt64(5)] = alreadyClaimed + quantity;
                     }
                 }
             }
