@@ -572,18 +572,20 @@ delivered_at = UTC_TIMESTAMP(), last_error = NULL, next_attempt_at = NULL WHERE 
                 var payload = ApiClient.AsDictionary(evt.ContainsKey("payload") ? evt["payload"] : null);
                 Guid ignoredGuid;
                 // Both ids must parse as GUIDs, the version must be positive and the payload
-                // non-empty. Any invalid message throws, which stops the remaining messages and
-                // the rest of the cycle.
+                // non-empty. Any invalid message is logged and skipped, so the remaining messages
+                // and the rest of the cycle still run.
                 if (!Guid.TryParse(eventId, out ignoredGuid) || !Guid.TryParse(externalId, out ignoredGuid) || version <= 0 || payload.Count == 0)
                 {
-                    throw new InvalidOperationException("Online customer message is invalid.");
+                    Log("Online customer message is invalid: " + message.FileName);
+                    continue;
                 }
                 string hash = ApiClient.GetString(evt, "payload_sha256");
                 // The hash is recomputed over a canonical serialisation of the payload and
                 // compared case-insensitively with payload_sha256.
                 if (!string.Equals(hash, CanonicalJson.Sha256(CanonicalJson.Serialize(payload)), StringComparison.OrdinalIgnoreCase))
                 {
-                    throw new InvalidOperationException("Online customer payload hash does not match.");
+                    Log("Online customer payload hash does not match: " + message.FileName);
+                    continue;
                 }
                 // The inbox record and the account upsert commit together, so neither is kept
                 // without the other.
