@@ -401,11 +401,11 @@ VALUES
                 it.StockItemId = stockItem.Id;
                 it.Description = string.IsNullOrWhiteSpace(it.Description) ? stockItem.Name : it.Description;
 
-                // Runs only for items with TrackStock equal to 1. It throws when the quantity
-                // would take on-hand stock below zero. For example, with 3 on hand and a quantity
-                // of -5, the result is -2 and the call throws. With -10 on hand and a quantity of
-                // 4, the result is -6 and it also throws.
-                if (stockItem.TrackStock == 1)
+                // Runs only for items with TrackStock equal to 1 and a negative quantity. It throws
+                // when the quantity would take on-hand stock below zero. For example, with 3 on hand
+                // and a quantity of -5, the result is -2 and the call throws. With -10 on hand and a
+                // quantity of 4, no check runs and the receipt is booked.
+                if (stockItem.TrackStock == 1 && it.Qty < 0m)
                 {
                     decimal onHand = GetStockOnHand(conn, stockItem.Id, tx);
                     if (onHand + it.Qty < 0m)
