@@ -250,7 +250,8 @@ namespace NORRELIX.BackOffice
                 }
                 // Encoding.UTF8 writes a byte-order mark, and any existing file at the path is
                 // overwritten.
-                File.WriteAllText(sfd.FileName, sb.ToString(), Encoding.UTF8);
+                try { File.WriteAllText(sfd.FileName, sb.ToString(), Encoding.UTF8); }
+                catch (Exception ex) { MessageBox.Show("Export failed. " + ex.Message, "Account Statement"); }
             }
         }
         /// <summary>
