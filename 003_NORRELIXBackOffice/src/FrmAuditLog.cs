@@ -362,7 +362,14 @@ namespace NORRELIX.BackOffice
 
                 // The whole file is built in memory and written in one call, replacing any
                 // existing file; Encoding.UTF8 also writes a byte order mark at the start.
-                File.WriteAllText(sfd.FileName, sb.ToString(), Encoding.UTF8);
+                try
+                {
+                    File.WriteAllText(sfd.FileName, sb.ToString(), Encoding.UTF8);
+                }
+                catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException)
+                {
+                    MessageBox.Show("Export failed. " + ex.Message, "Export");
+                }
             }
         }
 
