@@ -131,8 +131,8 @@ namespace NORRELIX.BackOffice {
 
         /// <summary>
         /// Reloads every figure and list from the database. Everything is reset to zero or emptied
-        /// first, so each run starts from blank controls. If a query throws, the values written
-        /// before it stay and everything after it keeps its reset value.
+        /// first, so each run starts from blank controls. If a query throws, a warning is shown,
+        /// the values written before it stay and everything after it keeps its reset value.
         /// </summary>
         private void LoadData() {
             lblSalesToday.Text="0.00"; lblGrossSalesToday.Text="0.00"; lblRefundsToday.Text="0.00"; lblSalesCount.Text="0"; lblLowStock.Text="0"; lblOpenShifts.Text="0"; lblGrvToday.Text="0"; lvSales.Items.Clear(); lvGrv.Items.Clear();
@@ -168,11 +168,11 @@ WHERE DATE(created_at) = CURDATE()
                     }
                     // The LEFT JOIN keeps active, tracked items that have no balance row; their
                     // quantity counts as 0, so they are low whenever min_stock is zero or more.
-                    // The inner select returns one row per matching balance row, so an item with
-                    // several balance rows can be counted more than once.
+                    // DISTINCT keeps one row per item, so an item with several low balance rows
+                    // is counted once.
                     using (var cmd=new MySqlCommand(@"
 SELECT COUNT(*) FROM (
-  SELECT s.id
+  SELECT DISTINCT s.id
   FROM stock_items s
   LEFT JOIN stock_balances sb ON sb.stock_item_id = s.id
   WHERE s.track_stock=1 AND s.active=1
@@ -195,7 +195,7 @@ LEFT JOIN stores st ON st.id = gh.store_id
 ORDER BY gh.created_at DESC
 LIMIT 8", con)) using (var r=cmd.ExecuteReader()) while(r.Read()){ var item=new ListViewItem(r.IsDBNull(0)?"":r.GetString(0)); item.SubItems.Add(r.IsDBNull(1)?"":r.GetString(1)); item.SubItems.Add(r.IsDBNull(2)?"":r.GetString(2)); item.SubItems.Add(r.IsDBNull(3)?"0.00":r.GetDecimal(3).ToString("0.00")); item.SubItems.Add(r.IsDBNull(4)?"":r.GetDateTime(4).ToString("yyyy-MM-dd HH:mm")); lvGrv.Items.Add(item); }
                 }
-            } catch { }
+            } catch (Exception ex) { MessageBox.Show("Could not load dashboard data: " + ex.Message, "Dashboard", MessageBoxButtons.OK, MessageBoxIcon.Warning); }
         }
     }
 }
