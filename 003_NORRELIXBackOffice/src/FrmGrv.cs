@@ -472,8 +472,11 @@ namespace NORRELIX.BackOffice
                     StockItem stock;
                     if (!DbHelper.TryGetStockBySkuAndStore(connection, DbHelper.GetDefaultStoreId(connection), sku, out stock))
                     {
-                        // An unknown SKU leaves the row as typed; SaveGrv does not check the SKU
-                        // again, so such a row saves with an empty description.
+                        // An unknown SKU clears Name, so it never shows an earlier item's name, and
+                        // leaves the rest as typed; SaveGrv does not check the SKU again, so such a
+                        // row saves with an empty description.
+                        _updatingGrid = true;
+                        row.Cells["Name"].Value = null;
                         MessageBox.Show("Stock item not found for SKU: " + sku, "GRV");
                         return;
                     }
@@ -492,13 +495,14 @@ namespace NORRELIX.BackOffice
                     row.Cells["IncEx"].Value = GetHeaderIncEx();
                 }
             }
-            catch
+            catch (Exception ex)
             {
                 // Keep user input in place if lookup is temporarily unavailable.
+                MessageBox.Show("Stock lookup failed for SKU: " + sku + ". " + ex.Message, "GRV");
             }
             finally
             {
-                // Runs even after the early return for a missing SKU or a swallowed database
+                // Runs even after the early return for a missing SKU or a reported database
                 // error, so the guard is never left set.
                 _updatingGrid = false;
             }
@@ -924,8 +928,8 @@ namespace NORRELIX.BackOffice
 
         /// <summary>
         /// Fills the supplier combo with active suppliers only (Active == 1) and selects the first,
-        /// which applies its VAT defaults; a database failure leaves the list empty, so Save stops
-        /// at "Supplier is required."
+        /// which applies its VAT defaults; a database failure is reported and leaves the list empty,
+        /// so Save stops at "Supplier is required."
         /// </summary>
         private void LoadSuppliers()
         {
@@ -946,8 +950,9 @@ namespace NORRELIX.BackOffice
                     cboSupplier.SelectedIndex = 0;
                 }
             }
-            catch
+            catch (Exception ex)
             {
+                MessageBox.Show("Could not load suppliers. " + ex.Message, "GRV");
             }
         }
 
@@ -993,8 +998,10 @@ namespace NORRELIX.BackOffice
         /// </summary>
         private void PrintDoc_PrintPage(object sender, PrintPageEventArgs e)
         {
-            Font font = new Font("Consolas", 9F);
-            e.Graphics.DrawString(_lastPrintText ?? string.Empty, font, Brushes.Black, e.MarginBounds);
+            using (Font font = new Font("Consolas", 9F))
+            {
+                e.Graphics.DrawString(_lastPrintText ?? string.Empty, font, Brushes.Black, e.MarginBounds);
+            }
             e.HasMorePages = false;
         }
     }
