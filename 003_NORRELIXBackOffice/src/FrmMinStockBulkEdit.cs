@@ -203,21 +203,22 @@ namespace NORRELIX.BackOffice
             grid.Columns.Add(colSku);
             grid.Columns.Add(colName);
             grid.Columns.Add(colMin);
-            // Marks the row when the typed text does not parse. The event does not set e.Cancel,
+            // Marks the Min cell when the typed text does not parse and clears the mark when it does;
+            // CellValidated below clears only the row's error text. The event does not set e.Cancel,
             // so the edit is committed anyway, and Save parses the text again.
             grid.CellValidating += (s, e) =>
             {
                 // Edits in any column other than Min are not checked.
                 if (e.ColumnIndex != grid.Columns["Min"].Index) return;
                 decimal val;
-                // A null value becomes an empty string, which fails to parse and marks the row.
+                // A null value becomes an empty string, which fails to parse and marks the cell.
                 string txt = Convert.ToString(e.FormattedValue ?? string.Empty).Trim();
                 // NumberStyles.Number accepts sign, group separators and a decimal point in the
                 // current culture. In an en-US culture, "1,250.5" parses as 1250.5.
                 if (!decimal.TryParse(txt, System.Globalization.NumberStyles.Number, System.Globalization.CultureInfo.CurrentCulture, out val))
-                {
-                    grid.Rows[e.RowIndex].ErrorText = "Enter a valid minimum stock value.";
-                }
+                    grid.Rows[e.RowIndex].Cells[e.ColumnIndex].ErrorText = "Enter a valid minimum stock value.";
+                else
+                    grid.Rows[e.RowIndex].Cells[e.ColumnIndex].ErrorText = string.Empty;
             };
             // Runs after validation of any cell in the row and clears that row's error text. The
             // check skips negative row indexes.
