@@ -718,7 +718,7 @@ namespace NORRELIX.BackOffice
                 MessageBox.Show("Select a stock item.", "Menu Explosion");
                 return;
             }
-            // Blank, unparsable, zero or negative text becomes 1. Example: "abc" parses to 0 and
+            // Blank, unparsable, zero or negative text becomes 1. Example: "abc" parses to -1 and
             // is stored as 1, while "0.25" stays 0.25.
             decimal ratio = ParseDecimal(txtLinkRatio.Text);
             if (ratio <= 0) ratio = 1;
@@ -800,8 +800,8 @@ namespace NORRELIX.BackOffice
                 return;
             }
 
-            // Blank or unreadable price text counts as 0, so only negative numbers are rejected:
-            // "-1" fails the check, while "abc" is saved as 0.
+            // Blank price text counts as 0 and unreadable text parses as -1, so negative numbers
+            // and unreadable text are rejected: both "-1" and "abc" fail the check.
             decimal price1 = ParseDecimal(txtPrice1.Text);
             decimal price2 = ParseDecimal(txtPrice2.Text);
             decimal price3 = ParseDecimal(txtPrice3.Text);
@@ -871,14 +871,15 @@ namespace NORRELIX.BackOffice
         /// <summary>
         /// Reads a number in the current culture with NumberStyles.Number, which accepts a sign,
         /// group separators and a decimal point but no currency symbol. Blank or unparsable input
-        /// yields 0, because TryParse leaves value at zero on failure. Example in an en-US culture:
-        /// "1,234.50" gives 1234.50.
+        /// yields 0; unparsable input yields -1, so callers that reject negatives reject it too.
+        /// Example in an en-US culture: "1,234.50" gives 1234.50.
         /// </summary>
         private decimal ParseDecimal(string input)
         {
             if (string.IsNullOrWhiteSpace(input)) return 0m;
             decimal value;
-            decimal.TryParse(input, NumberStyles.Number, CultureInfo.CurrentCulture, out value);
+            if (!decimal.TryParse(input, NumberStyles.Number, CultureInfo.CurrentCulture, out value))
+                return -1m;
             return value;
         }
 
