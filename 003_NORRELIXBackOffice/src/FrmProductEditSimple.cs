@@ -535,6 +535,7 @@ namespace NORRELIX.BackOffice
             }
             catch (Exception ex)
             {
+                btnSave.Enabled = false;
                 MessageBox.Show("Load failed. " + ex.Message, "Products");
             }
         }
