@@ -517,7 +517,7 @@ namespace NORRELIX.BackOffice
                     if (item == null)
                     {
                         MessageBox.Show("Promotion not found.", "Promotions");
-                        Close();
+                        Load += (s, e) => { Close(); };
                         return;
                     }
 
@@ -541,8 +541,9 @@ namespace NORRELIX.BackOffice
                     SetSelectedPlu(cboPlu, item.PluId);
                     SetDaysMask(item.DaysMask);
 
-                    // Either bound alone enables the range. The missing bound keeps the picker's
-                    // current value, which SaveItem stores if the range stays enabled.
+                    // Either bound alone enables the range. A missing start keeps the picker's
+                    // current value, which SaveItem stores if the range stays enabled; a missing
+                    // end leaves the end picker unticked so the range stays open-ended.
                     if (item.StartDate.HasValue || item.EndDate.HasValue)
                     {
                         chkDateRange.Checked = true;
@@ -550,6 +551,11 @@ namespace NORRELIX.BackOffice
                             dtStartDate.Value = item.StartDate.Value;
                         if (item.EndDate.HasValue)
                             dtEndDate.Value = item.EndDate.Value;
+                        else
+                        {
+                            dtEndDate.ShowCheckBox = true;
+                            dtEndDate.Checked = false;
+                        }
                     }
 
                     if (item.StartTime.HasValue || item.EndTime.HasValue)
@@ -705,7 +711,7 @@ namespace NORRELIX.BackOffice
                 // Only the date part is kept. An end equal to the start is allowed, giving a
                 // one-day range.
                 startDate = dtStartDate.Value.Date;
-                endDate = dtEndDate.Value.Date;
+                endDate = dtEndDate.Checked ? dtEndDate.Value.Date : (DateTime?)null;
                 if (endDate < startDate)
                 {
                     MessageBox.Show("End date must be after start date.", "Promotions");
