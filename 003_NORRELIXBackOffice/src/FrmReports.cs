@@ -1231,7 +1231,14 @@ namespace NORRELIX.BackOffice
 
                 // Writes with the UTF-8 encoding object, which puts a byte-order mark at the
                 // start, and replaces any existing file at that path.
-                System.IO.File.WriteAllText(dialog.FileName, csv.ToString(), Encoding.UTF8);
+                try
+                {
+                    System.IO.File.WriteAllText(dialog.FileName, csv.ToString(), Encoding.UTF8);
+                }
+                catch (Exception ex)
+                {
+                    MessageBox.Show("Export failed. " + ex.Message, "Export");
+                }
             }
         }
 
@@ -2107,9 +2114,9 @@ namespace NORRELIX.BackOffice
             ResizeListViewColumns(lvStock, 1, 180, 110, 0, 90, 70, 85, 95);
             ResizeListViewColumns(lvMoves, 2, 180, 140, 110, 0, 80, 130);
             ResizeListViewColumns(lvGrv, 3, 180, 90, 125, 140, 0, 110, 95);
-            ResizeListViewColumns(lvSales, 0, 140, 0, 100, 100, 100, 100);
-            ResizeListViewColumns(lvCashier, 0, 170, 0, 70, 95, 95, 95, 95);
-            ResizeListViewColumns(lvTerminal, 0, 160, 0, 70, 95, 95, 95, 95);
+            ResizeListViewColumns(lvSales, 0, 140, 0, 100, 120, 100, 100, 100, 100);
+            ResizeListViewColumns(lvCashier, 0, 170, 0, 70, 95, 120, 95, 95, 95, 95);
+            ResizeListViewColumns(lvTerminal, 0, 160, 0, 70, 95, 120, 95, 95, 95, 95);
             ResizeListViewColumns(lvVatPurchases, 0, 150, 0, 65, 100, 90, 100, 90, 95, 55);
             ResizeListViewColumns(lvVatSales, 0, 150, 0, 65, 100, 90, 100, 90, 95, 55);
             ResizeListViewColumns(lvVatRuns, 4, 180, 55, 80, 75, 130, 0);
