@@ -244,24 +244,32 @@ namespace NORRELIX.BackOffice
             // Only ticked keys are collected, so unticked permissions are absent from the list
             // that is saved.
             List<string> permissions = permissionChecks.Where(x => x.Value.Checked).Select(x => x.Key).ToList();
-            using (var conn = DbHelper.Open())
+            try
             {
-                long roleId;
-                if (role == null)
+                using (var conn = DbHelper.Open())
                 {
-                    roleId = DbHelper.EnsureRole(conn, name);
+                    long roleId;
+                    if (role == null)
+                    {
+                        roleId = DbHelper.EnsureRole(conn, name);
+                    }
+                    else
+                    {
+                        roleId = role.Id;
+                        DbHelper.UpdateRole(conn, roleId, name);
+                    }
+                    // Runs in both modes on the same connection, with the full list of ticked keys.
+                    DbHelper.SetRolePermissions(conn, roleId, permissions);
                 }
-                else
-                {
-                    roleId = role.Id;
-                    DbHelper.UpdateRole(conn, roleId, name);
-                }
-                // Runs in both modes on the same connection, with the full list of ticked keys.
-                DbHelper.SetRolePermissions(conn, roleId, permissions);
+            }
+            catch (Exception ex)
+            {
+                MessageBox.Show("Could not save role: " + ex.Message, "Roles", MessageBoxButtons.OK, MessageBoxIcon.Error);
+                return;
             }
 
-            // OK is set only after every database call returns. An exception leaves the dialog
-            // open and propagates out of the Save click handler.
+            // OK is set only after every database call returns. An exception is reported and
+            // leaves the dialog open.
             DialogResult = DialogResult.OK;
             Close();
         }
