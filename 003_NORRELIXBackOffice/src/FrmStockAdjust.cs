@@ -130,13 +130,18 @@ namespace NORRELIX.BackOffice
                 using (MySqlConnection conn = DbHelper.Open())
                 {
                     StockItem s;
-                    // An unknown SKU leaves Name and Cost unchanged, so they may still show an
-                    // earlier item's values.
+                    // An unknown SKU clears Name and Cost, so they never show an earlier item's
+                    // values.
                     if (DbHelper.TryGetStockBySkuAndStore(conn, DbHelper.GetDefaultStoreId(conn), sku, out s))
                     {
                         row.Cells["Name"].Value = s.Name;
                         // Cost is shown with two decimals, so 12.5 appears as 12.50.
                         row.Cells["Cost"].Value = s.CostPrice.ToString("0.00");
+                    }
+                    else
+                    {
+                        row.Cells["Name"].Value = null;
+                        row.Cells["Cost"].Value = null;
                     }
                 }
             }
