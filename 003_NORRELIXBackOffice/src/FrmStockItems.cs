@@ -419,12 +419,12 @@ namespace NORRELIX.BackOffice
             }
             if (cost < 0m)
             {
-                MessageBox.Show("Cost must be 0 or more", "Stock");
+                MessageBox.Show("Cost must be a number, 0 or more", "Stock");
                 return;
             }
             if (min < 0m)
             {
-                MessageBox.Show("Min stock must be 0 or more", "Stock");
+                MessageBox.Show("Min stock must be a number, 0 or more", "Stock");
                 return;
             }
             // A blank unit is saved as "each" rather than rejected.
@@ -467,9 +467,9 @@ namespace NORRELIX.BackOffice
             decimal value;
             // Parses with the current culture and NumberStyles.Number, which accepts a sign, a
             // decimal point and group separators; under en-US, "1,234.50" gives 1234.50. If
-            // parsing fails, TryParse sets the value to 0 and the result is ignored, so text like
-            // "abc" also returns 0.
-            decimal.TryParse(input, NumberStyles.Number, CultureInfo.CurrentCulture, out value);
+            // parsing fails, -1 is returned, so Save rejects text like "abc" as it does a
+            // negative value.
+            if (!decimal.TryParse(input, NumberStyles.Number, CultureInfo.CurrentCulture, out value)) return -1m;
             return value;
         }
     }
