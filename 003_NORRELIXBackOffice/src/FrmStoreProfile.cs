@@ -372,14 +372,26 @@ namespace NORRELIX.BackOffice
 
         /// <summary>
         /// Opens the page as a modal child owned by this form and disposes it when it closes. The
-        /// child loads and saves its own copy of the record, so this form's _profile is not reread
-        /// afterwards.
+        /// child loads and saves its own copy of the record, so this form's _profile is reread
+        /// afterwards without touching the editors on this page.
         /// </summary>
         private void OpenSettingsPage(StoreProfilePage page)
         {
             using (FrmStoreProfile form = new FrmStoreProfile(page))
             {
                 form.ShowDialog(this);
+            }
+
+            try
+            {
+                using (MySqlConnection conn = DbHelper.Open())
+                {
+                    _profile = DbHelper.GetStoreProfile(conn);
+                }
+            }
+            catch (Exception ex)
+            {
+                MessageBox.Show("Load failed. " + ex.Message, "Store Profile", MessageBoxButtons.OK, MessageBoxIcon.Warning);
             }
         }
 
@@ -1179,7 +1191,7 @@ namespace NORRELIX.BackOffice
                 updated.SmsOrderTemplate = (txtSmsCollectionTemplate.Text ?? string.Empty).Trim();
                 updated.SmsDayEndEnabled = chkSmsDayEndEnabled.Checked;
                 // Saves only the picker's time as HH:mm; the date part is dropped.
-                updated.SmsDayEndTime = dtSmsDayEndTime.Value.ToString("HH:mm");
+                updated.SmsDayEndTime = dtSmsDayEndTime.Value.ToString("HH:mm", CultureInfo.InvariantCulture);
                 updated.SmsDayEndTemplate = (txtSmsDayEndTemplate.Text ?? string.Empty).Trim();
             }
 
@@ -2153,10 +2165,20 @@ namespace NORRELIX.BackOffice
                     return;
                 }
 
+                try
+                {
+                    UpdateLogoPreview(ofd.FileName);
+                }
+                catch (Exception ex)
+                {
+                    MessageBox.Show("The selected image could not be read. " + ex.Message, "Store Logo", MessageBoxButtons.OK, MessageBoxIcon.Warning);
+                    try { UpdateLogoPreview(txtLogoPath.Text); } catch { }
+                    return;
+                }
+
                 _selectedLogoSourcePath = ofd.FileName;
                 _logoCleared = false;
                 txtLogoPath.Text = ofd.FileName;
-                UpdateLogoPreview(ofd.FileName);
             }
         }
 
