@@ -159,15 +159,15 @@ namespace NORRELIX.BackOffice
                 // A blank rate is accepted at this point; Save reads it as 0.
                 if (string.IsNullOrWhiteSpace(val))
                 {
-                    grid.Rows[e.RowIndex].ErrorText = string.Empty;
+                    grid.Rows[e.RowIndex].Cells[e.ColumnIndex].ErrorText = string.Empty;
                     return;
                 }
                 // The handler never sets e.Cancel, so the edit is committed either way and the row
                 // error text is the only signal.
                 if (!decimal.TryParse(val, NumberStyles.Number, CultureInfo.CurrentCulture, out decimal _))
-                    grid.Rows[e.RowIndex].ErrorText = "Enter a valid percentage.";
+                    grid.Rows[e.RowIndex].Cells[e.ColumnIndex].ErrorText = "Enter a valid percentage.";
                 else
-                    grid.Rows[e.RowIndex].ErrorText = string.Empty;
+                    grid.Rows[e.RowIndex].Cells[e.ColumnIndex].ErrorText = string.Empty;
             };
             grid.CellValidated += (s, e) =>
             {
