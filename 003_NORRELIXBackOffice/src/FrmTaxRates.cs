@@ -531,6 +531,12 @@ namespace NORRELIX.BackOffice
                 MessageBox.Show("Name is required", "Tax Rate");
                 return;
             }
+            decimal parsedRate;
+            if (!string.IsNullOrWhiteSpace(txtRate.Text) && !decimal.TryParse(txtRate.Text, System.Globalization.NumberStyles.Number, System.Globalization.CultureInfo.CurrentCulture, out parsedRate))
+            {
+                MessageBox.Show("Rate must be a number", "Tax Rate");
+                return;
+            }
             // Negative values are rejected; there is no upper limit, so 150 is stored as 1.5.
             decimal rate = ParseDecimal(txtRate.Text);
             if (rate < 0m)
