@@ -23,6 +23,7 @@ namespace NORRELIX.BackOffice
         /// the page drawing always get a string.
         /// </summary>
         private readonly string _text;
+        private int _printLine;
 
         public FrmTextPreview(string title, string text)
         {
@@ -132,6 +133,7 @@ namespace NORRELIX.BackOffice
             // Enter triggers Print and Escape triggers Close.
             AcceptButton = btnPrint;
             CancelButton = btnClose;
+            printDoc.BeginPrint += (s, e) => { _printLine = 0; };
             printDoc.PrintPage += PrintDoc_PrintPage;
             // This handler runs from base.OnShown, before OnShown assigns the text, so the caret
             // reset and focus happen while the box is still empty.
@@ -167,14 +169,31 @@ namespace NORRELIX.BackOffice
         }
 
         /// <summary>
-        /// Draws all of _text in one call, clipped to the page's margin rectangle. Setting
-        /// HasMorePages to false ends the job after this page.
+        /// Draws as many lines of _text as fit in the page's margin rectangle, without wrapping.
+        /// HasMorePages stays true while lines remain for the next page.
         /// </summary>
         private void PrintDoc_PrintPage(object sender, PrintPageEventArgs e)
         {
-            var printFont = new Font("Consolas", 9F);
-            e.Graphics.DrawString(_text, printFont, Brushes.Black, e.MarginBounds);
-            e.HasMorePages = false;
+            if (Type.GetType("Mono.Runtime") != null)
+            {
+                // Mono's print surface draws a unit as a point: hundredths of an inch are scaled
+                // to points, so the margin bounds and line height below stay in hundredths.
+                e.Graphics.PageUnit = GraphicsUnit.Point;
+                e.Graphics.ScaleTransform(0.72f, 0.72f);
+            }
+            using (var printFont = new Font("Consolas", 9F))
+            {
+                var lines = _text.Replace("\r\n", "\n").Split('\n');
+                float lineHeight = printFont.GetHeight(100f);
+                float y = e.MarginBounds.Top;
+                while (_printLine < lines.Length && (y == e.MarginBounds.Top || y + lineHeight <= e.MarginBounds.Bottom))
+                {
+                    e.Graphics.DrawString(lines[_printLine], printFont, Brushes.Black, e.MarginBounds.Left, y);
+                    y += lineHeight;
+                    _printLine++;
+                }
+                e.HasMorePages = _printLine < lines.Length;
+            }
         }
     }
 }
