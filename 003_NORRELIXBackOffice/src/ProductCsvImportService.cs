@@ -457,12 +457,15 @@ namespace NORRELIX.BackOffice
                 return fallback;
 
             decimal parsedInvariant;
-            if (decimal.TryParse(value, NumberStyles.Number, CultureInfo.InvariantCulture, out parsedInvariant))
+            if (decimal.TryParse(value, NumberStyles.Number & ~NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out parsedInvariant))
                 return parsedInvariant;
 
             decimal parsedCurrent;
             if (decimal.TryParse(value, NumberStyles.Number, CultureInfo.CurrentCulture, out parsedCurrent))
                 return parsedCurrent;
+
+            if (decimal.TryParse(value, NumberStyles.Number, CultureInfo.InvariantCulture, out parsedInvariant))
+                return parsedInvariant;
 
             throw new Exception("Invalid decimal value: " + value);
         }
