@@ -337,7 +337,13 @@ internal class DbConfig
 
     public string ToConnectionString()
     {
-        return $"Server={Host};Port={Port};Database={Database};Uid={Username};Pwd={Password};";
+        var builder = new DbConnectionStringBuilder();
+        builder["Server"] = Host;
+        builder["Port"] = Port;
+        builder["Database"] = Database;
+        builder["Uid"] = Username;
+        builder["Pwd"] = Password;
+        return builder.ConnectionString;
     }
 
     // --- paths/persistence ---
