@@ -330,6 +330,7 @@ namespace NORRELIX.Pos
             decimal signedAmount = -amt;
 
             // The busy state is set before the try, so the finally block always restores it.
+            bool committed = false;
             SetBusyState(true);
             try
             {
@@ -369,6 +370,7 @@ namespace NORRELIX.Pos
                     }
 
                     tx.Commit();
+                    committed = true;
                 }
 
                 // This runs only after the commit, so a database write that failed never reaches
@@ -397,7 +399,14 @@ namespace NORRELIX.Pos
             }
             catch (Exception ex)
             {
-                MessageBox.Show("Save failed. " + ex.Message, "Account Payment", MessageBoxButtons.OK, MessageBoxIcon.Warning);
+                if (committed)
+                {
+                    MessageBox.Show("Payment saved. " + ex.Message, "Account Payment", MessageBoxButtons.OK, MessageBoxIcon.Warning);
+                    DialogResult = DialogResult.OK;
+                    Close();
+                }
+                else
+                    MessageBox.Show("Save failed. " + ex.Message, "Account Payment", MessageBoxButtons.OK, MessageBoxIcon.Warning);
             }
             finally
             {
