@@ -203,7 +203,7 @@ namespace NORRELIX.Pos
             {
                 // On .NET Framework, Process.Start(string) uses the shell, so the executable
                 // starts in its own process. The window closes only if the start did not throw.
-                Process.Start(path);
+                Process.Start(path)?.Dispose();
                 Close();
             }
             catch (Exception ex)
