@@ -116,11 +116,11 @@ namespace NORRELIX.Pos
             // CURDATE() is evaluated by the MySQL server, so "today" means the server's date. The
             // half-open range covers that whole day, and ordering by id breaks ties between rows
             // with the same timestamp. The LEFT JOIN keeps sales that have no matching user, and
-            // for those the cashier column falls back to the sale number.
+            // for those the cashier column is left blank.
             const string sql = @"
 SELECT s.sale_no,
        s.created_at,
-       COALESCE(u.display_name, u.username, s.sale_no),
+       COALESCE(u.display_name, u.username, ''),
        s.status,
        s.total
 FROM sales s
