@@ -493,6 +493,20 @@ WHERE st.sale_id = @sale_id AND t.code = 'LAYBY';";
                 using (var conn = PosDatabase.OpenConnection())
                 using (var tx = conn.BeginTransaction())
                 {
+                    // The stored balance is read and locked inside the transaction, so a payment
+                    // taken elsewhere since the load is counted before this one is applied.
+                    decimal currentBalance;
+                    using (var lockCmd = new MySqlCommand("SELECT layby_balance FROM sales WHERE id=@id FOR UPDATE;", conn, tx))
+                    {
+                        lockCmd.Parameters.AddWithValue("@id", _saleId);
+                        object cur = lockCmd.ExecuteScalar();
+                        currentBalance = cur == null || cur == DBNull.Value ? 0 : Convert.ToDecimal(cur);
+                    }
+                    if (amount > currentBalance)
+                    {
+                        throw new InvalidOperationException("Payment cannot exceed balance.");
+                    }
+
                     // Looks up the LAYBY tender id and creates it if needed inside the same
                     // transaction, so a new tender row is committed only along with the payment.
                     long tenderId = EnsureTender(conn, tx, "LAYBY");
@@ -500,7 +514,7 @@ WHERE st.sale_id = @sale_id AND t.code = 'LAYBY';";
 
                     // Example: a balance of 300.00 and a payment of 120.00 give 180.00. A second
                     // payment of 180.00 gives 0, which triggers the packing order below.
-                    decimal newBalance = _balance - amount;
+                    decimal newBalance = currentBalance - amount;
                     if (newBalance < 0) newBalance = 0;
 
                     const string updateSql = @"
