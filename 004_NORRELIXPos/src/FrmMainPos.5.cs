@@ -714,6 +714,8 @@ namespace NORRELIX.Pos
                 }
                 catch (Exception)
                 {
+                        tabCategories.SelectedIndexChanged -= TabCategories_SelectedIndexChanged;
+                        tabCategories.SelectedIndexChanged += TabCategories_SelectedIndexChanged;
                         AddDemoPluButtons();
                         UpdateDbStatus(false, "");
                 }
@@ -721,7 +723,16 @@ namespace NORRELIX.Pos
 
         private void TabCategories_SelectedIndexChanged(object sender, EventArgs e)
         {
-                LoadPluForSelectedGroup();
+                try
+                {
+                        LoadPluForSelectedGroup();
+                }
+                catch (Exception)
+                {
+                        ClearPluControls();
+                        AddDemoPluButtons();
+                        UpdateDbStatus(false, "");
+                }
         }
 
         /// <summary>
