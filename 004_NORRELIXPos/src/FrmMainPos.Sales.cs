@@ -564,8 +564,8 @@ ORDER BY si.id;", conn))
         /// Checks the basket and tender, writes the whole sale or return in one database
         /// transaction, then prints and reports. Every check and dialog runs before the connection
         /// opens, so a refusal writes nothing; all amounts come from _lastTotal as set by the
-        /// latest UpdateReceipt. Returns true only after the transaction is committed and the
-        /// completion message shown.
+        /// latest UpdateReceipt. Returns true once the transaction is committed, even if a later
+        /// step such as printing or display fails.
         /// </summary>
         private bool TryCommitSaleToDb(string tenderCode, decimal tenderAmount, long? accountId)
         {
@@ -675,6 +675,7 @@ ORDER BY si.id;", conn))
                     layByBalance = 0m;
             }
 
+            bool committed = false;
             try
             {
                 // Every write below shares this transaction; if anything throws before Commit,
@@ -751,6 +752,7 @@ ORDER BY si.id;", conn))
                     // roll back together with the sale.
                     MarkWebOrderPaid(conn, tx, saleId);
                     tx.Commit();
+                    committed = true;
 
                     string receiptBody = BuildReceiptText(
                         receiptNo,
@@ -849,6 +851,21 @@ ORDER BY si.id;", conn))
             }
             catch (Exception ex)
             {
+                if (committed)
+                {
+                    AppSession.ActiveWebOrderId = 0;
+                    AppSession.ActiveWebOrderNo = "";
+                    if (isReturn)
+                    {
+                        _isReturnMode = false;
+                        ResetReturnSource();
+                        UpdateModeIndicator();
+                    }
+
+                    MessageBox.Show("Sale saved, but a later step failed. " + ex.Message, "Sale", MessageBoxButtons.OK, MessageBoxIcon.Warning);
+                    return true;
+                }
+
                 MessageBox.Show("Sale not saved. " + ex.Message, "Sale Error", MessageBoxButtons.OK, MessageBoxIcon.Error);
                 return false;
             }
