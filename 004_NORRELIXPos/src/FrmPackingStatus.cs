@@ -510,10 +510,11 @@ LIMIT 200;", conn))
                 var customerLabel = string.IsNullOrWhiteSpace(row.CustomerName) ? row.CustomerPhone : row.CustomerName;
                 var effectiveStatus = row.EffectiveStatus;
                 var archiveNote = "Active until packed or collected";
-                // For these five effective statuses with a known update time, the note shows
-                // UpdatedAt plus 48 hours, so an update at 09:30 shows 09:30 two days later; any
-                // other status, or a missing time, keeps the active note.
-                if ((effectiveStatus == "packed" || effectiveStatus == "collected" || effectiveStatus == "ready_for_collection" || effectiveStatus == "cancelled" || effectiveStatus == "expired") && row.UpdatedAt != DateTime.MinValue)
+                // For the stored packing statuses the archive update handles, packed and collected,
+                // with a known update time, the note shows UpdatedAt plus 48 hours, so an update at
+                // 09:30 shows 09:30 two days later; any other status, or a missing time, keeps the
+                // active note.
+                if ((row.Status == "packed" || row.Status == "collected") && row.UpdatedAt != DateTime.MinValue)
                 {
                     archiveNote = "Leaves active board at " + row.UpdatedAt.AddHours(48).ToString("yyyy-MM-dd HH:mm");
                 }
