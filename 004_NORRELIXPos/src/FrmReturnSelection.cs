@@ -173,8 +173,8 @@ namespace NORRELIX.Pos
                 decimal qty;
                 // The invariant culture is tried only when parsing with the current culture fails,
                 // so the machine's own format takes priority.
-                if (!decimal.TryParse(raw, NumberStyles.Number, CultureInfo.CurrentCulture, out qty)
-                    && !decimal.TryParse(raw, NumberStyles.Number, CultureInfo.InvariantCulture, out qty))
+                if (!decimal.TryParse(raw, NumberStyles.Number & ~NumberStyles.AllowThousands, CultureInfo.CurrentCulture, out qty)
+                    && !decimal.TryParse(raw, NumberStyles.Number & ~NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out qty))
                 {
                     MessageBox.Show("Invalid return quantity for " + line.Description + ".", "Return", MessageBoxButtons.OK, MessageBoxIcon.Warning);
                     return;
