@@ -757,8 +757,10 @@ namespace NORRELIX.Pos
 
         /// <summary>
         /// Returns false with amount 0 for null or blank input. Every R or r anywhere is removed
-        /// before parsing. Invariant culture is tried first, so the keypad's "0.00" form parses on
-        /// any machine, and the current culture is the fallback. NumberStyles.Number accepts group
+        /// before parsing. Input holding the current culture's decimal separator, when that is not
+        /// a point, is read in the current culture first. Otherwise invariant culture is tried
+        /// first, so the keypad's "0.00" form parses on any machine, and the current culture is
+        /// the fallback. NumberStyles.Number accepts group
         /// separators and a sign, so "R1,250.50" gives 1250.50. Negative values are returned as
         /// parsed and are rejected later in btnOk_Click.
         /// </summary>
@@ -768,6 +770,10 @@ namespace NORRELIX.Pos
             if (string.IsNullOrWhiteSpace(input))
                 return false;
             var cleaned = input.Trim().Replace("R", "").Replace("r", "").Trim();
+            var decimalSeparator = CultureInfo.CurrentCulture.NumberFormat.NumberDecimalSeparator;
+            if (decimalSeparator != "." && cleaned.Contains(decimalSeparator)
+                && decimal.TryParse(cleaned, NumberStyles.Number, CultureInfo.CurrentCulture, out amount))
+                return true;
             if (decimal.TryParse(cleaned, NumberStyles.Number, CultureInfo.InvariantCulture, out amount))
                 return true;
             return decimal.TryParse(cleaned, NumberStyles.Number, CultureInfo.CurrentCulture, out amount);
