@@ -504,7 +504,7 @@ LIMIT 200;";
 
                 // Selecting the first row runs the selection handler while _loadingOrders is still
                 // true, so at this point it neither enables Load nor queries items.
-                // SetOrdersLoadingState(false) in the finally block enables Load afterwards.
+                // The finally block enables Load and reads the selected order's items afterwards.
                 if (lvOrders.Items.Count > 0)
                 {
                     lvOrders.Items[0].Selected = true;
@@ -526,6 +526,7 @@ LIMIT 200;";
                 // This runs after success, failure and the early return alike, so the buttons,
                 // list and cursor never stay in the loading state.
                 SetOrdersLoadingState(false);
+                LoadItemsForSelected();
                 SizeOrderColumns();
                 SizeItemColumns();
             }
@@ -684,6 +685,18 @@ ORDER BY i.id;";
                     {
                         cmd.Parameters.AddWithValue("@id", rowData.Id);
                         cmd.ExecuteNonQuery();
+                    }
+
+                    // The status is read back, so an order another till has moved on is not returned.
+                    using (var cmd = new MySqlCommand("SELECT status FROM web_orders WHERE id=@id", conn))
+                    {
+                        cmd.Parameters.AddWithValue("@id", rowData.Id);
+                        if (!string.Equals(Convert.ToString(cmd.ExecuteScalar()), "in_pos", StringComparison.Ordinal))
+                        {
+                            MessageBox.Show("This order is no longer ready for payment.", "Web Orders",
+                                MessageBoxButtons.OK, MessageBoxIcon.Information);
+                            return;
+                        }
                     }
 
                     // SelectedOrder is set before the result and Close, so it is in place when the
