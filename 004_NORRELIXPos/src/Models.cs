@@ -87,7 +87,7 @@ namespace NORRELIX.Pos
                 if (isFirstLine && line.Length > 0)
                 {
                     isFirstLine = false;
-                    builder.Bold(true).DoubleHeight(true);
+                    builder.DoubleHeight(true).Bold(true);
                     // Wraps again at 42 columns. Double height changes line height, not characters
                     // per line, so the width still holds.
                     foreach (var wrapped in Wrap(line, ReceiptColumns))
@@ -125,10 +125,11 @@ namespace NORRELIX.Pos
             var payload = new EscPosCommandBuilder()
                 .Initialize()
                 .Align(ReceiptTextAlignment.Center)
-                .Bold(true)
                 .DoubleWidth(true)
+                .Bold(true)
                 .Line("PRINORIA")
                 .DoubleWidth(false)
+                .Bold(true)
                 .Line("SERIAL RECEIPT TEST")
                 .Bold(false)
                 .Line(DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"))
