@@ -105,8 +105,8 @@ namespace NORRELIX.Shared
             // JSON is written first, then the two PHP files. If a later write throws, the files
             // already written keep the new values while the rest keep the old ones.
             File.WriteAllText(RuntimePaths.ServiceDbJsonPath, json, Encoding.UTF8);
-            File.WriteAllText(RuntimePaths.WebDbPhpPath, php, Encoding.UTF8);
-            File.WriteAllText(RuntimePaths.WebConfigDbPhpPath, php, Encoding.UTF8);
+            File.WriteAllText(RuntimePaths.WebDbPhpPath, php, new UTF8Encoding(false));
+            File.WriteAllText(RuntimePaths.WebConfigDbPhpPath, php, new UTF8Encoding(false));
         }
 
         public static void SaveJson(
