@@ -362,11 +362,18 @@ namespace NORRELIX.Pos
 
       private static Font CreateFont(float size, FontStyle style)
       {
-         // If the primary font cannot be created, the fallback font is used at the same size and
-         // style.
+         // If the primary font is not installed or cannot be created, the fallback font is used at
+         // the same size and style.
          try
          {
-            return new Font(PrimaryFontName, size, style);
+            Font font = new Font(PrimaryFontName, size, style);
+            if (!string.Equals(font.Name, PrimaryFontName, StringComparison.OrdinalIgnoreCase))
+            {
+               font.Dispose();
+               return new Font(FallbackFontName, size, style);
+            }
+
+            return font;
          }
          catch
          {
