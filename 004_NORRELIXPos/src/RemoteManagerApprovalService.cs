@@ -98,7 +98,8 @@ VALUES
         /// <summary>
         /// Sets status 'cancelled' with the time and the trimmed note, or NULL for a blank note,
         /// and adds a 'cancelled' event as the session cashier. resolved_by stays unset, so the
-        /// snapshot shows 0 and an empty name.
+        /// snapshot shows 0 and an empty name. A request that is no longer pending throws and gets
+        /// no event.
         /// </summary>
         public static void CancelRequest(long requestId, string note)
         {
@@ -118,7 +119,10 @@ WHERE id = @id
                 {
                     cmd.Parameters.AddWithValue("@id", requestId);
                     cmd.Parameters.AddWithValue("@note", string.IsNullOrWhiteSpace(note) ? (object)DBNull.Value : note.Trim());
-                    cmd.ExecuteNonQuery();
+                    if (cmd.ExecuteNonQuery() == 0)
+                    {
+                        throw new InvalidOperationException("Approval request " + requestId + " is not pending.");
+                    }
                 }
 
                 InsertEvent(conn, tx, requestId, "cancelled", AppSession.CashierId, AppSession.CashierName, note);
@@ -137,7 +141,8 @@ WHERE id = @id
 
         /// <summary>
         /// status is what the request row shows and eventType is what the event trail records. An
-        /// actor id of 0 or less leaves resolved_by NULL.
+        /// actor id of 0 or less leaves resolved_by NULL. A request that is no longer pending is left
+        /// as it is and gets no event.
         /// </summary>
         private static void UpdateResolution(
             long requestId,
@@ -166,7 +171,10 @@ WHERE id = @id
                     cmd.Parameters.AddWithValue("@status", status);
                     cmd.Parameters.AddWithValue("@resolved_by", actorUserId > 0 ? (object)actorUserId : DBNull.Value);
                     cmd.Parameters.AddWithValue("@note", string.IsNullOrWhiteSpace(note) ? (object)DBNull.Value : note.Trim());
-                    cmd.ExecuteNonQuery();
+                    if (cmd.ExecuteNonQuery() == 0)
+                    {
+                        return;
+                    }
                 }
 
                 InsertEvent(conn, tx, requestId, eventType, actorUserId, actorName, note);
