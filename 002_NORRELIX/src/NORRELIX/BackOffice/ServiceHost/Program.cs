@@ -8,6 +8,7 @@
  * settings from the shared store first and otherwise from a line-based file.
  */
 using System;
+using System.Data.Common;
 using System.IO;
 using System.ServiceProcess;
 using MySql.Data.MySqlClient;
@@ -155,7 +156,13 @@ namespace NORRELIX.BackOffice.ServiceHost
 
         public string ToConnectionString()
         {
-            return string.Format("Server={0};Port={1};Database={2};Uid={3};Pwd={4};", Host, Port, Database, Username, Password);
+            var builder = new DbConnectionStringBuilder();
+            builder["Server"] = Host;
+            builder["Port"] = Port;
+            builder["Database"] = Database;
+            builder["Uid"] = Username;
+            builder["Pwd"] = Password;
+            return builder.ConnectionString;
         }
 
         private static string ConfigDir { get { return RuntimePaths.BackOfficeConfigDir; } }
