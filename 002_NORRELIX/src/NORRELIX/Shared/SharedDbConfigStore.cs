@@ -102,8 +102,8 @@ namespace NORRELIX.Shared
                 "];\r\n";
 
             File.WriteAllText(RuntimePaths.ServiceDbJsonPath, serviceJson, Encoding.UTF8);
-            File.WriteAllText(RuntimePaths.WebDbPhpPath, phpConfig, Encoding.UTF8);
-            File.WriteAllText(RuntimePaths.WebConfigDbPhpPath, phpConfig, Encoding.UTF8);
+            File.WriteAllText(RuntimePaths.WebDbPhpPath, phpConfig, new UTF8Encoding(false));
+            File.WriteAllText(RuntimePaths.WebConfigDbPhpPath, phpConfig, new UTF8Encoding(false));
         }
 
         /// <summary>
