@@ -348,9 +348,9 @@ GROUP BY move_type;", conn))
             if (string.IsNullOrWhiteSpace(value))
                 return false;
 
-            // Strict hh:mm such as 18:30 is tried first, then the general TimeSpan parser, which
-            // also accepts forms such as 18:30:00.
-            return TimeSpan.TryParseExact(value.Trim(), @"hh\:mm", CultureInfo.InvariantCulture, out time)
+            // Strict hh:mm such as 18:30, or bare hours such as 18, is tried first, then the
+            // general TimeSpan parser, which also accepts forms such as 18:30:00.
+            return TimeSpan.TryParseExact(value.Trim(), new[] { @"hh\:mm", "%h" }, CultureInfo.InvariantCulture, out time)
                    || TimeSpan.TryParse(value.Trim(), CultureInfo.InvariantCulture, out time);
         }
 
