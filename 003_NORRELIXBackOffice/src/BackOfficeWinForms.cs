@@ -220,9 +220,15 @@ namespace NORRELIX.BackOffice
                     sb.AppendLine();
                 }
 
-                // Overwrites any existing file at the chosen path. Write errors are not caught
-                // here.
-                File.WriteAllText(dialog.FileName, sb.ToString(), Encoding.UTF8);
+                // Overwrites any existing file at the chosen path. A write error is reported.
+                try
+                {
+                    File.WriteAllText(dialog.FileName, sb.ToString(), Encoding.UTF8);
+                }
+                catch (Exception ex)
+                {
+                    MessageBox.Show("Export failed. " + ex.Message, "Export");
+                }
             }
         }
 
