@@ -336,7 +336,7 @@ namespace NORRELIX.BackOffice
             {
                 // Opens the file with whatever program Windows associates with .csv, because
                 // Process.Start on .NET Framework uses the shell by default.
-                Process.Start(templatePath);
+                Process.Start(templatePath)?.Dispose();
             }
             catch (Exception ex)
             {

@@ -287,7 +287,7 @@ namespace NORRELIX.BackOffice
             {
                 // Opening a file path through Process.Start hands it to the program registered for
                 // .csv files. A missing association ends up in the catch below.
-                System.Diagnostics.Process.Start(templatePath);
+                System.Diagnostics.Process.Start(templatePath)?.Dispose();
             }
             catch (Exception ex)
             {
