@@ -641,6 +641,7 @@ namespace NORRELIX.BackOffice
             }
             catch (Exception ex)
             {
+                btnSave.Enabled = false;
                 MessageBox.Show("Load failed. " + ex.Message, "PLU");
             }
         }
