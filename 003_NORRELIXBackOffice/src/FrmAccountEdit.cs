@@ -202,8 +202,8 @@ namespace NORRELIX.BackOffice
         {
             string accountNo = (txtAccountNo.Text ?? string.Empty).Trim();
             string name = (txtName.Text ?? string.Empty).Trim();
-            // Parsed before validation; blank or unreadable text becomes 0, which passes the limit
-            // check below.
+            // Parsed before validation; blank text becomes 0, which passes the limit check below,
+            // and unreadable text becomes -1, which fails it.
             decimal limit = ParseDecimal(txtLimit.Text);
 
             // Checks run in field order and stop at the first failure, leaving the dialog open
@@ -220,7 +220,7 @@ namespace NORRELIX.BackOffice
             }
             if (limit < 0m)
             {
-                MessageBox.Show("Credit limit must be 0 or more", "Debtors");
+                MessageBox.Show("Credit limit must be a number, 0 or more", "Debtors");
                 return;
             }
 
@@ -248,12 +248,11 @@ namespace NORRELIX.BackOffice
 
         private decimal ParseDecimal(string input)
         {
-            // An empty box returns 0, and so does text like abc, because TryParse leaves val at 0
-            // when it fails. NumberStyles.Number allows group separators, so 1,500.00 reads as
-            // 1500 in a culture that uses commas for thousands.
+            // An empty box returns 0 and text like abc returns -1. NumberStyles.Number allows group
+            // separators, so 1,500.00 reads as 1500 in a culture that uses commas for thousands.
             if (string.IsNullOrWhiteSpace(input)) return 0m;
             decimal val;
-            decimal.TryParse(input, System.Globalization.NumberStyles.Number, System.Globalization.CultureInfo.CurrentCulture, out val);
+            if (!decimal.TryParse(input, System.Globalization.NumberStyles.Number, System.Globalization.CultureInfo.CurrentCulture, out val)) return -1m;
             return val;
         }
     }

@@ -575,7 +575,7 @@ namespace NORRELIX.BackOffice
         private void Save()
         {
             // Only validation done before building the request. Names, codes and prices are passed
-            // on as typed, with blank or unparsable numbers becoming 0.
+            // on as typed, with blank numbers becoming 0; an unparsable number fails the save.
             LookupItem category = cmbCategory.SelectedItem as LookupItem;
             if (category == null || category.Id <= 0)
             {
@@ -802,16 +802,17 @@ namespace NORRELIX.BackOffice
         }
 
         /// <summary>
-        /// Blank input and text that fails to parse both give 0, because TryParse sets the out
-        /// value to 0 on failure. For example, "abc" returns 0 and "1,234.50" under en-US returns
-        /// 1234.50, since NumberStyles.Number allows group separators.
+        /// Blank input gives 0 and text that fails to parse throws. For example, "abc" throws and
+        /// "1,234.50" under en-US returns 1234.50, since NumberStyles.Number allows group
+        /// separators.
         /// </summary>
         private decimal ParseDecimal(string input)
         {
             if (string.IsNullOrWhiteSpace(input)) return 0m;
 
             decimal value;
-            decimal.TryParse(input, NumberStyles.Number, CultureInfo.CurrentCulture, out value);
+            if (!decimal.TryParse(input, NumberStyles.Number, CultureInfo.CurrentCulture, out value))
+                throw new FormatException("\"" + input + "\" is not a number.");
             return value;
         }
 

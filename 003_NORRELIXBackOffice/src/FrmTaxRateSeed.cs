@@ -281,11 +281,11 @@ namespace NORRELIX.BackOffice
                     return;
                 }
                 // Example: "7.5" parses to 7.5 and is stored as 0.075; a blank rate becomes 0 and
-                // is stored as 0.
+                // is stored as 0; unreadable text parses to -1 and is refused.
                 decimal p = ParseDecimal(percent);
                 if (p < 0m)
                 {
-                    MessageBox.Show("Rate must be 0 or more.", "Seed Defaults");
+                    MessageBox.Show("Rate must be a number, 0 or more.", "Seed Defaults");
                     return;
                 }
                 Entries.Add(new TaxRateSeedEntry { Name = name, Rate = p / 100m });
@@ -302,14 +302,15 @@ namespace NORRELIX.BackOffice
         }
 
         /// <summary>
-        /// Uses the same style and culture as the CellValidating check. TryParse leaves its out
-        /// value at 0 when it fails, so text it cannot read yields 0, the same as blank input.
+        /// Uses the same style and culture as the CellValidating check. Blank input yields 0 and
+        /// text it cannot read yields -1, so Save refuses it as it does a negative rate.
         /// </summary>
         private decimal ParseDecimal(string input)
         {
             if (string.IsNullOrWhiteSpace(input))
                 return 0m;
-            decimal.TryParse(input, NumberStyles.Number, CultureInfo.CurrentCulture, out var value);
+            if (!decimal.TryParse(input, NumberStyles.Number, CultureInfo.CurrentCulture, out var value))
+                return -1m;
             return value;
         }
 
