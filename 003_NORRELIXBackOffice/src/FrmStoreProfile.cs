@@ -1374,11 +1374,11 @@ namespace NORRELIX.BackOffice
             }
 
             decimal value;
-            if (decimal.TryParse(raw, NumberStyles.Number, CultureInfo.CurrentCulture, out value))
+            if (decimal.TryParse(raw, NumberStyles.Number & ~NumberStyles.AllowThousands, CultureInfo.CurrentCulture, out value))
             {
                 return value / 100M;
             }
-            if (decimal.TryParse(raw, NumberStyles.Number, CultureInfo.InvariantCulture, out value))
+            if (decimal.TryParse(raw, NumberStyles.Number & ~NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out value))
             {
                 return value / 100M;
             }

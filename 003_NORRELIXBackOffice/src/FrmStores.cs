@@ -604,13 +604,13 @@ namespace NORRELIX.BackOffice
             }
 
             decimal value;
-            if (decimal.TryParse(input, System.Globalization.NumberStyles.Number, System.Globalization.CultureInfo.CurrentCulture, out value))
+            if (decimal.TryParse(input, System.Globalization.NumberStyles.Number & ~System.Globalization.NumberStyles.AllowThousands, System.Globalization.CultureInfo.CurrentCulture, out value))
             {
                 return value / 100m;
             }
 
             // The invariant culture is tried only when the current culture fails to read the text.
-            if (decimal.TryParse(input, System.Globalization.NumberStyles.Number, System.Globalization.CultureInfo.InvariantCulture, out value))
+            if (decimal.TryParse(input, System.Globalization.NumberStyles.Number & ~System.Globalization.NumberStyles.AllowThousands, System.Globalization.CultureInfo.InvariantCulture, out value))
             {
                 return value / 100m;
             }

@@ -291,12 +291,12 @@ namespace NORRELIX.BackOffice
                 return 0.15m;
 
             decimal pct;
-            if (decimal.TryParse(input, System.Globalization.NumberStyles.Number, System.Globalization.CultureInfo.CurrentCulture, out pct))
+            if (decimal.TryParse(input, System.Globalization.NumberStyles.Number & ~System.Globalization.NumberStyles.AllowThousands, System.Globalization.CultureInfo.CurrentCulture, out pct))
                 return pct / 100m;
 
             // Runs only when the current culture rejected the text, and then reads it in the
             // invariant format.
-            if (decimal.TryParse(input, System.Globalization.NumberStyles.Number, System.Globalization.CultureInfo.InvariantCulture, out pct))
+            if (decimal.TryParse(input, System.Globalization.NumberStyles.Number & ~System.Globalization.NumberStyles.AllowThousands, System.Globalization.CultureInfo.InvariantCulture, out pct))
                 return pct / 100m;
 
             return 0.15m;
