@@ -81,6 +81,32 @@ INSERT INTO plu_items (store_id, plu_code, name, stock_item_id, selling_price, a
             }
         }
 
+        [Fact]
+        public void AnOrderWhoseLinesOfOneProductTogetherExceedTheStock_IsRejected()
+        {
+            string orderId = Guid.NewGuid().ToString();
+            using (var db = new WorkerDatabase("Online Store"))
+            using (var conn = db.Open())
+            {
+                db.Sql(@"
+INSERT INTO stock_items (store_id, sku, name, track_stock) VALUES (1, 'BRD', 'White Bread 700g', 1);
+INSERT INTO stock_movements (store_id, stock_item_id, qty_delta, reason) VALUES (1, 1, 3, 'adjustment');
+INSERT INTO plu_items (store_id, plu_code, name, stock_item_id, selling_price, active) VALUES (1, '1001', 'White Bread 700g', 1, 15.00, 1);");
+                // Two lines of two loaves each, 4 against 3 on hand, while either line alone fits.
+                var order = PendingOrder(orderId, Guid.NewGuid().ToString());
+                var payload = (Dictionary<string, object>)order["payload"];
+                var twoLoaves = new Dictionary<string, object> { ["local_plu_id"] = 1, ["qty"] = 2, ["unit_price_minor"] = 1500, ["line_total_minor"] = 3000 };
+                payload["items"] = new object[] { twoLoaves, twoLoaves };
+                ((Dictionary<string, object>)payload["payment"])["amount_minor"] = 6000;
+                order["payload_sha256"] = CanonicalJson.Sha256(CanonicalJson.Serialize(payload));
+
+                ImportResult result = new OrderImporter(new ConnectorConfig { StoreCode = "S01" }).Import(conn, order);
+
+                Assert.Equal("rejected|Product 1 has insufficient local stock.", result.Result + "|" + result.Reason);
+                Assert.Equal(0L, Convert.ToInt64(db.Sql("SELECT COUNT(*) FROM web_order_stock_reservations;")));
+            }
+        }
+
         /// <summary>
         /// A pending-order event as the web shop makes it: collection, pay on collection, two lines
         /// priced at the local products' prices.

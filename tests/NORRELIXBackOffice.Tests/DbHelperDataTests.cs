@@ -122,6 +122,26 @@ INSERT INTO sale_items (sale_id, description, qty, unit_price, tax_amount, line_
             }
         }
 
+        [Fact]
+        public void InsertGrv_BooksGoodsOntoStockBelowZero_AndStillRefusesAReturnBelowZero()
+        {
+            using (var db = new TestDatabase())
+            using (var conn = db.Open())
+            {
+                DbHelper.InsertStore(conn, new StoreItem { Code = "S01", Name = "Main", Active = 1 });
+                long storeId = DbHelper.GetStores(conn).Single().Id;
+                Execute(conn, "INSERT INTO stock_items (store_id, sku, name, track_stock) VALUES (@s, 'A100', 'Flour', 1);", storeId);
+                long itemId = DbHelper.GetStockItemsByStore(conn, storeId).Single().Id;
+                DbHelper.InsertStockAdjust(conn, "sold short", new List<AdjustItem> { new AdjustItem { Sku = "A100", Qty = -10m } });
+
+                var refused = Record.Exception(() => DbHelper.InsertGrv(conn, null, "Acme Mills", "CN-1", "", 0.15m, true, false, new List<GrvItem> { new GrvItem { Sku = "A100", Qty = -1m } }));
+                Assert.Equal("Insufficient stock for SKU: A100", refused?.Message);
+                DbHelper.InsertGrv(conn, null, "Acme Mills", "INV-1", "", 0.15m, true, false, new List<GrvItem> { new GrvItem { Sku = "A100", Qty = 4m } });
+
+                Assert.Equal(-6m, DbHelper.GetStockOnHand(conn, itemId));
+            }
+        }
+
         private static void Execute(MySqlConnection conn, string sql, long storeId)
         {
             using (var cmd = new MySqlCommand(sql, conn))

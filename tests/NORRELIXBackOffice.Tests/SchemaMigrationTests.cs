@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using MySql.Data.MySqlClient;
 using NORRELIX.Pos;
 using NORRELIX.Shared;
 using Xunit;
@@ -34,6 +35,11 @@ namespace NORRELIX.BackOffice.Tests
                 Assert.True(DbHelper.HasOnlineOrderingSchema(conn));
 
                 BackOfficeSchema.EnsureAll(conn);
+                Assert.Equal(0, SchemaMigrationRunner.ApplyPending(conn, BesideExe, "legacy-bootstrap"));
+
+                // A migration recorded without a checksum counts as applied and is not run again.
+                using (var cmd = new MySqlCommand("UPDATE schema_migrations SET checksum_sha256 = NULL WHERE migration_id = '016_public_ordering_integration.sql';", conn))
+                    Assert.Equal(1, cmd.ExecuteNonQuery());
                 Assert.Equal(0, SchemaMigrationRunner.ApplyPending(conn, BesideExe, "legacy-bootstrap"));
             }
         }

@@ -93,6 +93,35 @@ SELECT GROUP_CONCAT(st.amount ORDER BY st.id SEPARATOR '|') FROM sale_tenders st
         }
 
         [Fact]
+        public void ALayByPaymentCountsAPaymentTakenOnAnotherTillAfterTheSearch()
+        {
+            TillScript.Login(_db, TillDatabase.CashierPin);
+            var payment = new TillScript()
+                .OnMain("open shift", f => FrmShift.EnsureShiftStartedForSale(f))
+                .OnDialog("Opening Float", d => { TillScript.Type(d, b => true, "200"); TillScript.Press(d, "OK"); })
+                .OnMain("a lay-by with 20.00 due", f => _db.Execute(@"
+INSERT INTO sales (store_id, terminal_id, sale_no, status, total, is_layby, layby_balance, layby_customer_name, layby_customer_phone)
+  SELECT 1, id, 'S01-POS1-000001', 'completed', 30, 1, 20, 'Lerato Dube', '0821234567' FROM terminals;"))
+                .TillFunction("Lay-By Payment")
+                .On<FrmLayByPayment>(d =>
+                {
+                    var boxes = TillScript.All<TextBox>(d).ToList();
+                    boxes[0].Text = "0821234567";
+                    TillScript.Press(d, "Search");
+                    // Meanwhile another till takes 15.00 of it.
+                    _db.Execute("UPDATE sales SET layby_balance = 5;");
+                    boxes[1].Text = "20";
+                    TillScript.Press(d, "Take Payment");
+                })
+                .Message("Lay-By")
+                .On<FrmLayByPayment>(d => TillScript.Press(d, "Close"));
+            payment.Run();
+
+            Assert.Equal("Lay-By: Payment failed. Payment cannot exceed balance.", Assert.Single(payment.Messages));
+            Assert.Equal("5.0000", Row("SELECT layby_balance FROM sales"));
+        }
+
+        [Fact]
         public void AnAccountSaleChargesTheAccountAndAPaymentLowersItsBalance()
         {
             _db.Execute("INSERT INTO accounts (store_id, account_no, name, balance, credit_limit, active) VALUES (1, 'A100', 'Acme Builders', 0, 1000, 1);");
@@ -251,7 +280,12 @@ VALUES (1, 1, 2, 'active', NOW());");
         {
             return till
                 .OnMain("web orders", f => TillScript.Press(f, "Web Orders"))
-                .On<FrmWebOrders>(d => TillScript.Press(d, "Load for Payment"));
+                .On<FrmWebOrders>(d =>
+                {
+                    // The order selected on opening shows its lines beside the list.
+                    Assert.Contains("2 White Bread", TillScript.All<ListView>(d).SelectMany(l => l.Items.Cast<ListViewItem>()).Select(i => i.Text + " " + i.SubItems[1].Text));
+                    TillScript.Press(d, "Load for Payment");
+                });
         }
 
         [Fact]
