@@ -171,20 +171,20 @@ namespace NORRELIX.BackOffice
             // The header and every row call pass these widths in the same positions: 72 for the
             // date, the remainder for the description, then 120, 82 and 90 for the next three
             // columns. On the default A4 page the description gets 737 - 364 = 373.
-            int dateWidth = 72, amountWidth = 120, balanceWidth = 82, referenceWidth = 90;
-            int descriptionWidth = bounds.Width - dateWidth - amountWidth - balanceWidth - referenceWidth;
+            int dateWidth = 72, referenceWidth = 120, amountWidth = 82, balanceWidth = 90;
+            int descriptionWidth = bounds.Width - dateWidth - referenceWidth - amountWidth - balanceWidth;
             y = DrawTableHeader(e.Graphics, bounds.Left, y,
                 new Column("Date", dateWidth, false),
                 new Column("Description", descriptionWidth, false),
-                new Column("Reference", amountWidth, false),
-                new Column("Debit / Credit", balanceWidth, true),
-                new Column("Balance", referenceWidth, true));
+                new Column("Reference", referenceWidth, false),
+                new Column("Debit / Credit", amountWidth, true),
+                new Column("Balance", balanceWidth, true));
 
             // The first row is the opening balance on page one. On later pages it is the running
             // balance of the last line already printed, so each page restates the figure it
             // continues from.
             decimal running = _lineIndex == 0 ? _statement.OpeningBalance : _statement.Lines[_lineIndex - 1].RunningBalance;
-            y = DrawStatementRow(e.Graphics, bounds.Left, y, "", _lineIndex == 0 ? "Opening balance" : "Balance brought forward", "", "", Money(running), dateWidth, descriptionWidth, amountWidth, balanceWidth, referenceWidth, true);
+            y = DrawStatementRow(e.Graphics, bounds.Left, y, "", _lineIndex == 0 ? "Opening balance" : "Balance brought forward", "", "", Money(running), dateWidth, descriptionWidth, referenceWidth, amountWidth, balanceWidth, true);
 
             int footerSpace = 58;
             // Rows are 25 high, and a row is drawn only if its bottom plus one unit stays above
@@ -193,7 +193,7 @@ namespace NORRELIX.BackOffice
             while (_lineIndex < _statement.Lines.Count && y + 26 < bounds.Bottom - footerSpace)
             {
                 AccountStatementLine line = _statement.Lines[_lineIndex];
-                y = DrawStatementRow(e.Graphics, bounds.Left, y, line.CreatedAt.ToString("dd MMM yy"), line.Description, line.Reference, SignedMoney(line.Amount), Money(line.RunningBalance), dateWidth, descriptionWidth, amountWidth, balanceWidth, referenceWidth, false);
+                y = DrawStatementRow(e.Graphics, bounds.Left, y, line.CreatedAt.ToString("dd MMM yy"), line.Description, line.Reference, SignedMoney(line.Amount), Money(line.RunningBalance), dateWidth, descriptionWidth, referenceWidth, amountWidth, balanceWidth, false);
                 _lineIndex++;
             }
 
