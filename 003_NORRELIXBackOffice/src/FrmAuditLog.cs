@@ -171,19 +171,19 @@ namespace NORRELIX.BackOffice
                 int total = lvItems.ClientSize.Width - SystemInformation.VerticalScrollBarWidth - 4;
                 if (total <= 0) return;
 
-                int w0 = 155;
-                int w1 = 100;
-                int w2 = 90;
-                int w3 = 160;
-                int w4 = 145;
-                int w5 = Math.Max(220, total - w0 - w1 - w2 - w3 - w4);
+                int dateWidth = 155;
+                int storeWidth = 100;
+                int tillWidth = 90;
+                int cashierWidth = 160;
+                int actionWidth = 145;
+                int detailsWidth = Math.Max(220, total - dateWidth - storeWidth - tillWidth - cashierWidth - actionWidth);
 
-                lvItems.Columns[0].Width = w0;
-                lvItems.Columns[1].Width = w1;
-                lvItems.Columns[2].Width = w2;
-                lvItems.Columns[3].Width = w3;
-                lvItems.Columns[4].Width = w4;
-                lvItems.Columns[5].Width = w5;
+                lvItems.Columns[0].Width = dateWidth;
+                lvItems.Columns[1].Width = storeWidth;
+                lvItems.Columns[2].Width = tillWidth;
+                lvItems.Columns[3].Width = cashierWidth;
+                lvItems.Columns[4].Width = actionWidth;
+                lvItems.Columns[5].Width = detailsWidth;
             };
             lvItems.Resize += (s, e) => resizeColumns();
 

@@ -257,22 +257,22 @@ namespace NORRELIX.BackOffice
             if (lvItems.Columns.Count < 5) return;
             // Usable width reserves room for a vertical scroll bar plus 4 pixels; with a 900-pixel
             // grid and a 17-pixel scroll bar that is 879.
-            var totalWidth = lvItems.ClientSize.Width - SystemInformation.VerticalScrollBarWidth - 4;
-            if (totalWidth <= 0) return;
+            var usableWidth = lvItems.ClientSize.Width - SystemInformation.VerticalScrollBarWidth - 4;
+            if (usableWidth <= 0) return;
             // Below 760 usable pixels every fixed column switches to a narrower width.
-            var skuWidth = totalWidth < 760 ? 110 : 130;
-            var qtyWidth = totalWidth < 760 ? 68 : 80;
-            var costWidth = totalWidth < 760 ? 80 : 90;
-            var totalWidthColumn = totalWidth < 760 ? 90 : 100;
+            var skuWidth = usableWidth < 760 ? 110 : 130;
+            var qtyWidth = usableWidth < 760 ? 68 : 80;
+            var costWidth = usableWidth < 760 ? 80 : 90;
+            var lineTotalWidth = usableWidth < 760 ? 90 : 100;
             // Description takes what is left but never less than 180. At 879: 879 − 130 − 80 − 90
             // − 100 = 479. At 700: 700 − 110 − 68 − 80 − 90 = 352. At 400 the remainder 52 is
             // raised to 180, so the row is wider than the grid.
-            var descWidth = Math.Max(180, totalWidth - skuWidth - qtyWidth - costWidth - totalWidthColumn);
+            var descWidth = Math.Max(180, usableWidth - skuWidth - qtyWidth - costWidth - lineTotalWidth);
             lvItems.Columns[0].Width = skuWidth;
             lvItems.Columns[1].Width = descWidth;
             lvItems.Columns[2].Width = qtyWidth;
             lvItems.Columns[3].Width = costWidth;
-            lvItems.Columns[4].Width = totalWidthColumn;
+            lvItems.Columns[4].Width = lineTotalWidth;
         }
     }
 }

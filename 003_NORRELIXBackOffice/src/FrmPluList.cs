@@ -112,19 +112,19 @@ namespace NORRELIX.BackOffice
                 {
                     return;
                 }
-                int c0 = 140;
-                int c2 = 100;
-                int c4 = 80;
+                int codeWidth = 140;
+                int priceWidth = 100;
+                int activeWidth = 80;
                 // Name also has a 240-pixel floor and Group a 180-pixel floor, so narrow windows
                 // never squeeze them below readable widths.
-                int flex = Math.Max(420, usable - c0 - c2 - c4);
-                int c1 = Math.Max(240, (int)(flex * 0.58));
-                int c3 = Math.Max(180, flex - c1);
-                lvItems.Columns[0].Width = c0;
-                lvItems.Columns[1].Width = c1;
-                lvItems.Columns[2].Width = c2;
-                lvItems.Columns[3].Width = c3;
-                lvItems.Columns[4].Width = c4;
+                int flex = Math.Max(420, usable - codeWidth - priceWidth - activeWidth);
+                int nameWidth = Math.Max(240, (int)(flex * 0.58));
+                int groupWidth = Math.Max(180, flex - nameWidth);
+                lvItems.Columns[0].Width = codeWidth;
+                lvItems.Columns[1].Width = nameWidth;
+                lvItems.Columns[2].Width = priceWidth;
+                lvItems.Columns[3].Width = groupWidth;
+                lvItems.Columns[4].Width = activeWidth;
             };
             lvItems.Resize += (s, e) => { resizeColumns(); };
 

@@ -247,8 +247,8 @@ namespace NORRELIX.Pos
 
             // Leaves room for a vertical scroll bar plus a small margin, whether or not a scroll
             // bar is showing.
-            var totalWidth = lvOrders.ClientSize.Width - SystemInformation.VerticalScrollBarWidth - 8;
-            if (totalWidth <= 0)
+            var usableWidth = lvOrders.ClientSize.Width - SystemInformation.VerticalScrollBarWidth - 8;
+            if (usableWidth <= 0)
             {
                 return;
             }
@@ -256,13 +256,13 @@ namespace NORRELIX.Pos
             // Each fixed column takes a share of the width with a pixel floor, and the order
             // number gets what is left. At 1000 pixels: total 100, time 160, stage 130, source
             // 110, captured 160, cashier 140, order number 200.
-            var totalW = Math.Max(72, (int)(totalWidth * 0.10));
-            var timeW = Math.Max(118, (int)(totalWidth * 0.16));
-            var packStageW = Math.Max(100, (int)(totalWidth * 0.13));
-            var sourceW = Math.Max(82, (int)(totalWidth * 0.11));
-            var capturedByW = Math.Max(120, (int)(totalWidth * 0.16));
-            var cashierW = Math.Max(110, (int)(totalWidth * 0.14));
-            var orderNoW = totalWidth - totalW - timeW - packStageW - sourceW - capturedByW - cashierW;
+            var totalW = Math.Max(72, (int)(usableWidth * 0.10));
+            var timeW = Math.Max(118, (int)(usableWidth * 0.16));
+            var packStageW = Math.Max(100, (int)(usableWidth * 0.13));
+            var sourceW = Math.Max(82, (int)(usableWidth * 0.11));
+            var capturedByW = Math.Max(120, (int)(usableWidth * 0.16));
+            var cashierW = Math.Max(110, (int)(usableWidth * 0.14));
+            var orderNoW = usableWidth - totalW - timeW - packStageW - sourceW - capturedByW - cashierW;
             // At 500 pixels the floors add up to 602, which leaves -102, so the order number is
             // held at 120 and the columns run wider than the list.
             if (orderNoW < 120)

@@ -75,7 +75,7 @@ namespace NORRELIX.Shared
             }
 
             int safeCopies = Math.Max(1, Math.Min(5, copies));
-            for (int attempt = 0; attempt < safeCopies; attempt++)
+            for (int copy = 0; copy < safeCopies; copy++)
             {
                 using (PrintDocument document = CreateDocument(printerName, paperWidthMm))
                 {
