@@ -412,42 +412,42 @@ VALUES
                         throw new Exception("Insufficient stock for SKU: " + it.Sku);
                 }
 
-                using (var cmd2 = new MySqlCommand(@"INSERT INTO grv_items
+                using (var insertItem = new MySqlCommand(@"INSERT INTO grv_items
 (grv_id, stock_item_id, sku, description, taxable, vat_rate, price_includes_vat, cost_input, cost_ex_vat, cost_inc_vat, qty, line_total_ex_vat, line_vat_amount, line_total_inc_vat, cost, line_total)
 VALUES
 (@gid, @sid, @sku, @desc, @taxable, @vat_rate, @price_includes_vat, @cost_input, @cost_ex_vat, @cost_inc_vat, @qty, @line_total_ex_vat, @line_vat_amount, @line_total_inc_vat, @cost, @total);", conn, tx))
                 {
-                    cmd2.Parameters.AddWithValue("@gid", grvId);
-                    cmd2.Parameters.AddWithValue("@sid", stockItem.Id);
-                    cmd2.Parameters.AddWithValue("@sku", it.Sku);
-                    cmd2.Parameters.AddWithValue("@desc", it.Description);
-                    cmd2.Parameters.AddWithValue("@taxable", it.Taxable ? 1 : 0);
-                    cmd2.Parameters.AddWithValue("@vat_rate", it.VatRate);
-                    cmd2.Parameters.AddWithValue("@price_includes_vat", it.PriceIncludesVat ? 1 : 0);
-                    cmd2.Parameters.AddWithValue("@cost_input", it.CostInput);
-                    cmd2.Parameters.AddWithValue("@cost_ex_vat", it.CostExVat);
-                    cmd2.Parameters.AddWithValue("@cost_inc_vat", it.CostIncVat);
-                    cmd2.Parameters.AddWithValue("@qty", it.Qty);
-                    cmd2.Parameters.AddWithValue("@line_total_ex_vat", it.LineTotalExVat);
-                    cmd2.Parameters.AddWithValue("@line_vat_amount", it.LineVatAmount);
-                    cmd2.Parameters.AddWithValue("@line_total_inc_vat", it.LineTotalIncVat);
-                    cmd2.Parameters.AddWithValue("@cost", it.CostInput);
-                    cmd2.Parameters.AddWithValue("@total", it.LineTotalIncVat);
-                    cmd2.ExecuteNonQuery();
+                    insertItem.Parameters.AddWithValue("@gid", grvId);
+                    insertItem.Parameters.AddWithValue("@sid", stockItem.Id);
+                    insertItem.Parameters.AddWithValue("@sku", it.Sku);
+                    insertItem.Parameters.AddWithValue("@desc", it.Description);
+                    insertItem.Parameters.AddWithValue("@taxable", it.Taxable ? 1 : 0);
+                    insertItem.Parameters.AddWithValue("@vat_rate", it.VatRate);
+                    insertItem.Parameters.AddWithValue("@price_includes_vat", it.PriceIncludesVat ? 1 : 0);
+                    insertItem.Parameters.AddWithValue("@cost_input", it.CostInput);
+                    insertItem.Parameters.AddWithValue("@cost_ex_vat", it.CostExVat);
+                    insertItem.Parameters.AddWithValue("@cost_inc_vat", it.CostIncVat);
+                    insertItem.Parameters.AddWithValue("@qty", it.Qty);
+                    insertItem.Parameters.AddWithValue("@line_total_ex_vat", it.LineTotalExVat);
+                    insertItem.Parameters.AddWithValue("@line_vat_amount", it.LineVatAmount);
+                    insertItem.Parameters.AddWithValue("@line_total_inc_vat", it.LineTotalIncVat);
+                    insertItem.Parameters.AddWithValue("@cost", it.CostInput);
+                    insertItem.Parameters.AddWithValue("@total", it.LineTotalIncVat);
+                    insertItem.ExecuteNonQuery();
                 }
                 // The movement's sign follows the line quantity. Zero or positive quantities are
                 // recorded as transfer_in, and negative ones as transfer_out with the negative
                 // delta.
                 var moveReason = it.Qty >= 0m ? "transfer_in" : "transfer_out";
 
-                using (var mv = new MySqlCommand(@"INSERT INTO stock_movements (store_id, stock_item_id, qty_delta, reason)
+                using (var insertMovement = new MySqlCommand(@"INSERT INTO stock_movements (store_id, stock_item_id, qty_delta, reason)
 VALUES (@store_id, @sid, @qty, @reason);", conn, tx))
                 {
-                    mv.Parameters.AddWithValue("@store_id", storeId);
-                    mv.Parameters.AddWithValue("@sid", stockItem.Id);
-                    mv.Parameters.AddWithValue("@qty", it.Qty);
-                    mv.Parameters.AddWithValue("@reason", moveReason);
-                    mv.ExecuteNonQuery();
+                    insertMovement.Parameters.AddWithValue("@store_id", storeId);
+                    insertMovement.Parameters.AddWithValue("@sid", stockItem.Id);
+                    insertMovement.Parameters.AddWithValue("@qty", it.Qty);
+                    insertMovement.Parameters.AddWithValue("@reason", moveReason);
+                    insertMovement.ExecuteNonQuery();
                 }
 
                 // Optional cost update
