@@ -46,8 +46,7 @@ namespace NORRELIX.PrintAgent
         private void ShowAgent(){Show();WindowState=FormWindowState.Normal;Activate();}
         private void RefreshState()
         {
-            string webPrinter=_settings.GetPrinterName("packing");
-            _state.Text=!_settings.IsConfigured?"Setup required. Open Settings to configure the printers.":(!_settings.AutoPrint?"Printing paused.":"Ready: "+_settings.DeviceId+Environment.NewLine+"Kiosk: "+_settings.GetPrinterName("kiosk")+" | Web Orders: "+webPrinter);
+            _state.Text=!_settings.IsConfigured?"Setup required. Open Settings to configure the printers.":(!_settings.AutoPrint?"Printing paused.":"Ready: "+_settings.DeviceId+Environment.NewLine+"Kiosk: "+_settings.GetPrinterName("kiosk")+" | Web Orders: "+_settings.GetPrinterName("packing"));
         }
         /// <summary>
         /// SettingsForm edits and saves the same object, so on OK the settings are reread from the

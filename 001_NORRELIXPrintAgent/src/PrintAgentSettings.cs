@@ -38,7 +38,7 @@ namespace NORRELIX.PrintAgent
         public int PollSeconds { get; set; } = 3;
         public bool AutoPrint { get; set; } = true;
         public bool StartWithWindows { get; set; } = false;
-        public bool IsConfigured { get { Uri? u; return Uri.TryCreate(ApiUrl,UriKind.Absolute,out u) && !string.IsNullOrWhiteSpace(StoreCode) && !string.IsNullOrWhiteSpace(DeviceId) && !string.IsNullOrWhiteSpace(DeviceToken) && (!string.IsNullOrWhiteSpace(PrinterName) || !string.IsNullOrWhiteSpace(KioskPrinterName) || !string.IsNullOrWhiteSpace(WebOrdersPrinterName)); } }
+        public bool IsConfigured { get { return Uri.TryCreate(ApiUrl,UriKind.Absolute,out _) && !string.IsNullOrWhiteSpace(StoreCode) && !string.IsNullOrWhiteSpace(DeviceId) && !string.IsNullOrWhiteSpace(DeviceToken) && (!string.IsNullOrWhiteSpace(PrinterName) || !string.IsNullOrWhiteSpace(KioskPrinterName) || !string.IsNullOrWhiteSpace(WebOrdersPrinterName)); } }
         public static PrintAgentSettings Load(){ try{return !File.Exists(FilePath)?new PrintAgentSettings():new JavaScriptSerializer().Deserialize<PrintAgentSettings>(File.ReadAllText(FilePath))??new PrintAgentSettings();}catch{return new PrintAgentSettings();} }
         public void Save(){ Directory.CreateDirectory(Path.GetDirectoryName(FilePath)!); File.WriteAllText(FilePath,new JavaScriptSerializer().Serialize(this)); }
     }

@@ -369,7 +369,7 @@ VALUES
                 cmd.Parameters.AddWithValue("@store_id", storeId);
                 cmd.Parameters.AddWithValue("@no", grvNo);
                 cmd.Parameters.AddWithValue("@supplier_id", (object)supplierId ?? DBNull.Value);
-                cmd.Parameters.AddWithValue("@sup", (object)supplierName);
+                cmd.Parameters.AddWithValue("@sup", supplierName);
                 cmd.Parameters.AddWithValue("@inv", invoice);
                 cmd.Parameters.AddWithValue("@del", delivery);
                 cmd.Parameters.AddWithValue("@default_vat_rate", defaultVatRate);

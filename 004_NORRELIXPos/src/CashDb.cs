@@ -53,7 +53,7 @@ namespace NORRELIX.Pos
                 insCmd.ExecuteNonQuery();
                 // LastInsertedId is the auto-increment id this command generated on the
                 // connection.
-                return (long)insCmd.LastInsertedId;
+                return insCmd.LastInsertedId;
             }
         }
 
@@ -97,7 +97,7 @@ namespace NORRELIX.Pos
                 cmd.Parameters.AddWithValue("@ccode", cashierCode);
                 cmd.Parameters.AddWithValue("@open", openingFloat);
                 cmd.ExecuteNonQuery();
-                return (long)cmd.LastInsertedId;
+                return cmd.LastInsertedId;
             }
         }
 

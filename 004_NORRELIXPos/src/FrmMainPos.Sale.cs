@@ -80,8 +80,7 @@ ON DUPLICATE KEY UPDATE last_seq = LAST_INSERT_ID(last_seq + 1);", conn, tx))
 
             // The sequence is zero-padded to six digits; for example, 42 becomes "000042". Values
             // above 999999 simply print with more digits.
-            string seq6 = seq.ToString("000000");
-            return AppSession.StoreCode + "-" + AppSession.PosCode + "-" + seq6;
+            return AppSession.StoreCode + "-" + AppSession.PosCode + "-" + seq.ToString("000000");
         }
 
         /// <summary>

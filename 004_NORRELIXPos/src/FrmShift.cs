@@ -435,8 +435,7 @@ namespace NORRELIX.Pos
         /// </summary>
         internal static bool EnsureShiftStartedForSale(IWin32Window owner)
         {
-            var outcome = EnsureShiftStarted(owner, requireManagerApproval: false, requestedOpeningFloatText: null);
-            return outcome.Success;
+            return EnsureShiftStarted(owner, requireManagerApproval: false, requestedOpeningFloatText: null).Success;
         }
 
         /// <summary>

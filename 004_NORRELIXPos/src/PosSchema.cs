@@ -38,7 +38,7 @@ namespace NORRELIX.Pos
                 insCmd.Parameters.AddWithValue("@code", code);
                 insCmd.Parameters.AddWithValue("@name", name);
                 insCmd.ExecuteNonQuery();
-                return (long)insCmd.LastInsertedId;
+                return insCmd.LastInsertedId;
             }
         }
 
@@ -106,7 +106,7 @@ namespace NORRELIX.Pos
                 // The code doubles as the terminal's display name, and the terminal starts active.
                 insCmd.Parameters.AddWithValue("@name", code);
                 insCmd.ExecuteNonQuery();
-                return (long)insCmd.LastInsertedId;
+                return insCmd.LastInsertedId;
             }
         }
 
@@ -136,7 +136,7 @@ namespace NORRELIX.Pos
                 insCmd.Parameters.AddWithValue("@code", c);
                 insCmd.Parameters.AddWithValue("@name", c);
                 insCmd.ExecuteNonQuery();
-                return (long)insCmd.LastInsertedId;
+                return insCmd.LastInsertedId;
             }
         }
     }
