@@ -401,8 +401,8 @@ GROUP BY move_type;", conn))
         }
 
         /// <summary>
-        /// Reports success when the request completes with non-blank reply text; the content of the
-        /// reply is not inspected.
+        /// Reports success when the request completes with non-blank reply text that names no
+        /// failure, as the service host's day-end SMS worker judges it.
         /// </summary>
         private static bool SendWinSms(string apiKey, string username, string password, string number, string message, out string providerResponse)
         {
@@ -437,7 +437,10 @@ GROUP BY move_type;", conn))
                 {
                     web.Encoding = Encoding.UTF8;
                     providerResponse = web.DownloadString(url) ?? string.Empty;
-                    return !string.IsNullOrWhiteSpace(providerResponse);
+                    // An error reply from the provider, such as "ERROR: invalid number", is a failure.
+                    string reply = providerResponse.ToLowerInvariant();
+                    string[] failureWords = { "fail", "error", "invalid", "denied", "unauthor", "not enough", "insufficient", "blocked", "problem", "cannot", "unable" };
+                    return !string.IsNullOrWhiteSpace(reply) && !failureWords.Any(reply.Contains);
                 }
             }
             catch (Exception ex)

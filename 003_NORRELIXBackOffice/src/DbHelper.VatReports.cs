@@ -207,13 +207,16 @@ WHERE id=@id;";
             }
             catch (Exception ex)
             {
+                // The rollback undoes the clear, the inserts and the status update. The failed run
+                // is then written in its own transaction, so that it stays.
+                tx.Rollback();
+
                 // The failed-run insert is wrapped in its own try so that an error while logging
                 // cannot replace the exception that caused the failure.
                 try
                 {
                     AddVatReportRun(
                         conn,
-                        tx,
                         vatPeriodId,
                         storeId,
                         runType,
@@ -228,9 +231,7 @@ WHERE id=@id;";
                     // Do not mask the original generation failure.
                 }
 
-                // The rollback undoes the clear, the inserts and the status update. The bare throw
-                // keeps the original exception and its stack trace.
-                tx.Rollback();
+                // The bare throw keeps the original exception and its stack trace.
                 throw;
             }
         }

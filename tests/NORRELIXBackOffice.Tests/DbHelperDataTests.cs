@@ -67,8 +67,15 @@ INSERT INTO sale_items (sale_id, description, qty, unit_price, tax_amount, line_
                 Assert.Equal("generated", stored.Status);
                 Assert.Equal(stored.SourceHash, runs[0].SourceHash);
 
+                // A failing insert undoes the regeneration, and the failed run is still recorded.
+                Execute(conn, "CREATE TRIGGER refuse_sales BEFORE INSERT ON vat_sales_summary FOR EACH ROW SIGNAL SQLSTATE '45000' SET MESSAGE_TEXT = 'sales bucket refused';", storeId);
+                Assert.Throws<MySqlException>(() => DbHelper.GenerateVatSnapshots(conn, period.Id, storeId, DateTime.Today, DateTime.Today, null));
+                Execute(conn, "DROP TRIGGER refuse_sales;", storeId);
+                Assert.Equal("3 regenerate failed sales bucket refused", DbHelper.GetVatReportRuns(conn, period.Id).Select(r => r.RunNo + " " + r.RunType + " " + r.Status + " " + r.Message).First());
+                Assert.Single(DbHelper.GetVatSalesSummary(conn, period.Id));
+
                 DbHelper.LockVatPeriod(conn, period.Id, 1, "checked");
-                Assert.Equal("3 lock checked", DbHelper.GetVatReportRuns(conn, period.Id).Select(r => r.RunNo + " " + r.RunType + " " + r.Message).First());
+                Assert.Equal("4 lock checked", DbHelper.GetVatReportRuns(conn, period.Id).Select(r => r.RunNo + " " + r.RunType + " " + r.Message).First());
             }
         }
 

@@ -797,8 +797,8 @@ namespace NORRELIX.BackOffice.ServiceHost
         }
 
         /// <summary>
-        /// Builds a single line of at most 1000 chars. It masks the secret as [redacted] and
-        /// appends the inner exception's message unless it already appears (case-insensitive). CR
+        /// Builds a single line of at most 1000 chars. It appends the inner exception's message
+        /// unless it already appears (case-insensitive), then masks the secret as [redacted]. CR
         /// and LF become spaces, and a blank result falls back to a generic text. Example: outer
         /// "Timeout" with inner "Socket reset" gives "Timeout Inner: Socket reset".
         /// </summary>
@@ -808,15 +808,15 @@ namespace NORRELIX.BackOffice.ServiceHost
                 ? ex.Message
                 : (ex == null ? "Online Ordering synchronization failed." : ex.Message);
 
-            if (!string.IsNullOrEmpty(secret))
-            {
-                message = message.Replace(secret, "[redacted]");
-            }
-
             if (ex != null && ex.InnerException != null
                 && message.IndexOf(ex.InnerException.Message, StringComparison.OrdinalIgnoreCase) < 0)
             {
                 message += " Inner: " + ex.InnerException.Message;
+            }
+
+            if (!string.IsNullOrEmpty(secret))
+            {
+                message = message.Replace(secret, "[redacted]");
             }
 
             message = message.Replace("\r", " ").Replace("\n", " ").Trim();
